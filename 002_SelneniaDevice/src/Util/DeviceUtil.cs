@@ -1,0 +1,143 @@
+/*
+ * Issues the unit's one-shot commands, each as a single blocking exchange through the inherited
+ * communicate. Each method builds a request of one message type, writes any arguments, waits for
+ * the paired response type, then reads the reply fields in wire order. A timeout, null reply or
+ * mismatched reply type throws from communicate before parsing starts. One instance can serve any
+ * channel passed in, and its timeout property applies to every call.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+using Selnenia.Device.Common;
+using Selnenia.Device.Connection;
+
+namespace Selnenia.Device.Util
+{
+    public class DeviceUtil : SynchronousTransaction
+    {
+        public void ping(SecureTransport channel)
+        {
+            MessageBuilder command = new MessageBuilder();
+            command.type = 0x00000000;
+            // Neither message carries a payload; success only means the expected response type
+            // came back within the timeout.
+            communicate(channel, command, 0x00000001);
+        }
+
+        public VersionInfo get_version(SecureTransport channel)
+        {
+            MessageBuilder command = new MessageBuilder();
+            command.type = 0x10000005;
+            MessageParser response = communicate(channel, command, 0x10010005);
+            BinaryReader reader = response.reader;
+            // Object initializers run in source order, so the model string is read before the
+            // version number, matching the reply layout.
+            return new VersionInfo() { 
+                model = SerializeUtil.sm_read_utf8(reader), 
+                version_number = reader.ReadUInt32() 
+            };
+        }
+
+        public void stop_job(SecureTransport channel, UInt32 id)
+        {
+            MessageBuilder command = new MessageBuilder();
+            command.type = 0x10000000;
+            BinaryWriter writer = command.writer;
+            writer.Write(id);
+            communicate(channel, command, 0x10010000);
+        }
+
+        public Job[] query_jobs(SecureTransport channel)
+        {
+            MessageBuilder command = new MessageBuilder();
+            command.type = 0x10000001;
+            MessageParser response = communicate(channel, command, 0x10010001);
+            BinaryReader reader = response.reader;
+            int num_jobs = reader.ReadInt32();
+            // A negative count is rejected; zero yields an empty array.
+            if (num_jobs < 0)
+                throw new DeviceException(DeviceException.CommunicationError);
+            List<Job> jobs = new List<Job>();
+            for (int i = 0; i < num_jobs; ++i)
+            {
+                UInt32 job_id = reader.ReadUInt32();
+                string job_name = SerializeUtil.sm_read_utf8(reader);
+                jobs.Add(new Job(job_id, job_name));
+            }
+            return jobs.ToArray();
+        }
+
+        /// <summary>
+        /// Shared zero point for get_time and set_time; the clock travels as an unsigned 64-bit
+        /// count from it.
+        /// </summary>
+        static readonly DateTime Epoch = new DateTime(1970, 1, 1);
+
+        public DateTime get_time(SecureTransport channel)
+        {
+            MessageBuilder command = new MessageBuilder();
+            command.type = 0x10000003;
+            MessageParser response = communicate(channel, command, 0x10010003);
+            BinaryReader reader = response.reader;
+            UInt64 time_us = reader.ReadUInt64();
+            // The count is added as milliseconds: a reading of 1500 gives Epoch plus 1.5 seconds.
+            return Epoch.AddMilliseconds((double)time_us);
+        }
+
+        public void set_time(SecureTransport channel, DateTime time)
+        {
+            MessageBuilder command = new MessageBuilder();
+            command.type = 0x10000004;
+            // The cast drops fractional milliseconds, so 1500.7 ms after Epoch is sent as 1500.
+            command.writer.Write((UInt64)(time - Epoch).TotalMilliseconds);
+            communicate(channel, command, 0x10010004);
+        }
+
+        public void clear_data(SecureTransport channel)
+        {
+            MessageBuilder command = new MessageBuilder();
+            command.type = 0x20000003;
+            communicate(channel, command, 0x20010003);
+        }
+
+        public void shutdown(SecureTransport channel)
+        {
+            MessageBuilder request = new MessageBuilder();
+            request.type = 0x20000004;
+            communicate(channel, request, 0x20010004);
+        }
+
+        public void restart(SecureTransport channel)
+        {
+            MessageBuilder request = new MessageBuilder();
+            request.type = 0x20000005;
+            communicate(channel, request, 0x20010005);
+        }
+
+        /// <summary>
+        /// Block and page go out as two little-endian Int32 values. The reply holds the page data
+        /// followed by its spare area, each read with sm_read_binary in that order.
+        /// </summary>
+        public void read_raw_flash(SecureTransport channel, int block, int page, out byte[] data, out byte[] spare)
+        {
+            MessageBuilder request = new MessageBuilder();
+            request.type = 0x20000006;
+            BinaryWriter writer = request.writer;
+            writer.Write(block);
+            writer.Write(page);
+            MessageParser response = communicate(channel, request, 0x20010006);
+            data = SerializeUtil.sm_read_binary(response.reader);
+            spare = SerializeUtil.sm_read_binary(response.reader);
+        }
+
+        public string get_serial_number(SecureTransport channel)
+        {
+            MessageBuilder request = new MessageBuilder();
+            request.type = 0x20000007;
+            MessageParser response = communicate(channel, request, 0x20010007);
+            // Read with sm_read_utf16, whereas the version and job replies use sm_read_utf8.
+            return SerializeUtil.sm_read_utf16(response.reader);
+        }
+    }
+}
