@@ -13,7 +13,6 @@ using System.Linq;
 using System.IO;
 using Selnenia.Device.Common;
 using Selnenia.Device.Connection;
-using Selnenia.Device.Session;
 using Selnenia.Device.Util;
 
 namespace Selnenia.Device.FaceAccess
@@ -43,74 +42,6 @@ namespace Selnenia.Device.FaceAccess
 		Face_And_Card_And_Pin = 9,
 	}
 	/// <summary>
-	/// Read and written as a 4-byte unsigned device setting; a code the device sends that has no
-	/// member here still casts without error and shows as a plain number.
-	/// </summary>
-	public enum Language
-	{
-		English = 0,
-	}
-	/// <summary>
-	/// Read as an Int32 from each verification log record; the cast does not validate, so unknown
-	/// codes become unnamed enum values.
-	/// </summary>
-	public enum VerificationStatus
-	{
-		Success = 0,
-		Failure_MatchFailed = 1,
-		Failure_DoorOpenTimeout = 2,
-		Failure_Tamper = 3,
-	}
-	/// <summary>
-	/// Read as an Int32 from each system log record; what SystemLog.param1 holds is decided per
-	/// type by the device, not by this code.
-	/// </summary>
-	public enum SystemLogType
-	{
-		PowerOn = 0,
-		RestartOnError = 1,
-		RestartOnCommand = 2,
-		SoftwareUpdate = 3,
-		FirmwareUpdate = 4,
-		OpenDoor = 5,
-		ClosedDoor = 6,
-		ForceOpenDoor = 7,
-		DoorOpenTimeout = 8,
-		LogSpaceWarning = 9,
-		Tamper = 10,
-		TamperDismissed = 11,
-	}
-	/// <summary>
-	/// Stored on the device through the shared setting request as a 4-byte unsigned value.
-	/// </summary>
-	public enum DoorSensorType
-	{
-		None = 0,
-		Low = 1,
-		High = 2,
-	}
-	public enum WiegandType
-	{
-		ExternalOutput = 0,
-		ExternalInput = 1,
-	}
-	/// <summary>
-	/// Sent as a single byte by the three capture-mode setters; numbering starts at 1, so
-	/// default(CaptureMode) is zero and matches no member.
-	/// </summary>
-	public enum CaptureMode
-	{
-		Background = 1,
-		Standy = 2,
-		InputDetect = 3,
-		Approach = 4,
-	}
-	public enum AttendanceStatus
-	{
-		In = 0,
-		Out = 1,
-	}
-	/// <summary>
 	/// Members take implicit values 0 to 3 in declaration order, and those numbers go on the wire,
 	/// so inserting a member would shift the later codes.
 	/// </summary>
@@ -123,105 +54,7 @@ namespace Selnenia.Device.FaceAccess
 	}
 	#endregion
 
-	#region Structure
-	/// <summary>
-	/// Pairs a user id with its version; delete_user sends both, so the caller must pass the
-	/// version it last read or was given.
-	/// </summary>
-	public class UserVersion
-	{
-		public UserId id;
-		public Version version;
-	}
-	/// <summary>
-	/// Nullable fields map to presence-flag bytes in write_user_info and read_user_info; null
-	/// leaves the field off the wire.
-	/// </summary>
-	public class UserInfo
-	{
-		public UserId id;
-		public Version version;
-		public string name;
-		public DateTime? valid_from;
-		public DateTime? valid_until;
-		public long? card_id;
-		/// <summary>
-		/// Null and empty are both written as absent, so a stored empty PIN reads back as null.
-		/// </summary>
-		public string pin;
-	}
-	public class FaceVersion
-	{
-		public UserId id;
-		public Version version;
-	}
-	/// <summary>
-	/// add_face ignores version and sends only id and data, while modify_face also sends version;
-	/// data goes out through sm_write_binary.
-	/// </summary>
-	public class FaceData
-	{
-		public UserId id;
-		public Version version;
-		public byte[] data;
-	}
-	/// <summary>
-	/// user is null when the record's user flag byte is zero, and has_photo is true for any nonzero
-	/// flag byte.
-	/// </summary>
-	public class VerificationLog
-	{
-		public Int64 id;
-		public Time32 time;
-		public UserId? user;
-		public VerificationStatus status;
-		public bool has_photo;
-	}
-	/// <summary>
-	/// param1 is kept as the raw 64-bit value from the record and is not interpreted here.
-	/// </summary>
-	public class SystemLog
-	{
-		public Int64 id;
-		public Time32 time;
-		public SystemLogType type;
-		public Int64 param1;
-	}
-	/// <summary>
-	/// Minutes are cast to UInt16 when written, so a value above 65535 is truncated; for example
-	/// 08:30 to 17:00 is 510 to 1020.
-	/// </summary>
-	public class AttendanceTimeSection
-	{
-		public bool enabled;
-		public int start_time_in_minutes;
-		public int end_time_in_minutes;
-		public AttendanceStatus status;
-	}
-	/// <summary>
-	/// time_in_minutes is written as UInt16 and tone as a single byte; a disabled bell still
-	/// occupies its slot on the wire.
-	/// </summary>
-	public class Bell
-	{
-		public bool enabled;
-		public int time_in_minutes;
-		public byte tone;
-	}
-	#endregion
 
-	/// <summary>
-	/// Handlers run synchronously inside the transaction callback, after its transaction is
-	/// disposed and before the next accept is armed, so a slow handler delays the next
-	/// notification.
-	/// </summary>
-	public delegate void FaceCaptureHandler(byte[] face_data);
-	public delegate void CardCaptureHandler(byte[] card_data);
-	public delegate void PinCaptureHandler(string pin);
-	public delegate void VerificationLogHandler(long id);
-	public delegate void SystemLogHandler(long id);
-	public delegate void PinInputCancellationHandler();
-	public delegate void HumanApproachHandler();
 
 	public class FaceAccessDevice : IDisposable
 	{
@@ -505,7 +338,7 @@ namespace Selnenia.Device.FaceAccess
 		/// </summary>
 		public void start()
 		{
-			Logger.write(LogLevel.Debug, "{0} : starting transport.", name_);
+			Logger.write(LogLevel.Trace, "{0} : starting transport.", name_);
 
 			transport_.start();
 			transport_.begin_accept_transaction(on_remote_transaction);
@@ -1919,17 +1752,17 @@ namespace Selnenia.Device.FaceAccess
 		/// </summary>
 		private void on_remote_transaction(SecureTransport transport, SecureTransaction transaction, MessageParser message)
 		{
-			Logger.write(LogLevel.Trace, "{0} : remote_transaction {1}", name_, message.type);
 			if (transaction == null)
 			{
 				Logger.write(LogLevel.Verbose, "    transport has been disconnected.");
 				return;
 			}
+			Logger.write(LogLevel.Trace, "{0} : remote_transaction {1}", name_, message.type);
 			
 			switch (message.type)
 			{
 			// Answers with an empty CheckConnectionResponse so the peer sees the link is alive.
-			case MessageType.CheckConnectionRequest:
+			case MessageType.CheckConnection:
 				on_check_connection(transaction);
 				break;
 
@@ -1962,13 +1795,13 @@ namespace Selnenia.Device.FaceAccess
 				break;
 
 			default:
-				// Unknown message types get a GeneralFailureResponse carrying
+				// Unknown message types get an ErrorResponse carrying
 				// DeviceException.InvalidCommand; the finally block disposes the transaction even
 				// if send fails.
 				try
 				{
 					MessageBuilder mb = new MessageBuilder();
-					mb.type = MessageType.GeneralFailureResponse;
+					mb.type = MessageType.ErrorResponse;
 					mb.writer.Write(DeviceException.InvalidCommand);
 					transaction.send(mb);
 				}

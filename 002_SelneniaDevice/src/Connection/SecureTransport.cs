@@ -370,7 +370,7 @@ namespace Selnenia.Device.Connection
                 writer.Write(ClientHelloDoneMagic);
                 writer.Write(0u); /* updated later */
 
-                SerializeUtil.sm_write_binary(writer, security_suite_.client_nonce);
+                SerializeUtil.sm_write_binary(writer, security_suite_.client_nonce ?? new byte[0]);
 
                 message_buffer_ = ms.ToArray();
                 message_len_ = message_buffer_.Length;
@@ -1234,7 +1234,7 @@ namespace Selnenia.Device.Connection
                 disconnected_ = true;
             }
 
-            try { port_.Dispose(); alivecheck_timer_.Change(Timeout.Infinite, Timeout.Infinite); }
+            try { port_.Close(); alivecheck_timer_.Change(Timeout.Infinite, Timeout.Infinite); }
             catch { }
 
             ErrorHandler ed = error_delegate_;
