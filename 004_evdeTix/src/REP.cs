@@ -80,6 +80,7 @@ namespace evdeTix
                                 if (ipREP[i] == '.')
                                 {
                                     ipNormal += "0.";
+                                    testIp = true;
                                 }
                                 else
                                 {
