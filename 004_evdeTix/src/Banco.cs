@@ -9,7 +9,7 @@ namespace evdeTix
     {
         public static string IniServidor = "";
         public static string IniNomeBanco = "";
-        public static bool IniTemUsuario = true;
+        public static bool IniTemUsuario = false;
         public static string IniUsuarioSQL = "";
         public static string IniSenhaSQL = "";
         public static string IniCaminhoFoto = "";
@@ -19,7 +19,7 @@ namespace evdeTix
         private static SqlConnection conexao;
         private static DataTable tabela;
 
-        // Lê o evdeTix.ini da pasta de trabalho (linhas chave=valor) e abre a conexão
+        // Lê o evdeTix.ini da pasta de trabalho (linhas Chave=valor, como o alvoFen.ini) e abre a conexão
         public static void AbrirConexao(string[] args)
         {
             idPassArgs = 0;
@@ -45,7 +45,7 @@ namespace evdeTix
                 {
                     case "SERVIDOR": IniServidor = valor; break;
                     case "BANCO": IniNomeBanco = valor; break;
-                    case "TEMUSUARIO": IniTemUsuario = valor != "0"; break;
+                    case "TEMUSUARIO": IniTemUsuario = valor == "1"; break;
                     case "USUARIO": IniUsuarioSQL = valor; break;
                     case "SENHA": IniSenhaSQL = valor; break;
                     case "CAMINHOFOTO": IniCaminhoFoto = valor; break;

@@ -31,11 +31,11 @@ namespace evdeTix
             Directory.CreateDirectory(Path.Combine(Pasta, "FOTOTERC"));
 
             int porta = PortaLivre();
-            sql = Iniciar(Path.Combine(raiz, "stubs/sqlserver/bin/Release/SqlServerStub.exe"), porta + " " + Path.Combine(Pasta, "evdetix.db"), porta);
+            sql = Iniciar(Path.Combine(raiz, "stubs/sqlserver/bin/Release/SqlServerStub.exe"), "\"" + Path.Combine(Pasta, "evdetix.db") + "\" " + porta, porta);
             http = Iniciar(Path.Combine(raiz, "stubs/controlid-http/bin/Release/ControlIdHttp.exe"), "80 admin 7070", 80);
 
             File.WriteAllText(Path.Combine(Pasta, "evdeTix.ini"),
-                "[CONEXAO]\nSERVIDOR=127.0.0.1," + porta + "\nBANCO=evdetix\nTEMUSUARIO=1\nUSUARIO=sa\nSENHA=sa\nCAMINHOFOTO=" + Pasta + "\\\n");
+                "Servidor=127.0.0.1," + porta + "\nBanco=evdetix\nTemUsuario=1\nUsuario=sa\nSenha=sa\nCaminhoFoto=" + Pasta + "\\\n");
             string atual = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(Pasta);
             try
