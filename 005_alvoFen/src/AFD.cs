@@ -9,6 +9,13 @@ using System.Net.NetworkInformation;
 
 namespace alvoFen {
     class AFD {
+        // AFD record types, as the tenth character of a record.
+        public const string AFD_R2_TROCA_REL = "2";
+        public const string AFD_R3 = "3";
+        public const string AFD_R4_AJU_REL = "4";
+        public const string AFD_R5_SERV_TECNICO = "5";
+        public const string AFD_R6_LOGS = "6";
+
         private int repIdBloq;
         private int repIdEmpresa;
         private int repIdModelo;

@@ -11,6 +11,10 @@ namespace alvoFen
         public const int STATUS_ATIVADA = 2;
         public const int STATUS_DESATIVANDO = 3; 
 
+        // The states the pollings wait on: active, or still activating.
+        public const int CONECTADO_OK = STATUS_ATIVADA;
+        public const int CONECTANDO = STATUS_ATIVANDO;
+
         private static List<Polling> pollings = new List<Polling>();
 
         public static int Status = STATUS_DESATIVADA;
@@ -331,5 +335,14 @@ namespace alvoFen
             
             return await System.Threading.Tasks.Task.FromResult(lst);
         }
+    }
+
+    /// <summary>
+    /// The names FrmMain compares Comunicacao.Status with; Status stays an int.
+    /// </summary>
+    static class comunStatusEnum
+    {
+        public const int Desativada = Comunicacao.STATUS_DESATIVADA;
+        public const int Ativa = Comunicacao.STATUS_ATIVADA;
     }
 }

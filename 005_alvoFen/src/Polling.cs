@@ -18,6 +18,14 @@ namespace alvoFen{
         public const int STATUS_DADOSINVALIDOS = 5;
         public const int STATUS_DESATIVANDO = 9;
 
+        // The same states under the names the pollings use.
+        public const int st_Ativacao = STATUS_ATIVANDO;
+        public const int st_Ativado = STATUS_ATIVADO;
+        public const int st_Derrubado = STATUS_REATIVAR;
+        public const int st_SemEmpregador = STATUS_SEMEMPREGADOR;
+        public const int st_DadosInvalido = STATUS_DADOSINVALIDOS;
+        public const int st_Desativando = STATUS_DESATIVANDO;
+
         protected int status;
         protected Bloq myBloq;
         protected Log myLog;
@@ -423,7 +431,7 @@ namespace alvoFen{
             return sql;
         }
 
-        protected async Task<string> SelectFuncionarioHabilitadoAsync(MyConnection conn, long idPass, string pis){
+        protected async Task<string> SelectFuncionarioHabilitadoAsync(MyConnection conn, long idPass, string pis = null){
             string sql = "";
             if (Banco.Banco309) {
                 sql = "SELECT TOP 1 p.id_pass, p.nome, p.senha, p.codass, p.cracha, p.provisorio, p.prov_ini, p.prov_fim, null as id_colab, f.doc_pis, f.nivel FROM tbPass p INNER JOIN tbFunc f on p.id_pass=f.id_pass";

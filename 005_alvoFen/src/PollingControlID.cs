@@ -51,6 +51,24 @@ namespace alvoFen
         private const int MODELO_IDX = 1;
         private const int MODELO_IDACCESS = 2;
 
+        // tbCMDBloq command numbers, the same that PollingMADIS handles.
+        private const int CMD_STATUS = 1;
+        private const int CMD_ENVIAREMPREGADOR = 21;
+        private const int CMD_ENVIARDATAHORA = 22;
+        private const int CMD_ENVIARUMFUNC = 23;
+        private const int CMD_ENVIARTODOSFUNC = 24;
+        private const int CMD_ENVIARCONFIG = 25;
+        private const int CMD_OBTERFUNCIONARIOS = 26;
+        private const int CMD_APAGARSELECIONADOS = 27;
+        private const int CMD_APAGARCREDENCIAIS = 30;
+        private const int CMD_APAGARSUPERVISORES = 31;
+        private const int CMD_APAGARDIGITAIS = 32;
+        private const int CMD_IMPORTARDIGITAIS = 40;
+        private const int CMD_IMPORTANOVASDIGITAIS = 41;
+        private const int CMD_ENVIARAUTORIZADOS = 44;
+        private const int CMD_OBTERAFD = 80;
+        private const int CMD_REPOSICIONARAFD = 89;
+
         private const int ACAO_INICIO = 0;
         private const int ACAO_VERCMD = 1;
         private const int ACAO_CAPMARCACAO = 2;
