@@ -103,7 +103,9 @@ namespace alvoFen
                 singleton = new System.Threading.Mutex(true, nomeMutex);
                 // A zero timeout makes this a non-blocking test; the mutex is kept in a static
                 // field so it stays held while this process runs.
-                if (!singleton.WaitOne(TimeSpan.Zero, true))
+                // Under Mono a named mutex does not reach other processes, so the running copies
+                // that Banco records in the database are checked too.
+                if (!singleton.WaitOne(TimeSpan.Zero, true) || !Banco.SisExecLivre())
                 {
                     return false;
                 }
