@@ -79,8 +79,9 @@ namespace SqlServerStub
                     if (rpc) { w.ReturnStatus(0); w.Done(0xFE, 0, 0, 0); }
                     else w.Done(0xFD, 0, 0, 0);
                 }
-                catch (SqlError e)
+                catch (Exception ex)
                 {
+                    SqlError e = Error(ex);
                     w.Error(e.Number, e.Class, e.Message);
                     w.Done(rpc ? (byte)0xFE : (byte)0xFD, 0x02, 0, 0);
                 }
@@ -102,8 +103,9 @@ namespace SqlServerStub
                     w.ReturnStatus(0);
                     w.Done(0xFE, 0, 0, 0);
                 }
-                catch (SqlError e)
+                catch (Exception ex)
                 {
+                    SqlError e = Error(ex);
                     w.Error(e.Number, e.Class, e.Message);
                     w.Done(0xFE, 0x02, 0, 0);
                 }
@@ -213,6 +215,13 @@ namespace SqlServerStub
                     throw Map(e);
                 }
             }
+        }
+
+        static SqlError Error(Exception ex)
+        {
+            if (ex is SqlError) return (SqlError)ex;
+            if (ex is SqliteException) return Map((SqliteException)ex);
+            return new SqlError(50000, 16, ex.Message);
         }
 
         static SqlError Map(SqliteException e)
@@ -610,6 +619,17 @@ namespace SqlServerStub
 
     // ---------------------------------------------------------------------- T-SQL functions
 
+    /// <summary>A T-SQL function; a failure gives NULL instead of leaving SQLite's callback.</summary>
+    abstract class TsFunction : SqliteFunction
+    {
+        protected abstract object Calc(object[] a);
+        public override object Invoke(object[] a)
+        {
+            try { return Calc(a); }
+            catch { return null; }
+        }
+    }
+
     static class Fn
     {
         public static bool Null(object v) { return v == null || v is DBNull; }
@@ -618,9 +638,9 @@ namespace SqlServerStub
     }
 
     [SqliteFunction(Name = "ts_left", Arguments = 2, FuncType = FunctionType.Scalar)]
-    class FnLeft : SqliteFunction
+    class FnLeft : TsFunction
     {
-        public override object Invoke(object[] a)
+        protected override object Calc(object[] a)
         {
             if (Fn.Null(a[0]) || Fn.Null(a[1])) return null;
             string s = Fn.Str(a[0]);
@@ -629,9 +649,9 @@ namespace SqlServerStub
     }
 
     [SqliteFunction(Name = "ts_right", Arguments = 2, FuncType = FunctionType.Scalar)]
-    class FnRight : SqliteFunction
+    class FnRight : TsFunction
     {
-        public override object Invoke(object[] a)
+        protected override object Calc(object[] a)
         {
             if (Fn.Null(a[0]) || Fn.Null(a[1])) return null;
             string s = Fn.Str(a[0]);
@@ -641,9 +661,9 @@ namespace SqlServerStub
     }
 
     [SqliteFunction(Name = "ts_len", Arguments = 1, FuncType = FunctionType.Scalar)]
-    class FnLen : SqliteFunction
+    class FnLen : TsFunction
     {
-        public override object Invoke(object[] a)
+        protected override object Calc(object[] a)
         {
             if (Fn.Null(a[0])) return null;
             return (long)Fn.Str(a[0]).TrimEnd(' ').Length;
@@ -651,9 +671,9 @@ namespace SqlServerStub
     }
 
     [SqliteFunction(Name = "ts_dateadd", Arguments = 3, FuncType = FunctionType.Scalar)]
-    class FnDateAdd : SqliteFunction
+    class FnDateAdd : TsFunction
     {
-        public override object Invoke(object[] a)
+        protected override object Calc(object[] a)
         {
             object o = Engine.ParseDate(a[2]);
             if (Fn.Null(a[1]) || o == null) return null;
@@ -676,9 +696,9 @@ namespace SqlServerStub
 
     /// <summary>CONVERT(type, value [, style]) for datetime, the char types (styles 101, 103, 112) and numbers.</summary>
     [SqliteFunction(Name = "ts_convert", Arguments = -1, FuncType = FunctionType.Scalar)]
-    class FnConvert : SqliteFunction
+    class FnConvert : TsFunction
     {
-        public override object Invoke(object[] a)
+        protected override object Calc(object[] a)
         {
             if (Fn.Null(a[1])) return null;
             string type = Fn.Str(a[0]);

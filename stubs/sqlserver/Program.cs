@@ -65,7 +65,17 @@ namespace SqlServerStub
                         case 0x12: Send(PreLoginResponse()); break;
                         case 0x10: Send(LoginResponse(data)); break;
                         case 0x01: Send(Batch(data)); break;
-                        case 0x03: Send(Rpc(data)); break;
+                        case 0x03:
+                            TokenWriter rw;
+                            try { rw = Rpc(data); }
+                            catch (NotSupportedException ex)
+                            {
+                                rw = new TokenWriter();
+                                rw.Error(50000, 16, ex.Message);
+                                rw.Done(0xFE, 0x02, 0, 0);
+                            }
+                            Send(rw);
+                            break;
                         case 0x06: // attention: everything was already answered
                             {
                                 TokenWriter w = new TokenWriter();
