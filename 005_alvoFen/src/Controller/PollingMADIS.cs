@@ -637,8 +637,8 @@ namespace alvoFen.Controller
             switch (invalidMessageType)
             {
                 //Erros REP + MRP
-                case InvalidMessageType.MRP_MODULE_ERROR_CAPACITY_EM_UFS: return "O módulo biométrico retornou erro.";
-                case InvalidMessageType.MRP_MODULE_ERROR_MEMORY: return "A capacidade do módulo biométrico foi excedida.";
+                case InvalidMessageType.MRP_MODULE_ERROR_CAPACITY_EM_UFS: return "A capacidade do módulo biométrico foi excedida.";
+                case InvalidMessageType.MRP_MODULE_ERROR_MEMORY: return "O módulo biométrico retornou erro.";
                 //Erros REP
                 case InvalidMessageType.REP_ERROR_BIG_RECORD: return "Cartão com mais dígitos que o programado.";
                 case InvalidMessageType.REP_ERROR_DUPLICATE_FINGERPRINT: return "Digital duplicada.";
@@ -717,7 +717,6 @@ namespace alvoFen.Controller
                 case InvalidMessageType.REP_NON_STANDARD_NO_SERIAL_NUMBER: return "REP - Número de fabricação não configurado.";
                 case InvalidMessageType.REP_NON_STANDARD_NO_EMPLOYER: return "REP - Empregador não configurado.";
                 case InvalidMessageType.REP_NON_STANDARD_INVALID_DATA: return "REP - Dados inválidos.";
-                case InvalidMessageType.REP_NON_STANDARD_NO_MEMORY: return "REP - Memória cheia.";
                 case InvalidMessageType.REP_NON_STANDARD_READ_ERROR: return "REP - Erro de leitura.";
                 case InvalidMessageType.REP_NON_STANDARD_NOT_FOUND: return "REP - Não encontrado.";
                 case InvalidMessageType.REP_NON_STANDARD_NO_CHANGES: return "REP - Sem alterações.";
@@ -740,8 +739,8 @@ namespace alvoFen.Controller
                 case InvalidMessageType.SD_CARD_ERROR_ADDR_MEM: return "MICROSD - Memóraia ADDR inválida";
                 case InvalidMessageType.SD_CARD_ERROR_MEM_OVERFLOW: return "MICROSD - Estouro de memória";
                 case InvalidMessageType.SD_CARD_ERROR_ERASE_PAGE: return "MICROSD - Falha ao apagar página";
-                case InvalidMessageType.SD_CARD_REGISTRIES_PAGE_WRITE_ERROR: return "MICROSD - Falha na leitura";
-                case InvalidMessageType.SD_CARD_REGISTRIES_PAGE_READ_ERROR: return "MICROSD - Falha na escrita";
+                case InvalidMessageType.SD_CARD_REGISTRIES_PAGE_WRITE_ERROR: return "MICROSD - Falha na escrita";
+                case InvalidMessageType.SD_CARD_REGISTRIES_PAGE_READ_ERROR: return "MICROSD - Falha na leitura";
                 case InvalidMessageType.SD_CARD_SECTOR_PAGE_READ_ERROR: return "MICROSD - Falha ao ler página";
                 case InvalidMessageType.SD_CARD_COMPARE_PAGE_ERROR: return "MICROSD - Falha na comparação";
                 case InvalidMessageType.SD_CARD_MOVE_PAGE_ERROR: return "MICROSD - Falha ao mover página";
@@ -1581,7 +1580,7 @@ namespace alvoFen.Controller
                             tam0 = tam0 - (c2 * 16);		                
                             int c3 = tam0;
                             c0 += 48; c1 += 48; c2 += 48; c3 += 48;
-                            templ0 = ((UInt16)c0 + (UInt16)c1 + (UInt16)c2 + (UInt16)c3) + templ1;
+                            templ0 = (Char)c0 + "" + (Char)c1 + "" + (Char)c2 + "" + (Char)c3 + templ1;
 
                             c0 = tam1 / 512;
                             tam1 = tam1 - (c0 * 512);
