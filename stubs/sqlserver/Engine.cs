@@ -58,8 +58,18 @@ namespace SqlServerStub
                 string schema;
                 using (Stream s = typeof(Engine).Assembly.GetManifestResourceStream("schema.sql"))
                 using (StreamReader r = new StreamReader(s)) schema = r.ReadToEnd();
-                foreach (string batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-                    Execute(batch, new Dictionary<string, object>(), new TokenWriter(), 0xFD);
+                try
+                {
+                    foreach (string batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                        Execute(batch, new Dictionary<string, object>(), new TokenWriter(), 0xFD);
+                }
+                catch
+                {
+                    // no half-made database is left behind
+                    db.Close();
+                    File.Delete(file);
+                    throw;
+                }
             }
         }
 

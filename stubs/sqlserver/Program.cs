@@ -341,7 +341,7 @@ namespace SqlServerStub
                         }
                         if (b == null) return null;
                         if (!chars) return b;
-                        return (t == 0xE7 || t == 0xEF) ? Encoding.Unicode.GetString(b) : Encoding.GetEncoding(1252).GetString(b);
+                        return (t == 0xE7 || t == 0xEF) ? Encoding.Unicode.GetString(b) : Encoding.GetEncoding(28591).GetString(b);
                     }
             }
             throw new NotSupportedException("parameter type 0x" + t.ToString("X2"));
