@@ -18,7 +18,7 @@ namespace evdeTix
         {
             REP rep = new REP();
             Assert.True(rep.Login("127.000.000.001", 80, true));
-            Assert.Equal("http://127.0.0.1/", typeof(REP).GetField("URL", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rep));
+            Assert.Equal("http://127.0.0.1:80/", typeof(REP).GetField("URL", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rep));
             rep.Logout();
             int q;
             using (Bitmap b = StandIns.Dedo(1))
