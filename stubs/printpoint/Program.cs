@@ -140,8 +140,9 @@ namespace PrintPointClock
                             }
                             answerFunction = answer == null ? OK : function;
                         }
-                        catch (ClockError e)
+                        catch (Exception x)
                         {
+                            ClockError e = x as ClockError ?? new ClockError(ClockError.NON_STANDARD_MESSAGE);
                             answerFunction = INVALID;
                             answer = new[] { (byte)e.Code, (byte)e.Field, (byte)e.Record };
                         }
@@ -149,8 +150,9 @@ namespace PrintPointClock
                         stream.Write(reply, 0, reply.Length);
                     }
                 }
-                catch (IOException)
+                catch (Exception)
                 {
+                    // The host closed or broke the connection.
                 }
             }
         }
