@@ -174,7 +174,7 @@ namespace alvoFen
                                 polMADIS.Status = 1;
                                 polMADIS.MyBloq = bloqueio;
                                 polMADIS.MyLog = new Log(bloqueio.IdBloq);
-                                polMADIS.MyAFD = new AFD(bloqueio.IdBloq, Bloq.MODELO_CIDREP, bloqueio.IdEmpresa, bloqueio.EmpCNPJ, bloqueio.RepSerie);
+                                polMADIS.MyAFD = new AFD(bloqueio.IdBloq, bloqueio.IdModelo, bloqueio.IdEmpresa, bloqueio.EmpCNPJ, bloqueio.RepSerie);
                                 await polMADIS.MyAFD.GetUltNSRAsync();
                                 pollings.Add(polMADIS);
                             }

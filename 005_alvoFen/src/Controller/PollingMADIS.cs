@@ -555,19 +555,19 @@ namespace alvoFen.Controller
                                 {
                                     myBloq.HorVerao = "";
                                 }
-                                // Roll codes stored in myBloq.Bobina: 2 installed, with or without
-                                // counter; 3 missing; 1 low; 0 unknown.
+                                // Roll codes stored in myBloq.Bobina: 1 installed, with or without
+                                // counter; 3 missing; 2 low; 0 unknown.
                                 switch (printPointStatus.BobbinState)
                                 {
                                     case BobbinStateType.INSTALLED:
                                     case BobbinStateType.INSTALLED_WITH_COUNTER:
-                                        mdBobina = 2;
+                                        mdBobina = 1;
                                         break;
                                     case BobbinStateType.NOT_INSTALLED:
                                         mdBobina = 3;
                                         break;
                                     case BobbinStateType.FEW:
-                                        mdBobina = 1;
+                                        mdBobina = 2;
                                         break;
                                     default:
                                         mdBobina = 0;
@@ -818,13 +818,13 @@ namespace alvoFen.Controller
                                 {
                                     case BobbinStateType.INSTALLED:
                                     case BobbinStateType.INSTALLED_WITH_COUNTER:
-                                        mdBobina = 2;
+                                        mdBobina = 1;
                                         break;
                                     case BobbinStateType.NOT_INSTALLED:
                                         mdBobina = 3;
                                         break;
                                     case BobbinStateType.FEW:
-                                        mdBobina = 1;
+                                        mdBobina = 2;
                                         break;
                                     default:
                                         mdBobina = 0;
