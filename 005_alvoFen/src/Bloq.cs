@@ -38,7 +38,8 @@ namespace alvoFen
         private int porta;
         private int tipoEquip;
         /// <summary>
-        /// Comunicacao fills Program from the descricao column, the same value as Descricao.
+        /// Comunicacao fills Program from the program column; PollingControlID takes a numeric
+        /// value other than 2 as the iDX model, anything else as iDAccess.
         /// </summary>
         private string program = "";
         private string host = "";

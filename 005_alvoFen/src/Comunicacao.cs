@@ -101,7 +101,7 @@ namespace alvoFen
                             bloqueio.UsarProvisorios = tb.GetBool("stpass");
                             bloqueio.RepSerie = tb.GetStr("rep_serie");
                             bloqueio.RepCPF = tb.GetStr("rep_cpf");
-                            bloqueio.Program = tb.GetStr("descricao");
+                            bloqueio.Program = tb.GetStr("program");
                             bloqueio.Host = tb.GetStr("host");
 
                             bloqueio.Ip = "";

@@ -1853,7 +1853,7 @@ namespace alvoFen
                         Pessoa pessoa = await this.BuscarPessoaBcoAsync(idPass, conn);
                         if (pessoa != null)
                         {
-                            if ((pessoa.Rfid > 0) || (pessoa.Templates != null))
+                            if ((pessoa.Rfid > 0) || (pessoa.Templates.Count > 0))
                             {
                                 if (!await this.RepCID_EnviarPISAsync(cidRep,
                                     pessoa.IdPass,
