@@ -849,7 +849,7 @@ namespace alvoFen
                                     if (pessoa.Templates.Count > pessoa.NumDigitais)
                                         pessoa.NumDigitais = pessoa.Templates.Count;
 
-                                    pessoa.TemplateOk = (pessoa.NumDigitais > 0);
+                                    pessoa.TemplateOk = (pessoa.Templates.Count > 0);
 
                                     this.cidPessoas.Add(pessoa);
                                 }
