@@ -230,10 +230,10 @@ namespace alvoFen.Controller
                                     mdUltCapDigi = 0;
                                     mdPassoLista = 0;
                                 }
-                                else
+                                else if (!status.Equals(5))
                                 {
                                     // Falls back to status 3, which routes the next pass back into
-                                    // activation.
+                                    // activation; status 5 (no RSA key) stays, so the clock stops.
                                     status = 3; //Aguardando comunicação...
                                 }
                             }
