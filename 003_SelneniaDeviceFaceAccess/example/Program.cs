@@ -1,5 +1,6 @@
 // Example: connects to a face device, lists its users, adds one, reads the verification logs and disconnects.
 // Usage: mono FaceAccessExample.exe <address> <key K0-K1-K2-K3> <logon name> <credential>
+// The address is an IP address (port 5005), serial:<device> or usb:<drive letter>.
 using System;
 using System.Linq;
 using System.Net;
@@ -17,10 +18,10 @@ namespace FaceAccessExample
             byte[] key;
             if (args.Length != 4 || !EncryptionKeyUtil.parse_encryption_key(args[1], out key))
             {
-                Console.Error.WriteLine("usage: FaceAccessExample <address> <key K0-K1-K2-K3> <logon name> <credential>");
+                Console.Error.WriteLine("usage: FaceAccessExample <address|serial:device|usb:drive> <key K0-K1-K2-K3> <logon name> <credential>");
                 return 2;
             }
-            var transport = new SecureTransport(new NetworkCommunicationPort(IPAddress.Parse(args[0])), key);
+            var transport = new SecureTransport(open(args[0]), key);
             transport.logon_name = args[2];
             transport.logon_credential = args[3];
             try { transport.negotiate_client(); }
@@ -46,6 +47,23 @@ namespace FaceAccessExample
             }
             Console.WriteLine("disconnected");
             return 0;
+        }
+
+        static ICommunicationPort open(string address)
+        {
+            if (address.StartsWith("serial:"))
+            {
+                var serial = new SerialCommunicationPort(address.Substring(7));
+                serial.connect();
+                return serial;
+            }
+            if (address.StartsWith("usb:"))
+            {
+                var usb = new UsbCommunicationPort(address[4]);
+                usb.connect();
+                return usb;
+            }
+            return new NetworkCommunicationPort(IPAddress.Parse(address));
         }
 
         static void print_users(FaceAccessDevice device)

@@ -1,5 +1,6 @@
 // Stands in for the Selnenia face device (FaceAccess terminal): listens on 127.0.0.1, takes the server side of SecureTransport for each client.
 // Usage: mono FaceDevice.exe [--port N] [--key K0-K1-K2-K3] [--logon name:credential]... [--data file] [--serial S] [--id-digits 8|15]
+//        [--serial-tcp N] [--usb-tcp N] [--discovery]
 // Console (stdin), one command a line, each sent to every session as the device's notification:
 //   face <hex> | card <number> | pin <digits> | cancel | approach | verify <user|-> [status] | syslog <type> [param]
 using System;
@@ -29,9 +30,9 @@ namespace FaceDevice
         {
             var p = new Program();
             int port = NetworkCommunicationPort.PortNumber;
-            for (int i = 0; i + 1 < args.Length; i += 2)
+            for (int i = 0; i < args.Length; i++)
             {
-                string v = args[i + 1];
+                string v = i + 1 < args.Length ? args[i + 1] : "";
                 switch (args[i])
                 {
                     case "--port": port = int.Parse(v); break;
@@ -42,8 +43,12 @@ namespace FaceDevice
                     case "--data": p.device_.load(v); break;
                     case "--serial": p.device_.serial = v; break;
                     case "--id-digits": p.device_.wide_ids = v != "8"; break;
+                    case "--serial-tcp": Links.listen(int.Parse(v), s => new SerialLink(s), p.serve); break;
+                    case "--usb-tcp": Links.listen(int.Parse(v), s => new UsbLink(s), p.serve); break;
+                    case "--discovery": Links.answer_discovery("FaceAccess"); i--; break;
                     default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
                 }
+                i++;
             }
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();

@@ -22,22 +22,32 @@ namespace Selnenia.Tests
         readonly string data_ = Path.GetTempFileName();
         readonly BlockingCollection<string> output_ = new BlockingCollection<string>();
 
-        public StandIn(string data = "user 1 Ana Souza\nverify 1\nverify - 0\n", string options = "")
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            Port = ((IPEndPoint)l.LocalEndpoint).Port;
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
+            return port;
+        }
+
+        /// <summary>netns: the network namespace to start it in (through ip netns exec).</summary>
+        public StandIn(string data = "user 1 Ana Souza\nverify 1\nverify - 0\n", string options = "", string netns = null)
+        {
+            Port = FreePort();
             File.WriteAllText(data_, data);
             string exe = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), "FaceDevice.exe");
-            process_ = Process.Start(new ProcessStartInfo("mono", string.Format(
-                "\"{0}\" --port {1} --key {2} --logon admin:1234 --data \"{3}\" --serial {4} {5}",
-                exe, Port, EncryptionKeyUtil.format_encryption_key(Key), data_, Serial, options))
+            string args = string.Format("\"{0}\" --port {1} --key {2} --logon admin:1234 --data \"{3}\" --serial {4} {5}",
+                exe, Port, EncryptionKeyUtil.format_encryption_key(Key), data_, Serial, options);
+            process_ = Process.Start(new ProcessStartInfo(netns == null ? "mono" : "ip", netns == null ? args : "netns exec " + netns + " mono " + args)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
             new Thread(() => { string s; while ((s = process_.StandardOutput.ReadLine()) != null) output_.Add(s); output_.CompleteAdding(); }) { IsBackground = true }.Start();
             string first;
             if (!output_.TryTake(out first, 20000) || !first.StartsWith("listening"))
+            {
+                Dispose();
                 throw new InvalidOperationException("stand-in did not start: " + first);
+            }
         }
 
         public bool HasExited(int ms) { return process_.WaitForExit(ms); }
@@ -49,11 +59,15 @@ namespace Selnenia.Tests
             process_.StandardInput.Flush();
         }
 
-        public SecureTransport Connect(uint[] ciphers = null, string credential = "1234")
+        public SecureTransport Connect(uint[] ciphers = null, string credential = "1234", ICommunicationPort link = null)
         {
-            var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Connect(IPAddress.Loopback, Port);
-            var t = new SecureTransport(new NetworkCommunicationPort(s), Key);
+            if (link == null)
+            {
+                var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                s.Connect(IPAddress.Loopback, Port);
+                link = new NetworkCommunicationPort(s);
+            }
+            var t = new SecureTransport(link, Key);
             if (ciphers != null) t.cipher_list = ciphers;
             t.logon_name = "admin";
             t.logon_credential = credential;
@@ -61,17 +75,17 @@ namespace Selnenia.Tests
             return t;
         }
 
-        public FaceAccessDevice Open()
+        public FaceAccessDevice Open(ICommunicationPort link = null)
         {
-            var d = new FaceAccessDevice(Connect());
+            var d = new FaceAccessDevice(Connect(link: link));
             d.start();
             return d;
         }
 
         public void Dispose()
         {
-            try { process_.StandardInput.Close(); } catch (IOException) { } // its pending preamble would fault later, in a finalizer
-            try { if (!process_.HasExited) process_.Kill(); } catch { }
+            try { if (!process_.HasExited) process_.Kill(); process_.WaitForExit(5000); } catch { }
+            try { process_.StandardInput.Close(); } catch { } // its pending preamble would fault later, in a finalizer
             process_.Dispose();
             File.Delete(data_);
         }

@@ -95,10 +95,13 @@ namespace Selnenia.Device.Connection
             if (this.timer_ != null)
                 this.timer_.Dispose();
 
-            // With socket_ cleared, a later on_timer or on_receive fails on the null reference,
-            // and their catch blocks swallow the exception.
+            // Closing releases the port; a later on_timer or on_receive then fails on the closed or
+            // cleared socket, and their catch blocks swallow the exception.
             if (this.socket_ != null)
+            {
+                this.socket_.Close();
                 this.socket_ = null;
+            }
         }
 
         #region -- Timer --
