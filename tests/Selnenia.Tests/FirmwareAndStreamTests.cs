@@ -141,7 +141,7 @@ namespace Selnenia.Tests
             output.Flush();
             byte[] cipher = sink.ToArray();
             Assert.Equal(0, cipher.Length % 16);
-            Assert.False(Enumerable.Range(0, cipher.Length - 15).Any(i => cipher.Skip(i).Take(16).SequenceEqual(data.Take(16))));
+            Assert.DoesNotContain(Enumerable.Range(0, cipher.Length - 15), i => cipher.Skip(i).Take(16).SequenceEqual(data.Take(16)));
 
             var input = new CryptoInputStream(new MemoryStream(cipher), new AesBlock(StandIn.Key, false), 1000);
             var back = new byte[data.Length + 10];

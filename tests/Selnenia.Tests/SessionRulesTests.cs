@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using Selnenia.Crypto;
 using Selnenia.Device.Connection;
 using Selnenia.Device.FaceAccess;
@@ -46,9 +45,12 @@ namespace Selnenia.Tests
             using (var caller = new SecureTransport(client) { cipher_list = SecureTransport.CipherList_PlainText })
             {
                 l.Stop();
-                Task s = Task.Run(() => server.negotiate_server(5000));
+                Exception failed = null;
+                var s = new System.Threading.Thread(() => failed = Record.Exception(() => server.negotiate_server(5000)));
+                s.Start();
                 caller.negotiate_client();
-                s.Wait();
+                s.Join();
+                Assert.Null(failed);
                 var d = new MessageDispatcher();
                 d.register(0x100, (t, tr, m) => { throw new DeviceException(DeviceException.BadFlash); });
                 d.register(0x101, (t, tr, m) => { throw new InvalidOperationException(); });
