@@ -99,7 +99,7 @@ namespace alvoFen
         public async Task Job_punch_reaches_tbAFDR3_and_a_person_with_fingerprints_reaches_the_clock()
         {
             string arq = await Relogio(81, 28, "punch\t1\t2026-12-01 08:00\t" + Pis, "employee\t012345678913\t000000\tSAIU");
-            await Banco.SQLExecuteAsync("INSERT INTO tbPass (id_pass, nome, senha, cracha, inativo, g_bloq) VALUES (8101, 'ANA SOUZA', 1234, 5001, 0, '080*'), (8102, 'SAIU', 0, 5002, 1, '080*')");
+            await Banco.SQLExecuteAsync("INSERT INTO tbPass (id_pass, nome, senha, cracha, inativo, g_bloq) VALUES (8101, 'ANA CONCEIÇÃO', 1234, 5001, 0, '080*'), (8102, 'SAIU', 0, 5002, 1, '080*')");
             await Banco.SQLExecuteAsync("INSERT INTO tbFunc (id_pass, doc_pis, nivel, regime) VALUES (8101, '" + Pis + "', 0, 0), (8102, '012345678913', 0, 0)");
             await Banco.SQLExecuteAsync("INSERT INTO tbDigitais (id_pass, formato, ordem, digital, digital_ex) VALUES (8101, 0, 1, '#MDDIG#" + T0 + "', ''), (8101, 0, 2, '#MDDIG#" + T1 + "', '')");
             await Banco.SQLExecuteAsync("INSERT INTO tbIncDigi (id_pass, id_bloq) VALUES (8101, 81)");
@@ -119,8 +119,8 @@ namespace alvoFen
             Assert.Equal("8101", await Banco.SQLGetStrAsync("SELECT id_pass " + r3));
             Assert.Equal("000000001", await Banco.SQLGetStrAsync("SELECT ult_nsr FROM tbBloq WHERE id_bloq = 81"));
             Assert.Contains(Serie(81) + "0000000013" + Pis + "01/12/2026 08:00:00", File.ReadAllText(Directory.GetFiles("MOVIM", "*_081.txt").Single()));
-            string[] mem = File.ReadAllLines(arq);
-            Assert.Contains("employee\t" + Pis + "\t001234\tANA SOUZA", mem);
+            string[] mem = File.ReadAllLines(arq, System.Text.Encoding.GetEncoding(28591));
+            Assert.Contains("employee\t" + Pis + "\t001234\tANA CONCEIÇÃO", mem);
             Assert.Contains("credential\t00000000000000005001\t" + Pis + "\t0", mem);
             Assert.Contains("fingerprint\t" + Pis + "\t0\t1\t1\t1\t<8" + T0 + "<8" + T1, mem);
             Assert.DoesNotContain(mem, l => l.Contains("012345678913"));

@@ -63,12 +63,12 @@ namespace org.pelravio.dmplight.watchComm.api
         }
 
         /// <summary>
-        /// Text in a field of size bytes, in the system code page, cut or padded with spaces.
+        /// Text in a field of size bytes, in Latin-1 (a single-byte code page, as Windows' default; Mono's is UTF-8), cut or padded with spaces.
         /// </summary>
         public static Byte[] ToText(String text, int size)
         {
             Byte[] field = new Byte[size];
-            Byte[] bytes = Encoding.Default.GetBytes(text ?? "");
+            Byte[] bytes = Encoding.GetEncoding(28591).GetBytes(text ?? "");
             for (int i = 0; i < size; i++)
             {
                 field[i] = i < bytes.Length ? bytes[i] : (Byte)' ';

@@ -18,7 +18,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpoint
         {
             _cpfCnpj = Util.FromBCD(data, 0, 7);
             _cei = Util.FromBCD(data, 7, 6);
-            _name = Encoding.Default.GetString(data, 13, 150);
+            _name = Encoding.GetEncoding(28591).GetString(data, 13, 150);
         }
 
         /// <summary>14 digits.</summary>

@@ -46,11 +46,11 @@ namespace org.pelravio.dmplight.watchComm.impl.printpoint
                 pis = Util.BCDtoInt64(aux).ToString().PadLeft(12, Char.Parse("0"));
 
                 name = String.Empty;
-                // The name is read byte by byte with the system default code page. The full 52
+                // The name is read byte by byte as Latin-1, the code page it was sent in. The full 52
                 // bytes are kept, so any padding remains in the name.
                 for (int nIndex = 0; nIndex < 52; nIndex++)
                 {
-                    name += System.Text.Encoding.Default.GetChars(new Byte[] { data[index++] })[0];
+                    name += System.Text.Encoding.GetEncoding(28591).GetChars(new Byte[] { data[index++] })[0];
                 }
 
                 aux = new Byte[3];
