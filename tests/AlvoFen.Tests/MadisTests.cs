@@ -96,11 +96,12 @@ namespace alvoFen
         }
 
         [Fact]
-        public async Task Job_punch_reaches_tbAFDR3_and_a_person_with_fingerprints_reaches_the_clock()
+        public async Task Job_punch_reaches_tbAFDR3_people_and_fingerprints_go_to_the_clock_and_back()
         {
-            string arq = await Relogio(81, 28, "punch\t1\t2026-12-01 08:00\t" + Pis, "employee\t012345678913\t000000\tSAIU");
-            await Banco.SQLExecuteAsync("INSERT INTO tbPass (id_pass, nome, senha, cracha, inativo, g_bloq) VALUES (8101, 'ANA CONCEIÇÃO', 1234, 5001, 0, '080*'), (8102, 'SAIU', 0, 5002, 1, '080*')");
-            await Banco.SQLExecuteAsync("INSERT INTO tbFunc (id_pass, doc_pis, nivel, regime) VALUES (8101, '" + Pis + "', 0, 0), (8102, '012345678913', 0, 0)");
+            string arq = await Relogio(81, 28, "punch\t1\t2026-12-01 08:00\t" + Pis, "employee\t012345678913\t000000\tSAIU",
+                "fingerprint\t012345678903\t1\t2\t1\t0\t<8" + T1 + "<8" + T0);
+            await Banco.SQLExecuteAsync("INSERT INTO tbPass (id_pass, nome, senha, cracha, inativo, g_bloq) VALUES (8101, 'ANA CONCEIÇÃO', 1234, 5001, 0, '080*'), (8102, 'SAIU', 0, 5002, 1, '080*'), (8103, 'CARLA', 0, 0, 0, '080*')");
+            await Banco.SQLExecuteAsync("INSERT INTO tbFunc (id_pass, doc_pis, nivel, regime) VALUES (8101, '" + Pis + "', 0, 0), (8102, '012345678913', 0, 0), (8103, '012345678903', 0, 0)");
             await Banco.SQLExecuteAsync("INSERT INTO tbDigitais (id_pass, formato, ordem, digital, digital_ex) VALUES (8101, 0, 1, '#MDDIG#" + T0 + "', ''), (8101, 0, 2, '#MDDIG#" + T1 + "', '')");
             await Banco.SQLExecuteAsync("INSERT INTO tbIncDigi (id_pass, id_bloq) VALUES (8101, 81)");
             await Banco.SQLExecuteAsync("INSERT INTO tbEnvDigi (id_bloq, id_pass) VALUES (81, 8102)");
@@ -111,6 +112,7 @@ namespace alvoFen
             Assert.Equal(Polling.STATUS_ATIVADO, p.Status);
             await Passo(p, "ComandoPendenteAsync");
             Assert.True(await Passo(p, "RepMD_CapturarMarcacoesAsync"));
+            Assert.True(await Passo(p, "RepMD_ImportarDigitaisAsync", true));
             await Passo(p, "ProcessarPassoListaAsync");
             await Passo(p, "ProcessarPassoListaAsync");
 
@@ -124,6 +126,8 @@ namespace alvoFen
             Assert.Contains("credential\t00000000000000005001\t" + Pis + "\t0", mem);
             Assert.Contains("fingerprint\t" + Pis + "\t0\t1\t1\t1\t<8" + T0 + "<8" + T1, mem);
             Assert.DoesNotContain(mem, l => l.Contains("012345678913"));
+            // The fingerprint enrolled at the clock comes back, each finger in the order after its own.
+            Assert.Equal("#MDDIG#" + T0, await Banco.SQLGetStrAsync("SELECT digital FROM tbDigitais WHERE id_pass = 8103 AND formato = 0 AND ordem = 3"));
         }
 
         [Fact]
