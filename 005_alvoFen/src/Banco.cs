@@ -311,23 +311,14 @@ namespace alvoFen
         /// </summary>
         public static async Task<DateTime> DataHoraAtualAsync()
         {
-            DateTime dt = DateTime.Now;
-            if (!IniFusoLocal)
+            try
             {
-                try
-                {
-                    using (SqlConnection c = CriarConn())
-                    using (SqlCommand cmd = new SqlCommand("SELECT GetDate()", c))
-                    {
-                        dt = ((DateTime)await cmd.ExecuteScalarAsync()).AddMilliseconds(350);
-                    }
-                }
-                catch
-                {
-                    dt = DateTime.Now;
-                }
+                return await new MyConnection().DataHoraAtualAsync();
             }
-            return dt;
+            catch
+            {
+                return DateTime.Now;
+            }
         }
 
         // ##################### cópias em execução (tbSisExec)

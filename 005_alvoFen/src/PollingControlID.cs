@@ -2190,6 +2190,7 @@ namespace alvoFen
             // dates. Without an employer, only commands are polled.
             if (this.cidAuxEnviouEmp)
             {
+                this.cidAuxEnviouEmp = false;
                 cidAcaoAtual = ACAO_INICIO;
                 this.cidUltPediuStatus = 0;
                 this.cidJaPediuHVerao = false;

@@ -134,6 +134,26 @@ namespace alvoFen
         }
 
         [Fact]
+        public async Task A_clock_without_employer_gets_command_21_then_its_punch_reaches_tbAFDR3()
+        {
+            string arq = await Relogio(78, "afd=0000000013011220260800" + Pis);
+            File.WriteAllLines(arq, File.ReadAllLines(arq).Where(l => !l.StartsWith("empregador=")));
+            await Banco.SQLExecuteAsync("DELETE FROM tbCMDBloq WHERE id_bloq = 78");
+            await Banco.SQLExecuteAsync("INSERT INTO tbCMDBloq (id_bloq, comando, data, status) VALUES (78, 21, getdate(), 0)");
+            // The program's own loop: activation, status ("Sem empregador!"), command 21, status once more, punches.
+            Banco.IniComunicaBloqs = "78";
+            Assert.True(await Comunicacao.AtivarComunicacaoAsync());
+            string r3 = "SELECT count(0) FROM tbAFDR3 WHERE rep = '" + Serie(78) + "' AND r301 = '000000001'";
+            for (int i = 0; i < 160 && await Banco.SQLGetStrAsync(r3) == "0"; i++) await Task.Delay(250);
+            var p = ((List<Polling>)typeof(Comunicacao).GetField("pollings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Single();
+            Comunicacao.Status = Comunicacao.STATUS_DESATIVANDO;
+            while (p.Status != Polling.STATUS_DESATIVADO) await Task.Delay(50);
+            Assert.Equal("2|", await Estado(78));
+            Assert.Equal("1", await Banco.SQLGetStrAsync(r3));
+            Assert.Contains("empregador=1|12345678000170|", File.ReadAllText(arq));
+        }
+
+        [Fact]
         public void AFD_date_and_time_fields_give_the_punch_time()
         {
             Assert.Equal(new DateTime(2026, 12, 1, 8, 0, 0), AFD.AfdDataHora("01122026", "0800"));

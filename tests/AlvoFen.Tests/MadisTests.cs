@@ -100,10 +100,10 @@ namespace alvoFen
         {
             string arq = await Relogio(81, 28, "punch\t1\t2026-12-01 08:00\t" + Pis, "employee\t012345678913\t000000\tSAIU",
                 "fingerprint\t012345678903\t1\t2\t1\t0\t<8" + T1 + "<8" + T0);
-            await Banco.SQLExecuteAsync("INSERT INTO tbPass (id_pass, nome, senha, cracha, inativo, g_bloq) VALUES (8101, 'ANA CONCEIÇÃO', 1234, 5001, 0, '080*'), (8102, 'SAIU', 0, 5002, 1, '080*'), (8103, 'CARLA', 0, 0, 0, '080*')");
-            await Banco.SQLExecuteAsync("INSERT INTO tbFunc (id_pass, doc_pis, nivel, regime) VALUES (8101, '" + Pis + "', 0, 0), (8102, '012345678913', 0, 0), (8103, '012345678903', 0, 0)");
+            await Banco.SQLExecuteAsync("INSERT INTO tbPass (id_pass, nome, senha, cracha, inativo, g_bloq) VALUES (8101, 'ANA CONCEIÇÃO', 1234, 5001, 0, '080*'), (8102, 'SAIU', 0, 5002, 1, '080*'), (8103, 'CARLA', 0, 5003, 0, '080*')");
+            await Banco.SQLExecuteAsync("INSERT INTO tbFunc (id_pass, doc_pis, nivel, regime) VALUES (8101, '" + Pis + "', 0, 0), (8102, '012345678913', 0, 0), (8103, '012345678903', 2, 0)");
             await Banco.SQLExecuteAsync("INSERT INTO tbDigitais (id_pass, formato, ordem, digital, digital_ex) VALUES (8101, 0, 1, '#MDDIG#" + T0 + "', ''), (8101, 0, 2, '#MDDIG#" + T1 + "', '')");
-            await Banco.SQLExecuteAsync("INSERT INTO tbIncDigi (id_pass, id_bloq) VALUES (8101, 81)");
+            await Banco.SQLExecuteAsync("INSERT INTO tbIncDigi (id_pass, id_bloq) VALUES (8101, 81), (8103, 81)");
             await Banco.SQLExecuteAsync("INSERT INTO tbEnvDigi (id_bloq, id_pass) VALUES (81, 8102)");
 
             PollingMADIS p = await Ativar(81);
@@ -126,6 +126,10 @@ namespace alvoFen
             Assert.Contains("credential\t00000000000000005001\t" + Pis + "\t0", mem);
             Assert.Contains("fingerprint\t" + Pis + "\t0\t1\t1\t1\t<8" + T0 + "<8" + T1, mem);
             Assert.DoesNotContain(mem, l => l.Contains("012345678913"));
+            // CARLA enrolled at the clock and was queued: she goes back with her name, badge and master record.
+            Assert.Contains("employee\t012345678903\t000000\tCARLA", mem);
+            Assert.Contains("credential\t00000000000000005003\t012345678903\t0", mem);
+            Assert.Contains("master\t012345678903\t00000000000000005003\t009999\t1111\t012345678901", mem);
             // The fingerprint enrolled at the clock comes back, each finger in the order after its own.
             Assert.Equal("#MDDIG#" + T0, await Banco.SQLGetStrAsync("SELECT digital FROM tbDigitais WHERE id_pass = 8103 AND formato = 0 AND ordem = 3"));
         }

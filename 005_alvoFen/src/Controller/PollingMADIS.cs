@@ -2749,6 +2749,10 @@ namespace alvoFen.Controller
                             else if (repPessoa.AcaoLista != 1)
                             {
                                 repPessoa.AcaoLista = 1;
+                                repPessoa.Nome = bcoPessoa.Nome;
+                                repPessoa.Cracha = bcoPessoa.Cracha;
+                                repPessoa.Senha = bcoPessoa.Senha;
+                                repPessoa.Privilegios = bcoPessoa.Privilegios;
                                 repPessoa.Barras = bcoPessoa.Barras;
                                 repPessoa.Rfid = bcoPessoa.Rfid;
 
