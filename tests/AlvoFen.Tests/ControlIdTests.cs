@@ -48,12 +48,13 @@ namespace alvoFen
         }
 
         // Activation as FrmMain asks for it: Comunicacao builds the polling and starts its loop, which reads the
-        // model and the address. The loop is then stopped and the test takes the steps itself.
-        private static async Task<PollingControlID> Ativar(int id)
+        // model and the address. Unless asked to keep it, the loop is then stopped and the test takes the steps itself.
+        private static async Task<PollingControlID> Ativar(int id, bool manterLoop = false)
         {
             Banco.IniComunicaBloqs = id.ToString();
             Assert.True(await Comunicacao.AtivarComunicacaoAsync());
             var p = (PollingControlID)((List<Polling>)typeof(Comunicacao).GetField("pollings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Single();
+            if (manterLoop) return p;
             Comunicacao.Status = Comunicacao.STATUS_DESATIVANDO;
             while (p.Status != Polling.STATUS_DESATIVADO) await Task.Delay(50);
             await Task.Delay(300);
@@ -141,11 +142,9 @@ namespace alvoFen
             await Banco.SQLExecuteAsync("DELETE FROM tbCMDBloq WHERE id_bloq = 78");
             await Banco.SQLExecuteAsync("INSERT INTO tbCMDBloq (id_bloq, comando, data, status) VALUES (78, 21, getdate(), 0)");
             // The program's own loop: activation, status ("Sem empregador!"), command 21, status once more, punches.
-            Banco.IniComunicaBloqs = "78";
-            Assert.True(await Comunicacao.AtivarComunicacaoAsync());
+            PollingControlID p = await Ativar(78, true);
             string r3 = "SELECT count(0) FROM tbAFDR3 WHERE rep = '" + Serie(78) + "' AND r301 = '000000001'";
             for (int i = 0; i < 160 && await Banco.SQLGetStrAsync(r3) == "0"; i++) await Task.Delay(250);
-            var p = ((List<Polling>)typeof(Comunicacao).GetField("pollings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Single();
             Comunicacao.Status = Comunicacao.STATUS_DESATIVANDO;
             while (p.Status != Polling.STATUS_DESATIVADO) await Task.Delay(50);
             Assert.Equal("2|", await Estado(78));
