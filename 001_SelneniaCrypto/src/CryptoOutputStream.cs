@@ -82,6 +82,7 @@ namespace Selnenia.Crypto {
       plaintext_.Flush();
     }
     protected override void Dispose(bool disposing) {
+      if(disposing && message_len_ != HeaderLen) flush_buffer();
       base.Dispose(disposing);
       if(disposing) plaintext_.Dispose();
     }

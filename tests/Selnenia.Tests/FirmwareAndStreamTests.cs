@@ -19,7 +19,16 @@ namespace Selnenia.Tests
             var meta = new FirmwareMetadata();
             meta.add_section(FirmwareMetadata.VersionTag, BitConverter.GetBytes(version));
             meta.add_section(0x4E494241, Enumerable.Range(0, payload).Select(i => (byte)(i * 7)).ToArray());
-            return Firmware.from_stream(new MemoryStream(meta.get_bytes()));
+            byte[] bytes = meta.get_bytes();
+            Firmware fw = Firmware.from_stream(new Chunked(bytes));
+            Assert.Equal(bytes, fw.data);
+            return fw;
+        }
+
+        class Chunked : MemoryStream // hands out at most 4096 bytes a read, as network streams do
+        {
+            public Chunked(byte[] b) : base(b) { }
+            public override int Read(byte[] b, int o, int c) { return base.Read(b, o, Math.Min(c, 4096)); }
         }
 
         [Fact]
@@ -153,6 +162,11 @@ namespace Selnenia.Tests
             Assert.NotEqual(data.Take(100), ReadSome(wrong, 100));
             var small = new CryptoInputStream(new MemoryStream(cipher), new AesBlock(StandIn.Key, false), 100);
             Assert.Empty(ReadSome(small, 100)); // a message longer than the reader's buffer ends the stream
+
+            var closed = new MemoryStream();
+            using (var last = new CryptoOutputStream(closed, new AesBlock(StandIn.Key, true), 1000))
+                last.Write(data, 0, 100); // no Flush: disposing writes the last message
+            Assert.Equal(data.Take(100), ReadSome(new CryptoInputStream(new MemoryStream(closed.ToArray()), new AesBlock(StandIn.Key, false), 1000), 100));
         }
 
         static byte[] ReadSome(Stream s, int n)

@@ -119,6 +119,7 @@ namespace Selnenia.Tests
                     Assert.True(found.TryTake(out seen, 10000));
                     Assert.Equal("find 169.254.77.2", seen);
                 }
+                Run("ip", string.Format("-n {0} route del 255.255.255.255/32 dev sfa{1}", a, id)); // sends fail from here on
                 Assert.True(found.TryTake(out seen, 20000));
                 Assert.Equal("expire 169.254.77.2", seen);
                 Assert.NotEqual("", Run("ip", "netns exec " + a + " ss -Hua").Trim());

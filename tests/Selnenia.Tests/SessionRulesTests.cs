@@ -54,6 +54,7 @@ namespace Selnenia.Tests
                 var d = new MessageDispatcher();
                 d.register(0x100, (t, tr, m) => { throw new DeviceException(DeviceException.BadFlash); });
                 d.register(0x101, (t, tr, m) => { throw new InvalidOperationException(); });
+                d.register(0x103, (t, tr, m) => server.Dispose()); // the device goes away while the caller waits
                 d.start(server);
                 server.start();
                 caller.start();
@@ -66,6 +67,37 @@ namespace Selnenia.Tests
                     m.type = c.Item1;
                     Assert.Equal(c.Item2, Assert.Throws<DeviceException>(() => util.communicate(caller, m, c.Item1 + 1)).error);
                 }
+                var gone = new MessageBuilder();
+                gone.type = 0x103;
+                Assert.Equal(DeviceException.CommunicationError, Assert.Throws<DeviceException>(() => util.communicate(caller, gone, 0x104)).error);
+            }
+        }
+
+        [Fact]
+        public void Session_AesSuiteWithoutAKey_IsRefused_AndADisposedPortLetsGoOfItsConnection()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
+            var aes = new uint[] { 0x00000001 };
+            using (var server = new SecureTransport(l.AcceptSocket()) { cipher_list = aes })
+            using (var caller = new SecureTransport(client) { cipher_list = aes })
+            {
+                var s = new System.Threading.Thread(() => Record.Exception(() => server.negotiate_server(5000)));
+                s.Start();
+                Assert.Throws<MessageTransportException>(() => caller.negotiate_client());
+                s.Join();
+            }
+
+            var other = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            other.Connect(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
+            using (Socket peer = l.AcceptSocket())
+            {
+                l.Stop();
+                using (new NetworkCommunicationPort(other)) { } // no Close first
+                peer.ReceiveTimeout = 5000;
+                Assert.Equal(0, peer.Receive(new byte[1]));
             }
         }
 

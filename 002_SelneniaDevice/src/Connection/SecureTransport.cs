@@ -1236,6 +1236,7 @@ namespace Selnenia.Device.Connection
 
             try { port_.Close(); alivecheck_timer_.Change(Timeout.Infinite, Timeout.Infinite); }
             catch { }
+            release_waiting();
 
             ErrorHandler ed = error_delegate_;
             if (ed != null)
@@ -1283,9 +1284,33 @@ namespace Selnenia.Device.Connection
 
             try { port_.Close(); alivecheck_timer_.Change(Timeout.Infinite, Timeout.Infinite); }
             catch { }
+            release_waiting();
 
             DisconnectionHandler dd = disconnected_delegate_;
             if (dd != null) dd (this);
+        }
+
+        /* handlers still waiting for a message get none once the link is gone,
+         * as begin_receive and begin_accept_transaction give them after it. */
+        void release_waiting()
+        {
+            var waiting = new List<KeyValuePair<SecureTransaction, ReceiveHandler>>();
+            RemoteTransactionHandler accept;
+            lock (monitor_)
+            {
+                foreach (SecureTransaction t in transactions_.Values)
+                    if (t.receive_handler_ != null)
+                    {
+                        waiting.Add(new KeyValuePair<SecureTransaction, ReceiveHandler>(t, t.receive_handler_));
+                        t.receive_handler_ = null;
+                    }
+                accept = remote_transaction_handler_;
+                remote_transaction_handler_ = null;
+            }
+            foreach (var w in waiting)
+                w.Value(w.Key, null);
+            if (accept != null)
+                accept(this, null, null);
         }
 
         void checkalive_expired(object state)
@@ -1438,7 +1463,7 @@ namespace Selnenia.Device.Connection
 
                 if (key == null)
                 {
-                    key = new byte[required]; // = 0
+                    throw new MessageTransportException("The AES suite needs a crypto key.");
                 }
                 else if (key.Length != required)
                 {

@@ -109,9 +109,9 @@ namespace Selnenia.Device.Connection
         {
             try
             {
-                // A send failure is swallowed by the catch below and also skips the expiry pass
-                // for this tick.
-                this.socket_.SendTo(this.discover_packet_, new IPEndPoint(IPAddress.Broadcast, UdpPort));
+                // A send failure (the network is down) still lets the expiry pass run this tick.
+                try { this.socket_.SendTo(this.discover_packet_, new IPEndPoint(IPAddress.Broadcast, UdpPort)); }
+                catch (SocketException) {}
 
                 List<IPAddress> deleted_items;
                 OnExpireHandler expire_handler;
@@ -161,12 +161,13 @@ namespace Selnenia.Device.Connection
         {
             try
             {
-                // Any exception, including one from a cleared or closed socket, ends the loop,
-                // because begin_receive is then not called again.
+                // A failed datagram is dropped and receiving goes on; a cleared or closed socket
+                // ends the loop, because begin_receive then fails too.
                 int len = this.socket_.EndReceiveFrom(ar, ref this.remote_endpoint_);
                 this.parse_packet(len);
-                this.begin_receive();
             }
+            catch {}
+            try { this.begin_receive(); }
             catch {}
         }
 

@@ -150,7 +150,8 @@ namespace Selnenia.Device.Port
         /// </summary>
         public void Dispose()
         {
-            // Does not close the socket, so call Close first to release the connection.
+            if (this.socket_ != null)
+                this.socket_.Close();
             this.socket_ = null;
         }
     }

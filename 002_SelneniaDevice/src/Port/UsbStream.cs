@@ -146,6 +146,7 @@ namespace Selnenia.Device.Port
             if (offset < 0) throw new ArgumentOutOfRangeException("offset", "Offset cannot be negative.");
             if (count < 0) throw new ArgumentOutOfRangeException("count", "Count cannot be negative.");
             if (offset + count > buffer.Length) throw new ArgumentException("The sum of offset and count is larger than the buffer length.");
+            int start = offset;
 
             while (count != 0)
             {
@@ -167,9 +168,8 @@ namespace Selnenia.Device.Port
             // across calls.
             Flush();
 
-            // offset has been advanced past the written data, so this is the starting offset plus
-            // count, not count alone.
-            return offset;
+            // offset has been advanced past the written data, so this is count.
+            return offset - start;
         }
 
         // 发送数据，可不调用 Flush 驱动程序也会立即发送；但调用 Flush 时，如果缓冲区没有数据，

@@ -18,7 +18,9 @@ namespace Selnenia.Device.Util
             Firmware firmware = new Firmware();
             int total_length = (int)stream.Length;
             firmware.data_ = new byte[total_length];
-            stream.Read(firmware.data_, 0, total_length);
+            int read = 0, n;
+            while (read < total_length && (n = stream.Read(firmware.data_, read, total_length - read)) > 0)
+                read += n;
             return firmware;
         }
 
