@@ -31,6 +31,21 @@ namespace WatchCommTests
         }
 
         [Fact]
+        public void SendToAClockThatDroppedTheLinkFails()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var comm = new TCPComm("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port);
+            comm.Open();
+            using (var clockSide = listener.AcceptSocket())
+                clockSide.LingerState = new System.Net.Sockets.LingerOption(true, 0); // the clock resets the link
+            listener.Stop();
+            System.Threading.Thread.Sleep(200);
+            Assert.Throws<DeviceConnectionException>(() => { comm.Send(new byte[16]); comm.Send(new byte[16]); });
+            comm.Close();
+        }
+
+        [Fact]
         public void StatusAndEmployer()
         {
             WatchComm rep = Open();

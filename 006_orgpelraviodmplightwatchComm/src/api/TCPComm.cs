@@ -474,16 +474,16 @@ namespace org.pelravio.dmplight.watchComm.api
         /// <param name="data">Data to be sent</param>
         public void Send(byte[] data)
         {
-            // Write failures are swallowed, so the caller cannot tell whether the data reached the
-            // device.
+            // A write failure is raised as a connection error, as a read failure is.
             if (client != null && stream != null && stream.CanWrite)
             {
                 try
                 {
                     stream.Write(data, 0, data.Length);
                 }
-                catch(Exception)
+                catch(Exception e)
                 {
+                    throw new DeviceConnectionException(e.Message);
                 }
             }
             else

@@ -68,12 +68,10 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
             status.FirmwareVersion = parameter2;
             VerifyError();
 
-            // The date is built before VerifyError runs, so if the read fails and leaves zeros,
-            // the DateTime constructor throws ArgumentOutOfRangeException before the device error
-            // is checked.
+            // The device error is checked before the date is built from what the read left.
             operationResult &= ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).GetDeviceTime(watchAddress, ref year, ref month, ref day, ref hour, ref minute, ref second);
-            status.DeviceDateTime = new DateTime(year, month, day, hour, minute, second);
             VerifyError();
+            status.DeviceDateTime = new DateTime(year, month, day, hour, minute, second);
 
             // Every call above is also followed by VerifyError, so this catches a false return
             // that left an accepted error code of 0 or 1.
@@ -310,8 +308,8 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
                 if (!result)
                 {
                     ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).GetLastError(ref errorCode);
-                    // A connection error (-2) is deliberately not thrown here, so RefreshData
-                    // still runs. Any other error code makes VerifyError throw; if VerifyError
+                    // A connection error (-2) is not thrown here, so RefreshData still runs; it is
+                    // thrown after it. Any other error code makes VerifyError throw; if VerifyError
                     // accepts the code, "Template not accepted" is thrown instead.
                     if (errorCode != CONNECTION_ERROR)
                     {
@@ -321,6 +319,8 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
                 }
 
             ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).RefreshData(watchAddress);
+            if (!result && errorCode == CONNECTION_ERROR)
+                throw new DeviceConnectionException("Connection Error.");
 
         }
 
@@ -422,8 +422,8 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
                                 VerifyError();
                                 result = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetUserTmpStr(watchAddress, Convert.ToInt32(myCard.Code), Convert.ToInt32(t.DedoDigital), tmpData);
                                 VerifyError();
-                                // On the non-TFT path, a rejected template stops the upload. The
-                                // TFT loop below keeps only the result of the last finger.
+                                // A rejected template stops the upload, on this path as on the TFT
+                                // loop below.
                                 if (!result)
                                 {
                                     throw new Exception("Template not accepted ");
@@ -454,6 +454,10 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
                             foreach (Template t in myCard.Template)
                             {
                                 result = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetUserTmpExStr(watchAddress, Convert.ToInt32(myCard.Code).ToString(), Convert.ToInt32(t.DedoDigital), 1, t.Digital);
+                                if (!result)
+                                {
+                                    throw new Exception("Template not accepted ");
+                                }
                             }
                         }
                     }
@@ -628,7 +632,7 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
                         foreach (AlarmRings Ring in AlarmRing) {
                             int idAlarm = (Convert.ToDateTime(Ring.TimeAlarm).Hour & 0xFF) << 8;
                             idAlarm |= (Convert.ToDateTime(Ring.TimeAlarm).Minute & 0xFF);
-                            ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetSysOption(watchAddress, "AutoAlarm" + position++, idAlarm.ToString());
+                            ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetSysOption(watchAddress, "AutoAlarm" + ++position, idAlarm.ToString());
                             VerifyError();
                         }
                         break;

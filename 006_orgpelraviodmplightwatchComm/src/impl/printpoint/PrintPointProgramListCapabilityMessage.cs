@@ -29,7 +29,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpoint
 		/// </summary>
 		/// <param name="protocolType">Protocol type of the printPoint watch</param>
         public PrintPointProgramListCapabilityMessage(WatchProtocolType protocolType)
-            : base()
+            : this()
 		{
             this._protocolType = protocolType;
 

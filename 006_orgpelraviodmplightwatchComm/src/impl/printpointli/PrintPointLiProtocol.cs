@@ -228,10 +228,9 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                 {
                     // The first family expects different employer-type codes. CNPJ is sent as the
                     // matrix/branch CNPJ selector, and every other type is sent as the CPF
-                    // selector. The parameter is overwritten here, so a retry pass maps the value
-                    // that was already mapped.
-                    employerType = employerType == EmployeerType.CNPJ ? EmployeerType.Selecionar_CNPJ_Matriz_Filial : EmployeerType.Selecionar_CPF;
-                    success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetEmployer(watchAddress, name, (int)employerType, cpf_cnpj, cei, address);
+                    // selector. The parameter stays as given, so a retry pass maps the same value.
+                    EmployeerType mappedType = employerType == EmployeerType.CNPJ ? EmployeerType.Selecionar_CNPJ_Matriz_Filial : EmployeerType.Selecionar_CPF;
+                    success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetEmployer(watchAddress, name, (int)mappedType, cpf_cnpj, cei, address);
                     
                 }
                 else if (type == WatchProtocolType.PrintPointLiINMETRO)
@@ -284,13 +283,15 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                 if (type == WatchProtocolType.PrintPointLi)
                 {
                     success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).GetEmployer(watchAddress, out name, out employerType, out cpf_cnpj, out cei, out address);
-                    // The SDK returns the type as text. A non-numeric value makes Int16.Parse
-                    // throw before success is checked.
-                    employerMessage.EmployerType = (EmployeerType)Int16.Parse(employerType);
-                    // Incoming types from the first family are mapped back the same way. A stored
-                    // CNPJ becomes the matrix/branch selector and anything else becomes the CPF
-                    // selector.
-                    employerMessage.EmployerType = employerMessage.EmployerType == EmployeerType.CNPJ ? EmployeerType.Selecionar_CNPJ_Matriz_Filial : EmployeerType.Selecionar_CPF;
+                    // The SDK returns the type as text; it is parsed only when the read succeeded.
+                    if (success)
+                    {
+                        employerMessage.EmployerType = (EmployeerType)Int16.Parse(employerType);
+                        // Incoming types from the first family are mapped back the same way. A stored
+                        // CNPJ becomes the matrix/branch selector and anything else becomes the CPF
+                        // selector.
+                        employerMessage.EmployerType = employerMessage.EmployerType == EmployeerType.CNPJ ? EmployeerType.Selecionar_CNPJ_Matriz_Filial : EmployeerType.Selecionar_CPF;
+                    }
                 }
                 else if (type == WatchProtocolType.PrintPointLiINMETRO)
                 {
@@ -298,7 +299,8 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                     // each pass, so the type stored in the result matches this device.
                     employerMessage = new PrintPointEmployerMessage(WatchProtocolType.PrintPointLiINMETRO);
                     success = comm.Zkemkeeperbz900Object.GetEmployer(watchAddress, out name, out employerType, out cpf_cnpj, out cei, out address);
-                    employerMessage.EmployerType = (EmployeerType)Int16.Parse(employerType);
+                    if (success)
+                        employerMessage.EmployerType = (EmployeerType)Int16.Parse(employerType);
                 }
 
                 // These fields are copied even when the call failed, so a retried pass overwrites
@@ -350,10 +352,10 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                 if (type == WatchProtocolType.PrintPointLi)
                 {
                     success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetSysOption(watchAddress, "~DSTF", "1");
-                    success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetSysOption(watchAddress, "DaylightSavingTimeOn", "1");
+                    success &= ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetSysOption(watchAddress, "DaylightSavingTimeOn", "1");
                     // The DST bounds are sent as MMddHHmm with zero padding. For example, 3 Nov
                     // 00:05 becomes "11030005".
-                    success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetDaylight(watchAddress, 1,
+                    success &= ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetDaylight(watchAddress, 1,
                                                                                     dstBegin.Month.ToString().PadLeft(2, char.Parse("0"))
                                                                                     + dstBegin.Day.ToString().PadLeft(2, char.Parse("0"))
                                                                                     + dstBegin.Hour.ToString().PadLeft(2, char.Parse("0"))
@@ -365,7 +367,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                                                                                     );
                     // The options written above take effect on the device only after
                     // RefreshOptions.
-                    success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).RefreshOptions(watchAddress);
+                    success &= ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).RefreshOptions(watchAddress);
                 }
                 else if (type == WatchProtocolType.PrintPointLiINMETRO)
                 {
@@ -429,7 +431,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                     success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).SetSysOption(watchAddress, "DaylightSavingTimeOn", "0");
                     // Turning DST off needs RefreshOptions afterwards for the change to apply on
                     // the device.
-                    success = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).RefreshOptions(watchAddress);
+                    success &= ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).RefreshOptions(watchAddress);
                 }
                 else if (type == WatchProtocolType.PrintPointLiINMETRO)
                 {
@@ -707,9 +709,10 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                     // example, " ver 1.2 " becomes "1.2".
                     watchStatus.MRPVersion = mrpVersion.ToUpper().Replace("VER", "").Trim();
                     success &= ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).GetDeviceTime(watchAddress, ref year, ref month, ref day, ref hour, ref minute, ref second);
-                    // If the time read fails and leaves year, month or day at 0, the DateTime
-                    // constructor throws here before the retry logic runs.
-                    watchStatus.DeviceDateTime = new DateTime(year, month, day, hour, minute, second);
+                    // A failed time read leaves year, month and day at 0, so the date is built only
+                    // when every read succeeded and the retry logic below runs otherwise.
+                    if (success)
+                        watchStatus.DeviceDateTime = new DateTime(year, month, day, hour, minute, second);
                 }
                 else if (type == WatchProtocolType.PrintPointLiINMETRO)
                 {
@@ -734,7 +737,8 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                     // The second family reads no MRP version, so MRPVersion stays at its default
                     // for those devices.
                     success &= comm.Zkemkeeperbz900Object.GetDeviceTime(watchAddress, ref year, ref month, ref day, ref hour, ref minute, ref second);
-                    watchStatus.DeviceDateTime = new DateTime(year, month, day, hour, minute, second);
+                    if (success)
+                        watchStatus.DeviceDateTime = new DateTime(year, month, day, hour, minute, second);
 
                     
                 }
@@ -830,7 +834,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                             // read pass ends the loop without raising. An empty read is then
                             // returned instead of three reconnects; errorOccurredInProcess below
                             // still reflects the last SDK error code.
-                            if ((DateTime.Now.Subtract(beginDate)).Seconds < 1)
+                            if ((DateTime.Now.Subtract(beginDate)).TotalSeconds < 1)
                             {
                                 break;
                             }
@@ -893,7 +897,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                         else
                         {
                             reconnections++;
-                            if ((DateTime.Now.Subtract(beginDate)).Seconds < 1)
+                            if ((DateTime.Now.Subtract(beginDate)).TotalSeconds < 1)
                             {
                                 break;
                             }
@@ -1045,7 +1049,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                         // Same one-second rule as the record download. An employee with no stored
                         // fingerprints can produce an empty list together with a connection-error
                         // code, and that case returns the empty list instead of retrying.
-                        if ((DateTime.Now.Subtract(beginDate)).Seconds < 1)
+                        if ((DateTime.Now.Subtract(beginDate)).TotalSeconds < 1)
                         {
                             break;
                         }
@@ -1142,7 +1146,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
                         reconnections++;
                         // Same one-second rule. A device with no enrolled users can answer with an
                         // empty list, and that case returns the empty list without reconnecting.
-                        if ((DateTime.Now.Subtract(beginDate)).Seconds < 1)
+                        if ((DateTime.Now.Subtract(beginDate)).TotalSeconds < 1)
                         {
                             break;
                         }
@@ -1169,8 +1173,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
         public override void HandlesCardList(EmployeeListActionType employeeListActionType, Queue<PrintPointLiEmployee> cardQueue)
         {
             int transmitedNumber = 0;
-            // The reconnection count and error code are shared by the whole queue. Reconnects used
-            // on one employee reduce the attempts left for all the employees that follow.
+            // The reconnection count starts again for each employee of the queue.
             Int16 reconnections = 0;
             int errorCode = 0;
             // A non-connection error or a third reconnect makes VerifyError throw, which ends the
@@ -1179,6 +1182,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
             foreach (PrintPointLiEmployee employee in cardQueue)
             {
                 bool success = false;
+                reconnections = 0;
                 // The count goes up before the attempt, so the progress event reports this
                 // employee as handled whether or not the write succeeded.
                 transmitedNumber++;
