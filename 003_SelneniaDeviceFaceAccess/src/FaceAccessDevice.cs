@@ -1759,57 +1759,66 @@ namespace Selnenia.Device.FaceAccess
 			}
 			Logger.write(LogLevel.Trace, "{0} : remote_transaction {1}", name_, message.type);
 			
-			switch (message.type)
+			// A subscriber's or a parser's exception is logged here, so the next notification is still
+			// accepted below.
+			try
 			{
-			// Answers with an empty CheckConnectionResponse so the peer sees the link is alive.
-			case MessageType.CheckConnection:
-				on_check_connection(transaction);
-				break;
-
-			case FaceCaptureNotify:
-				on_face_capture_notify(transaction, message);
-				break;
-
-			case CardCaptureNotify:
-				on_card_capture_notify(transaction, message);
-				break;
-
-			case PinCaptureNotify:
-				on_pin_capture_notify(transaction, message);
-				break;
-
-			case VerificationLogNotify:
-				on_verification_log_notify(transaction, message);
-				break;
-
-			case SystemLogNotify:
-				on_system_log_notify(transaction, message);
-				break;
-
-			case PinInputCancelledNotify:
-				on_pin_cancel_notify(transaction, message);
-				break;
-
-			case EventNotify:
-				on_event_notify(transaction, message);
-				break;
-
-			default:
-				// Unknown message types get an ErrorResponse carrying
-				// DeviceException.InvalidCommand; the finally block disposes the transaction even
-				// if send fails.
-				try
+				switch (message.type)
 				{
-					MessageBuilder mb = new MessageBuilder();
-					mb.type = MessageType.ErrorResponse;
-					mb.writer.Write(DeviceException.InvalidCommand);
-					transaction.send(mb);
+				// Answers with an empty CheckConnectionResponse so the peer sees the link is alive.
+				case MessageType.CheckConnection:
+					on_check_connection(transaction);
+					break;
+
+				case FaceCaptureNotify:
+					on_face_capture_notify(transaction, message);
+					break;
+
+				case CardCaptureNotify:
+					on_card_capture_notify(transaction, message);
+					break;
+
+				case PinCaptureNotify:
+					on_pin_capture_notify(transaction, message);
+					break;
+
+				case VerificationLogNotify:
+					on_verification_log_notify(transaction, message);
+					break;
+
+				case SystemLogNotify:
+					on_system_log_notify(transaction, message);
+					break;
+
+				case PinInputCancelledNotify:
+					on_pin_cancel_notify(transaction, message);
+					break;
+
+				case EventNotify:
+					on_event_notify(transaction, message);
+					break;
+
+				default:
+					// Unknown message types get an ErrorResponse carrying
+					// DeviceException.InvalidCommand; the finally block disposes the transaction even
+					// if send fails.
+					try
+					{
+						MessageBuilder mb = new MessageBuilder();
+						mb.type = MessageType.ErrorResponse;
+						mb.writer.Write(DeviceException.InvalidCommand);
+						transaction.send(mb);
+					}
+					finally
+					{
+						transaction.Dispose();
+					}
+					break;
 				}
-				finally
-				{
-					transaction.Dispose();
-				}
-				break;
+			}
+			catch (Exception e)
+			{
+				Logger.write(LogLevel.Error, "{0} : remote_transaction {1} failed: {2}", name_, message.type, e.Message);
 			}
 
 			transport_.begin_accept_transaction(on_remote_transaction);

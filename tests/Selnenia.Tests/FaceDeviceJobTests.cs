@@ -211,7 +211,7 @@ namespace Selnenia.Tests
                 fa.on_capture_card += d => got.Add("card " + BitConverter.ToInt64(d, 0));
                 fa.on_capture_pin += p => got.Add("pin " + p);
                 fa.on_pin_cancel += () => got.Add("cancel");
-                fa.on_human_approach += () => got.Add("approach");
+                fa.on_human_approach += () => { got.Add("approach"); throw new InvalidOperationException("a subscriber's fault"); }; // the rest still arrive
                 fa.ping(); // answered only once the device holds the session it notifies
                 foreach (string c in new[] { "approach", "verify 1", "syslog 12", "face 0A0B", "card 77", "pin 1234", "cancel" })
                     dev.Send(c);
