@@ -313,7 +313,8 @@ namespace alvoFen
         {
             try
             {
-                return await new MyConnection().DataHoraAtualAsync();
+                using (MyConnection conn = new MyConnection())
+                    return await conn.DataHoraAtualAsync();
             }
             catch
             {

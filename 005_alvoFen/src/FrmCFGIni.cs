@@ -135,9 +135,9 @@ namespace alvoFen
             if (!flag)
             {
                 // The retry adds the default SQL Server port to the server text. For example "Data
-                // Source=srv" becomes "Data Source=srv,1433". Replace acts on every occurrence of
-                // the server text in the string.
-                str = str.Replace(s, s + ",1433");
+                // Source=srv" becomes "Data Source=srv,1433"; the other values stay as typed.
+                connectionStringBuilder.DataSource = s + ",1433";
+                str = connectionStringBuilder.ConnectionString;
                 sqlConnection = new SqlConnection(str);
 
                 try

@@ -5,9 +5,9 @@ using System.Threading.Tasks;
 namespace alvoFen {
     /// <summary>
     /// Holds one SqlConnection from Banco.CriarConn for the object's whole lifetime. Every query
-    /// runs on it, and the finalizer closes it.
+    /// runs on it, and Dispose (or else the finalizer) closes it.
     /// </summary>
-    class MyConnection {
+    class MyConnection : IDisposable {
         private SqlConnection conn;
 
         public MyConnection() {
@@ -24,7 +24,7 @@ namespace alvoFen {
                 SqlCommand dc = this.conn.CreateCommand();
                 dc.CommandText = sql;
                 // SingleResult means only the first result set is looked at.
-                SqlDataReader tb = dc.ExecuteReader(System.Data.CommandBehavior.SingleResult);
+                using SqlDataReader tb = dc.ExecuteReader(System.Data.CommandBehavior.SingleResult);
                 rst = await tb.ReadAsync();
                 // Close errors are ignored so that a row already read still counts.
                 try {
@@ -77,7 +77,7 @@ namespace alvoFen {
             try {
                 SqlCommand dc = this.conn.CreateCommand();
                 dc.CommandText = sql;
-                SqlDataReader tb = dc.ExecuteReader();
+                using SqlDataReader tb = dc.ExecuteReader();
                 data = await Banco.ObterDataTableAsync(tb);
                 try {
                     tb.Close();
@@ -101,7 +101,7 @@ namespace alvoFen {
             try {
                 SqlCommand dc = this.conn.CreateCommand();
                 dc.CommandText = sql;
-                SqlDataReader tb = dc.ExecuteReader();
+                using SqlDataReader tb = dc.ExecuteReader();
                 data = Banco.ObterDataTable(tb);
                 try {
                     tb.Close();
@@ -132,7 +132,7 @@ namespace alvoFen {
             try {
                 SqlCommand dc = this.conn.CreateCommand();
                 dc.CommandText = sql;
-                SqlDataReader tb = dc.ExecuteReader(System.Data.CommandBehavior.SingleResult);
+                using SqlDataReader tb = dc.ExecuteReader(System.Data.CommandBehavior.SingleResult);
                 if (await tb.ReadAsync()) {
                     try {
                         if (tb[0] != null) {
@@ -181,7 +181,7 @@ namespace alvoFen {
             try {
                 SqlCommand dc = this.conn.CreateCommand();
                 dc.CommandText = sql;
-                SqlDataReader tb = dc.ExecuteReader(System.Data.CommandBehavior.SingleResult);
+                using SqlDataReader tb = dc.ExecuteReader(System.Data.CommandBehavior.SingleResult);
                 if (await tb.ReadAsync()) {
                     try {
                         if (tb[0] != null) {
@@ -245,9 +245,14 @@ namespace alvoFen {
         }
 
 
+        public void Dispose() {
+            this.conn.Close();
+            GC.SuppressFinalize(this);
+        }
+
         /// <summary>
-        /// This finalizer runs only when the object is garbage collected, not when it goes out of
-        /// scope, so the connection stays open until then.
+        /// This finalizer runs only when the object is garbage collected without Dispose, not when
+        /// it goes out of scope, so the connection stays open until then.
         /// </summary>
         ~MyConnection() {
             try {

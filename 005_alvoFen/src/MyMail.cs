@@ -36,6 +36,8 @@ namespace alvoFen {
                 rst = exMsg.Message;
             }
             finally{
+                mailMessage.Dispose();
+                smtpClient.Dispose();
                 mailMessage = null;
             }
             // The send has already blocked by this point; FromResult only wraps the result.

@@ -485,7 +485,7 @@ namespace alvoFen{
 
             if (Util.IsNull(this.ultDtEmailQueda) || Math.Abs((DateTime.Now - ultDtEmailQueda).TotalHours) >= 24) {
                 if (this.status == Polling.STATUS_REATIVAR || this.status == Polling.STATUS_ATIVANDO) {
-                    if (this.UltTickRX > 0) {
+                    if (this.UltTickRX != 0) {
                         if (Polling.DifMinutos(UltTickRX) >= 120) {
                             enviarEmail = true;
                         }

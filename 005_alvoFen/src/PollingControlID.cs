@@ -461,7 +461,7 @@ namespace alvoFen
                         }
                         catch { }
 
-                        var conn = new MyConnection();
+                        using var conn = new MyConnection();
 
                         cidQteUsers = await conn.SQLGetIntAsync("SELECT count(0) as qte FROM tbEnvDigi WHERE id_bloq = " + myBloq.IdBloq, false);
                         if (Banco.Banco309)
@@ -597,10 +597,13 @@ namespace alvoFen
                             cidRep.GravarConfigHVerao(ai, mi, di, af, mf, df, out rst);
                             await this.RxCMDAsync();
 
-                            this.cidDtVeraoIni = this.dtIniVerao;
-                            this.cidDtVeraoFim = this.dtFimVerao;
-                            myBloq.HorVerao = this.cidDtVeraoIni.ToString("dd/MM/yyyy") + " a " + this.cidDtVeraoFim.ToString("dd/MM/yyyy");
-                            this.cidAuxErro = "";
+                            if (rst)
+                            {
+                                this.cidDtVeraoIni = this.dtIniVerao;
+                                this.cidDtVeraoFim = this.dtFimVerao;
+                                myBloq.HorVerao = this.cidDtVeraoIni.ToString("dd/MM/yyyy") + " a " + this.cidDtVeraoFim.ToString("dd/MM/yyyy");
+                                this.cidAuxErro = "";
+                            }
                         }
                     }
                     finally
@@ -1041,7 +1044,7 @@ namespace alvoFen
                 }
                 else if (this.cidPessoas.Count > 0 && await this.ContinuaRunAsync() && this.cidPessoas != null)
                 {
-                    MyConnection conn = new MyConnection();
+                    using MyConnection conn = new MyConnection();
                     // The device snapshot replaces every earlier row for this device.
                     conn.SQLExecute("DELETE FROM tbFunBloq WHERE id_bloq=" + myBloq.IdBloq, false);
                     txPassoTot = this.cidPessoas.Count;
@@ -1144,7 +1147,7 @@ namespace alvoFen
                 if(tb != null)
                 {
                     Controlid.RepCid cidRep = new Controlid.RepCid();
-                    MyConnection conn = new MyConnection();
+                    using MyConnection conn = new MyConnection();
                     try
                     {
                         await this.TxCMDAsync("Del. lista.");
@@ -1426,7 +1429,7 @@ namespace alvoFen
                     await this.TxCMDAsync("Del. crachás");
                     if(await this.RepCID_AbrirConexaoAsync(cidRep))
                     {
-                        MyConnection conn = new MyConnection();
+                        using MyConnection conn = new MyConnection();
 
                         txPassoTot = this.cidPessoas.Count;
                         foreach (Pessoa pessoa in this.cidPessoas)
@@ -1547,7 +1550,7 @@ namespace alvoFen
                     await this.TxCMDAsync("Del. templates");
                     if(await this.RepCID_AbrirConexaoAsync(cidRep))
                     {
-                        MyConnection conn = new MyConnection();
+                        using MyConnection conn = new MyConnection();
 
                         txPassoTot = this.cidPessoas.Count;
                         foreach (Pessoa pessoa in this.cidPessoas)
@@ -1849,7 +1852,7 @@ namespace alvoFen
                     await this.TxCMDAsync("Env. PIS");
                     if(await this.RepCID_AbrirConexaoAsync(cidRep))
                     {
-                        MyConnection conn = new MyConnection();
+                        using MyConnection conn = new MyConnection();
                         Pessoa pessoa = await this.BuscarPessoaBcoAsync(idPass, conn);
                         if (pessoa != null)
                         {
@@ -1970,7 +1973,7 @@ namespace alvoFen
 
         private async Task<Boolean> ObterAutorizadosBcoAsync()
         {
-            MyConnection myConn = new MyConnection();
+            using MyConnection myConn = new MyConnection();
             Boolean bListaVazia = (this.cidPessoas.Count == 0);
             String sql = await this.SelectFuncionariosHabilitadosAsync(myConn, false);
             MyDataTable tb = await myConn.SQLSelectAsync(sql);
@@ -2099,7 +2102,7 @@ namespace alvoFen
                         if(await this.RepCID_AbrirConexaoAsync(cidRep))
                         {
                             TxPassoTot = this.cidPessoas.Count;
-                            MyConnection conn = new MyConnection();
+                            using MyConnection conn = new MyConnection();
                             foreach (Pessoa pessoa in this.cidPessoas)
                             {
                                 if (!await this.ContinuaRunAsync())
@@ -2386,7 +2389,7 @@ namespace alvoFen
                     await this.TxCMDAsync("Copiando digitais");
 
                     txPassoTot = this.cidPessoas.Count;
-                    MyConnection myConn = new MyConnection();
+                    using MyConnection myConn = new MyConnection();
 
                     TxPassoTot = this.cidPessoas.Count;
 
@@ -2529,7 +2532,7 @@ namespace alvoFen
             Boolean rst = true;
             try
             {
-                var conn = new MyConnection();
+                using var conn = new MyConnection();
                 int conta = 0;
                 this.TxPassoTot = this.cidPessoas.Count;
                 // Progress is capped at 100 to match the batch size.
@@ -2646,7 +2649,7 @@ namespace alvoFen
             int conta = 0;
             try
             {
-                var conn = new MyConnection();
+                using var conn = new MyConnection();
                 String sql = "SELECT TOP 100 id_pass FROM tbIncDigi WHERE id_bloq = " + myBloq.IdBloq + " ORDER BY data DESC";
                 MyDataTable tb = await conn.SQLSelectAsync(sql);
                 if (tb.Read())
@@ -2727,7 +2730,7 @@ namespace alvoFen
             {
                 if (await this.ContinuaRunAsync())
                 {
-                    var conn = new MyConnection();
+                    using var conn = new MyConnection();
                     // People recorded as sent to this device but no longer enabled are marked for
                     // removal. Someone not in the device list is added as a removal entry only
                     // when a PIS of at least 10 characters is found.
@@ -2905,7 +2908,7 @@ namespace alvoFen
                 if (temPendente && (this.cidPessoas.Count > 0))
                 {
                     Controlid.RepCid cidRep = new Controlid.RepCid();
-                    MyConnection conn = new MyConnection();
+                    using MyConnection conn = new MyConnection();
                     try
                     {
                         if (cidUltFalhaAtivacao == 0)

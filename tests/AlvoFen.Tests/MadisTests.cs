@@ -132,6 +132,18 @@ namespace alvoFen
             Assert.Contains("master\t012345678903\t00000000000000005003\t009999\t1111\t012345678901", mem);
             // The fingerprint enrolled at the clock comes back, each finger in the order after its own.
             Assert.Equal("#MDDIG#" + T0, await Banco.SQLGetStrAsync("SELECT digital FROM tbDigitais WHERE id_pass = 8103 AND formato = 0 AND ordem = 3"));
+
+            // CARLA, renamed, is queued again behind a full batch of 100, and a fingerprint import runs between
+            // building the list and sending it: she still goes, with her new name.
+            await Banco.SQLExecuteAsync("UPDATE tbPass SET nome = 'CARLA LIMA' WHERE id_pass = 8103");
+            await Banco.SQLExecuteAsync("INSERT INTO tbIncDigi (id_pass, id_bloq, data) VALUES (8103, 81, '2026-01-01'), " +
+                string.Join(", ", Enumerable.Range(9000, 100).Select(i => "(" + i + ", 81, getdate())")));
+            typeof(PollingMADIS).GetField("mdUltDtListaTotal", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(p, new DateTime());
+            await Passo(p, "ProcessarPassoListaAsync");
+            await Passo(p, "ProcessarPassoListaAsync");
+            Assert.True(await Passo(p, "RepMD_ImportarDigitaisAsync", false));
+            await Passo(p, "ProcessarPassoListaAsync");
+            Assert.Contains("employee\t012345678903\t000000\tCARLA LIMA", File.ReadAllLines(arq, System.Text.Encoding.GetEncoding(28591)));
         }
 
         [Fact]
@@ -174,7 +186,7 @@ namespace alvoFen
             Assert.Contains("\t0\t1\t" + (modelo == 30 ? 2 : 1) + "\t1\t" + prefixo + T0 + prefixo + T1, File.ReadAllText(arq));
 
             Assert.True(await Passo(p, "RepMD_ObterTemplatePessoasAsync", "", false));
-            Pessoa pessoa = ((List<Pessoa>)typeof(PollingMADIS).GetField("mdPessoas", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p)).Single();
+            Pessoa pessoa = ((List<Pessoa>)typeof(PollingMADIS).GetField("mdPessoasRep", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(p)).Single();
             Assert.Equal(new[] { "0" + T0, "1" + T1 }, pessoa.Templates);
         }
 
@@ -212,6 +224,17 @@ namespace alvoFen
             Assert.Contains("dst\t2026-10-18\t2027-02-21", mem);
             Assert.InRange(double.Parse(mem.Single(l => l.StartsWith("timeoffset")).Substring(11), System.Globalization.CultureInfo.InvariantCulture), -2, 2);
             Assert.Equal("18/10/2026 a 21/02/2027", p.MyBloq.HorVerao);
+
+            // With the clock gone nothing is done, and each command says so.
+            relogios.Single().Kill();
+            relogios.Single().WaitForExit();
+            foreach (int c in new[] { 22, 27, 30, 31, 32 })
+            {
+                await Banco.SQLExecuteAsync("DELETE FROM tbCMDBloq WHERE id_bloq = 89");
+                await Banco.SQLExecuteAsync("INSERT INTO tbCMDBloq (id_bloq, comando, data, status) VALUES (89, " + c + ", getdate(), 0)");
+                await Passo(p, "ComandoPendenteAsync");
+                Assert.Equal("3", await Banco.SQLGetStrAsync("SELECT status FROM tbCMDBloq WHERE id_bloq = 89"));
+            }
         }
 
         [Fact]

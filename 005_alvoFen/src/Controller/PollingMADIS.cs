@@ -70,6 +70,8 @@ namespace alvoFen.Controller
         private bool mdEnviouDigital;
 
         private List<Pessoa> mdPessoas = new List<Pessoa>();
+        // People read from the clock (list and fingerprints), apart from the pending sends and deletes above.
+        private List<Pessoa> mdPessoasRep = new List<Pessoa>();
         private List<string> mdAFD = new List<string>();
 
         //============================================================================
@@ -1112,6 +1114,10 @@ namespace alvoFen.Controller
                         rst = true;
                         await RxCMDAsync();
                     }
+                    else
+                    {
+                        mdAuxErro = "Falha de conexão!";
+                    }
                 }
                 finally
                 {
@@ -1219,18 +1225,18 @@ namespace alvoFen.Controller
                 {
                     mdAuxErro = "Falha de conexão!";
                 }
-                else if (mdPessoas.Count > 0)
+                else if (mdPessoasRep.Count > 0)
                 {
                     if (await ContinuaRunAsync())
                     {
-                        if (mdPessoas != null)
+                        if (mdPessoasRep != null)
                         {
-                            MyConnection myConn = new MyConnection();
+                            using MyConnection myConn = new MyConnection();
                             // The old list for this clock is deleted before inserting. If the loop
                             // stops half-way, the table holds only part of the clock's employees.
                             myConn.SQLExecute("DELETE FROM tbFunBloq WHERE id_bloq=" + myBloq.IdBloq, false);
-                            txPassoTot = mdPessoas.Count;
-                            foreach (Pessoa p in mdPessoas)
+                            txPassoTot = mdPessoasRep.Count;
+                            foreach (Pessoa p in mdPessoasRep)
                             {
                                 try
                                 {
@@ -1305,7 +1311,7 @@ namespace alvoFen.Controller
                         {
                             txPassoTot = 100;
                             txPassoAtu = 0;
-                            mdPessoas.Clear();
+                            mdPessoasRep.Clear();
                             while (pessoas != null)
                             {
                                 foreach (PrintPointEmployee p in pessoas)
@@ -1347,7 +1353,7 @@ namespace alvoFen.Controller
                                     catch { }
                                     pessoa.Privilegios = 0;
                                     pessoa.NumDigitais = 0;
-                                    mdPessoas.Add(pessoa);
+                                    mdPessoasRep.Add(pessoa);
 
                                     if (!await ContinuaRunAsync())
                                     {
@@ -1695,7 +1701,7 @@ namespace alvoFen.Controller
                     mdRep = await RepMD_AbrirConexaoAsync(mdRep);
                     if (mdRep != null)
                     {
-                        MyConnection conn = new MyConnection();
+                        using MyConnection conn = new MyConnection();
                         Pessoa pessoa = await BuscarPessoaBcoAsync(idPass, digital, conn);
                         if (pessoa != null)
                         {                            
@@ -1742,7 +1748,7 @@ namespace alvoFen.Controller
         /// </summary>
         private async Task<Boolean> ObterAutorizadosBcoAsync()
         {
-            MyConnection myConn = new MyConnection();
+            using MyConnection myConn = new MyConnection();
             Boolean listaVazia = mdPessoas.Count == 0;
             String sql = await SelectFuncionariosHabilitadosAsync(myConn, false);
             MyDataTable tb = await myConn.SQLSelectAsync(sql);
@@ -1855,7 +1861,7 @@ namespace alvoFen.Controller
                         if (mdRep != null)
                         {
                             TxPassoTot = mdPessoas.Count;
-                            MyConnection conn = new MyConnection();
+                            using MyConnection conn = new MyConnection();
                             foreach (Pessoa p in mdPessoas)
                             {
                                 if (!await ContinuaRunAsync())
@@ -1871,6 +1877,11 @@ namespace alvoFen.Controller
                                 }
                                 txPassoAtu++;
                             }
+                        }
+                        else
+                        {
+                            mdAuxErro = "Falha de conexão!";
+                            rst = false;
                         }
                     }
                     finally
@@ -1957,7 +1968,7 @@ namespace alvoFen.Controller
                 if (tb != null)
                 {
                     WatchComm mdRep = null;
-                    MyConnection conn = new MyConnection();
+                    using MyConnection conn = new MyConnection();
                     try
                     {
                         await TxCMDAsync("Del. lista.");
@@ -1991,6 +2002,11 @@ namespace alvoFen.Controller
                                     }
                                 }
                             }
+                        }
+                        else
+                        {
+                            mdAuxErro = "Falha de conexão!";
+                            rst = false;
                         }
                     }
                     finally
@@ -2044,6 +2060,10 @@ namespace alvoFen.Controller
                             mdAuxErro = "Falha de conexão!";
                         }
                     }
+                    else
+                    {
+                        mdAuxErro = "Falha de conexão!";
+                    }
                 }
                 finally
                 {
@@ -2078,6 +2098,10 @@ namespace alvoFen.Controller
                         {
                             mdAuxErro = "Falha de conexão!";
                         }
+                    }
+                    else
+                    {
+                        mdAuxErro = "Falha de conexão!";
                     }
                 }
                 finally
@@ -2125,6 +2149,10 @@ namespace alvoFen.Controller
                             mdAuxErro = "Falha de conexão!";
                         }
                     }
+                    else
+                    {
+                        mdAuxErro = "Falha de conexão!";
+                    }
                 }
                 finally
                 {
@@ -2144,7 +2172,7 @@ namespace alvoFen.Controller
         }
         /// <summary>
         /// Pages through fingerprints on the clock, either all or only those not yet confirmed,
-        /// into mdPessoas. Each person gets up to two templates, each as one finger digit plus hex
+        /// into mdPessoasRep. Each person gets up to two templates, each as one finger digit plus hex
         /// text. With a PIS given, it stops at that PIS.
         /// </summary>
         private async Task<Boolean> RepMD_ObterTemplatePessoasAsync(String buscaPis, Boolean apenasNovas)
@@ -2155,7 +2183,7 @@ namespace alvoFen.Controller
                 WatchComm mdRep = null;
                 PrintPointFingerPrintMessage fingerPrint = null;
                 Int32 contElem = 0;
-                mdPessoas.Clear();
+                mdPessoasRep.Clear();
                 try
                 {
                     await TxCMDAsync("Obter templates");
@@ -2173,7 +2201,7 @@ namespace alvoFen.Controller
 
                         txPassoTot = 100;
                         txPassoAtu = 0;
-                        mdPessoas.Clear();
+                        mdPessoasRep.Clear();
                         while (fingerPrint != null)
                         {
                             try
@@ -2281,7 +2309,7 @@ namespace alvoFen.Controller
                                         pessoa.Templates.Add(templ1);
                                         contElem++;
                                     }
-                                    mdPessoas.Add(pessoa);
+                                    mdPessoasRep.Add(pessoa);
                                     if (buscaPis.Length > 0)
                                     {
                                         break;
@@ -2356,13 +2384,13 @@ namespace alvoFen.Controller
                 {
                     mdAuxErro = "Falha de conexão!";
                 }
-                else if (mdPessoas.Count > 0 && await ContinuaRunAsync())
+                else if (mdPessoasRep.Count > 0 && await ContinuaRunAsync())
                 {
                     await TxCMDAsync("Copiando digitais");
-                    txPassoTot = mdPessoas.Count;
-                    MyConnection myConn = new MyConnection();
-                    TxPassoTot = mdPessoas.Count;
-                    foreach (Pessoa pessoa in mdPessoas)
+                    txPassoTot = mdPessoasRep.Count;
+                    using MyConnection myConn = new MyConnection();
+                    TxPassoTot = mdPessoasRep.Count;
+                    foreach (Pessoa pessoa in mdPessoasRep)
                     {
                         if (!await ContinuaRunAsync())
                         {
@@ -2638,7 +2666,7 @@ namespace alvoFen.Controller
             Boolean rst = true;
             try
             {
-                MyConnection conn = new MyConnection();
+                using MyConnection conn = new MyConnection();
                 await myAFD.IniciarAFDAsync(conn);
                 await RepMD_ObterAFDAsync();
                 if (mdAFD.Count > 0)
@@ -2713,7 +2741,7 @@ namespace alvoFen.Controller
             Int32 conta = 0;
             try
             {
-                MyConnection conn = new MyConnection();
+                using MyConnection conn = new MyConnection();
                 String sql = "SELECT TOP 100 id_pass FROM tbIncDigi WHERE id_bloq = " + myBloq.IdBloq + " ORDER BY data DESC";
                 MyDataTable tb = await conn.SQLSelectAsync(sql);
                 if (tb.Read())
@@ -2786,7 +2814,7 @@ namespace alvoFen.Controller
             {
                 if (await ContinuaRunAsync())
                 {
-                    MyConnection conn = new MyConnection();
+                    using MyConnection conn = new MyConnection();
                     String sql = "SELECT TOP 100 id_pass FROM tbEnvDigi WHERE id_bloq = " + myBloq.IdBloq + " AND id_pass NOT IN (";
                     sql += await SelectFuncionariosHabilitadosAsync(conn, true);
                     sql += ")";
@@ -2862,6 +2890,7 @@ namespace alvoFen.Controller
             if (conta >= 100) //pegou todos na lista
             {
                 rst = false;
+                mdUltDtListaTotal = new DateTime(); // the rerun reads the next batch at once
             }
             return rst;
         }
@@ -2888,12 +2917,12 @@ namespace alvoFen.Controller
                     rst = false;
                     mdAuxErro = "Falha de conexão!";
                 }
-                if (rst && mdPessoas.Count > 0 && await ContinuaRunAsync())
+                if (rst && mdPessoasRep.Count > 0 && await ContinuaRunAsync())
                 {
 
-                    txPassoTot = mdPessoas.Count;
-                    TxPassoTot = mdPessoas.Count;
-                    foreach (Pessoa pessoa in mdPessoas)
+                    txPassoTot = mdPessoasRep.Count;
+                    TxPassoTot = mdPessoasRep.Count;
+                    foreach (Pessoa pessoa in mdPessoasRep)
                     {
                         if (!await ContinuaRunAsync())
                         {
@@ -2966,7 +2995,7 @@ namespace alvoFen.Controller
                 if (temPendente && mdPessoas.Count > 0)
                 {
                     WatchComm mdRep = null;
-                    MyConnection conn = new MyConnection();
+                    using MyConnection conn = new MyConnection();
                     try
                     {
                         if (mdUltFalhaAtivacao == 0)
