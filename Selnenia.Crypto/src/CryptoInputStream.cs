@@ -5,7 +5,7 @@ namespace Selnenia.Crypto {
   public class CryptoInputStream : Stream {
     private const int HeaderLen = 4;
 
-    private Stream plaintext_; // underlying encrypted stream
+    private Stream ciphertext_; // underlying encrypted stream
     private BlockTransform crypto_;
     private byte[] buffer_;
     private int message_len_, read_pos_;
@@ -28,7 +28,7 @@ namespace Selnenia.Crypto {
       int header_enc = (HeaderLen + block - 1) / block * block; // first only a header
       int pos = 0;
       while(pos != header_enc) {
-        int n = plaintext_.Read(buffer_, pos, header_enc - pos);
+        int n = ciphertext_.Read(buffer_, pos, header_enc - pos);
         if(n <= 0) return false; // EOF
         pos += n;
       }
@@ -44,7 +44,7 @@ namespace Selnenia.Crypto {
       if(encrypted_len > buffer_.Length)
         return false; // invalid message length
       while(pos != encrypted_len) {
-        int n = plaintext_.Read(buffer_, pos, encrypted_len - pos);
+        int n = ciphertext_.Read(buffer_, pos, encrypted_len - pos);
         if(n <= 0) return false;
         pos += n;
       }
@@ -55,8 +55,8 @@ namespace Selnenia.Crypto {
       return true;
     }
 
-    public CryptoInputStream(Stream plaintext, BlockTransform crypto, int buffer_len) {
-      plaintext_ = plaintext;
+    public CryptoInputStream(Stream ciphertext, BlockTransform crypto, int buffer_len) {
+      ciphertext_ = ciphertext;
       crypto_ = crypto;
       last_ciphertext_ = new byte[crypto_.block_size];
       temp_buf_ = new byte[crypto_.block_size];
@@ -92,10 +92,10 @@ namespace Selnenia.Crypto {
     public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
     public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
     public override void SetLength(long value) { throw new NotSupportedException(); }
-    public override void Flush() { plaintext_.Flush(); }
+    public override void Flush() { ciphertext_.Flush(); }
     protected override void Dispose(bool disposing) {
       base.Dispose(disposing);
-      if(disposing) plaintext_.Dispose();
+      if(disposing) ciphertext_.Dispose();
     }
   }
 }

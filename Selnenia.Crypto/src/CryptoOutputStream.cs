@@ -7,10 +7,10 @@ namespace Selnenia.Crypto {
   public class CryptoOutputStream : Stream {
     private const int HeaderLen = 4;
 
-    private Stream plaintext_; // underlying encrypted stream
+    private Stream ciphertext_; // underlying encrypted stream
     private BlockTransform crypto_;
     private byte[] buffer_;
-    private int message_len_; // number of characters written into message not written
+    private int message_len_; // bytes of the pending message, header included
     private byte[] last_ciphertext_;
 
     private int align_block(int n) {
@@ -25,8 +25,8 @@ namespace Selnenia.Crypto {
       for(int i = 0; i < last_ciphertext_.Length; i++)
         data[offset + i] = last_ciphertext_[i];
     }
-    public CryptoOutputStream(Stream plaintext, BlockTransform crypto, int buffer_len) {
-      plaintext_ = plaintext;
+    public CryptoOutputStream(Stream ciphertext, BlockTransform crypto, int buffer_len) {
+      ciphertext_ = ciphertext;
       crypto_ = crypto;
       last_ciphertext_ = new byte[crypto_.block_size];
       buffer_len = Math.Max(buffer_len, HeaderLen + 1); // always have 1 byte free for data
@@ -51,7 +51,7 @@ namespace Selnenia.Crypto {
       // encrypt in CBC mode
       for(int i = 0; i <= enc_len - block; i += block)
         encrypt(buffer_, i);
-      plaintext_.Write(buffer_, 0, enc_len);
+      ciphertext_.Write(buffer_, 0, enc_len);
       message_len_ = HeaderLen;
     }
 
@@ -79,12 +79,12 @@ namespace Selnenia.Crypto {
     public override void SetLength(long value) { throw new NotSupportedException(); }
     public override void Flush() {
       if(message_len_ != HeaderLen) flush_buffer();
-      plaintext_.Flush();
+      ciphertext_.Flush();
     }
     protected override void Dispose(bool disposing) {
       if(disposing && message_len_ != HeaderLen) flush_buffer();
       base.Dispose(disposing);
-      if(disposing) plaintext_.Dispose();
+      if(disposing) ciphertext_.Dispose();
     }
   }
 }
