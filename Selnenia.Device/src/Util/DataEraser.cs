@@ -6,6 +6,7 @@
 using System;
 using System.IO;
 
+using Selnenia.Device.Common;
 using Selnenia.Device.Connection;
 
 namespace Selnenia.Device.Util
@@ -34,8 +35,8 @@ namespace Selnenia.Device.Util
         public void start()
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x20000001;
-            MessageParser response = sync_.communicate(channel_, command, 0x20010001);
+            command.type = Command.EraseAll;
+            MessageParser response = sync_.communicate(channel_, command, Command.EraseAllResp);
             BinaryReader reader = response.reader;
             job_ = reader.ReadUInt32();
         }
@@ -48,7 +49,7 @@ namespace Selnenia.Device.Util
         public bool check_status()
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000002;
+            command.type = Command.ControlJob;
             BinaryWriter writer = command.writer;
             writer.Write(this.job_);
             writer.Write(CheckStatus);
@@ -56,7 +57,7 @@ namespace Selnenia.Device.Util
             MessageParser response = sync_.communicate(
                 channel_, 
                 command, 
-                0x10010002);
+                Command.ControlJobResp);
             BinaryReader reader = response.reader;
             byte complete = reader.ReadByte();
             int err = reader.ReadInt32();

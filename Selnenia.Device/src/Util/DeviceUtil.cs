@@ -19,17 +19,17 @@ namespace Selnenia.Device.Util
         public void ping(SecureTransport channel)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x00000000;
+            command.type = MessageType.CheckConnection;
             // Neither message carries a payload; success only means the expected response type
             // came back within the timeout.
-            communicate(channel, command, 0x00000001);
+            communicate(channel, command, MessageType.CheckConnectionResponse);
         }
 
         public VersionInfo get_version(SecureTransport channel)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000005;
-            MessageParser response = communicate(channel, command, 0x10010005);
+            command.type = Command.GetVersion;
+            MessageParser response = communicate(channel, command, Command.GetVersionResp);
             BinaryReader reader = response.reader;
             // Object initializers run in source order, so the model string is read before the
             // version number, matching the reply layout.
@@ -42,17 +42,17 @@ namespace Selnenia.Device.Util
         public void stop_job(SecureTransport channel, UInt32 id)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000000;
+            command.type = Command.StopJob;
             BinaryWriter writer = command.writer;
             writer.Write(id);
-            communicate(channel, command, 0x10010000);
+            communicate(channel, command, Command.StopJobResp);
         }
 
         public Job[] query_jobs(SecureTransport channel)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000001;
-            MessageParser response = communicate(channel, command, 0x10010001);
+            command.type = Command.QueryJobs;
+            MessageParser response = communicate(channel, command, Command.QueryJobsResp);
             BinaryReader reader = response.reader;
             int num_jobs = reader.ReadInt32();
             // A negative count is rejected; zero yields an empty array.
@@ -77,8 +77,8 @@ namespace Selnenia.Device.Util
         public DateTime get_time(SecureTransport channel)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000003;
-            MessageParser response = communicate(channel, command, 0x10010003);
+            command.type = Command.GetTime;
+            MessageParser response = communicate(channel, command, Command.GetTimeResp);
             BinaryReader reader = response.reader;
             UInt64 time_us = reader.ReadUInt64();
             // The count is added as milliseconds: a reading of 1500 gives Epoch plus 1.5 seconds.
@@ -88,31 +88,31 @@ namespace Selnenia.Device.Util
         public void set_time(SecureTransport channel, DateTime time)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000004;
+            command.type = Command.SetTime;
             // The cast drops fractional milliseconds, so 1500.7 ms after Epoch is sent as 1500.
             command.writer.Write((UInt64)(time - Epoch).TotalMilliseconds);
-            communicate(channel, command, 0x10010004);
+            communicate(channel, command, Command.SetTimeResp);
         }
 
         public void clear_data(SecureTransport channel)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x20000003;
-            communicate(channel, command, 0x20010003);
+            command.type = Command.RecreateDatabase;
+            communicate(channel, command, Command.RecreateDatabaseResp);
         }
 
         public void shutdown(SecureTransport channel)
         {
             MessageBuilder request = new MessageBuilder();
-            request.type = 0x20000004;
-            communicate(channel, request, 0x20010004);
+            request.type = Command.Shutdown;
+            communicate(channel, request, Command.ShutdownResp);
         }
 
         public void restart(SecureTransport channel)
         {
             MessageBuilder request = new MessageBuilder();
-            request.type = 0x20000005;
-            communicate(channel, request, 0x20010005);
+            request.type = Command.Restart;
+            communicate(channel, request, Command.RestartResp);
         }
 
         /// <summary>
@@ -122,11 +122,11 @@ namespace Selnenia.Device.Util
         public void read_raw_flash(SecureTransport channel, int block, int page, out byte[] data, out byte[] spare)
         {
             MessageBuilder request = new MessageBuilder();
-            request.type = 0x20000006;
+            request.type = Command.ReadRawFlash;
             BinaryWriter writer = request.writer;
             writer.Write(block);
             writer.Write(page);
-            MessageParser response = communicate(channel, request, 0x20010006);
+            MessageParser response = communicate(channel, request, Command.ReadRawFlashResp);
             data = SerializeUtil.sm_read_binary(response.reader);
             spare = SerializeUtil.sm_read_binary(response.reader);
         }
@@ -134,8 +134,8 @@ namespace Selnenia.Device.Util
         public string get_serial_number(SecureTransport channel)
         {
             MessageBuilder request = new MessageBuilder();
-            request.type = 0x20000007;
-            MessageParser response = communicate(channel, request, 0x20010007);
+            request.type = Command.GetSerialNumber;
+            MessageParser response = communicate(channel, request, Command.GetSerialNumberResp);
             // Read with sm_read_utf16, whereas the version and job replies use sm_read_utf8.
             return SerializeUtil.sm_read_utf16(response.reader);
         }

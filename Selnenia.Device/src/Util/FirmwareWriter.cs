@@ -8,6 +8,7 @@
 using System;
 using System.IO;
 
+using Selnenia.Device.Common;
 using Selnenia.Device.Connection;
 
 namespace Selnenia.Device.Util
@@ -33,13 +34,13 @@ namespace Selnenia.Device.Util
             this.firmware_ = firmware;
 
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x20000002;
+            command.type = Command.WriteGeneralFirmware;
             BinaryWriter writer = command.writer;
             writer.Write(firmware_.data.Length);
             writer.Flush();
             // A timeout or error response here throws from the constructor, so no writer is
             // created.
-            MessageParser response = communicate(channel_, command, 0x20010002);
+            MessageParser response = communicate(channel_, command, Command.WriteGeneralFirmwareResp);
             BinaryReader reader = response.reader;
             job_ = reader.ReadUInt32();
             transfer_pos_ = 0;
@@ -52,7 +53,7 @@ namespace Selnenia.Device.Util
             // chunk.
             int send_size = Math.Min(length, firmware_.data.Length - transfer_pos_);
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000002;
+            command.type = Command.ControlJob;
             BinaryWriter writer = command.writer;
             writer.Write(job_);
             writer.Write(Receive);
@@ -63,7 +64,7 @@ namespace Selnenia.Device.Util
             communicate(
                 channel_,
                 command, 
-                0x10010002);
+                Command.ControlJobResp);
             // The position advances only after the unit acknowledges, so a failed call can be
             // retried with the same chunk.
             transfer_pos_ += send_size;
@@ -95,7 +96,7 @@ namespace Selnenia.Device.Util
             if (transfer_pos_ < firmware_.data.Length)
                 throw new InvalidOperationException("Firmware data have not been completely transferred.");
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000002;
+            command.type = Command.ControlJob;
             BinaryWriter writer = command.writer;
             writer.Write(job_);
             writer.Write(StartWrite);
@@ -103,13 +104,13 @@ namespace Selnenia.Device.Util
             communicate(
                 channel_,
                 command,
-                0x10010002);
+                Command.ControlJobResp);
         }
 
         public bool check_status(out int progress)
         {
             MessageBuilder command = new MessageBuilder();
-            command.type = 0x10000002;
+            command.type = Command.ControlJob;
             BinaryWriter writer = command.writer;
             writer.Write(job_);
             writer.Write(CheckStatus);
@@ -117,7 +118,7 @@ namespace Selnenia.Device.Util
             MessageParser response = communicate(
                 channel_,
                 command,
-                0x10010002);
+                Command.ControlJobResp);
             BinaryReader reader = response.reader;
             byte complete = reader.ReadByte();
             int err = reader.ReadInt32();
