@@ -69,7 +69,7 @@ namespace Selnenia.Device.Connection
         /// <summary>
         /// 에러가 발생하지 않음.
         /// </summary>
-        public static readonly int Ok = (int)0x00000000;
+        public static readonly int Ok = 0x00000000;
 
         /// <summary>
         /// 알 수 없는 에러.

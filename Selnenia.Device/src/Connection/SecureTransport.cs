@@ -728,8 +728,8 @@ namespace Selnenia.Device.Connection
                     message_buffer_ = new byte[4];
                     transfer_pos_ = 0;
 
-                    uint result = (uint)(security_suite_.auth_succeeded.Value ?
-                        AuthSuccessMagic : AuthFailMagic);
+                    uint result = security_suite_.auth_succeeded.Value ?
+                        AuthSuccessMagic : AuthFailMagic;
                     message_buffer_[0] = (byte)(result);
                     message_buffer_[1] = (byte)(result >> 8);
                     message_buffer_[2] = (byte)(result >> 16);
@@ -741,7 +741,7 @@ namespace Selnenia.Device.Connection
                 }
                 else
                 {
-                    try { ((NegotiationCompleteHandler)handler)(this, null); }
+                    try { handler(this, null); }
                     catch { }
                 }
             }

@@ -73,8 +73,7 @@ namespace Selnenia.Device.Port
 
         private int read_byte()
         {
-            int b = read_buffer_.ReadByte();
-            return b;
+            return read_buffer_.ReadByte();
         }
 
         /// <summary>

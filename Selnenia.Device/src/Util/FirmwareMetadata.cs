@@ -59,7 +59,7 @@ namespace Selnenia.Device.Util
             BinaryWriter writer = new BinaryWriter(memory);
             writer.Write(FirmwareMetadata.Magic);
             writer.Write((UInt32)0);
-            writer.Write((Int32)sections_.Count);
+            writer.Write(sections_.Count);
             long header_offset = memory.Position;
             // Skips past the section table so bodies start after it; each table entry is
             // back-filled once its body's offset is known.
