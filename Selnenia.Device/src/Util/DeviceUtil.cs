@@ -80,9 +80,9 @@ namespace Selnenia.Device.Util
             command.type = Command.GetTime;
             MessageParser response = communicate(channel, command, Command.GetTimeResp);
             BinaryReader reader = response.reader;
-            UInt64 time_us = reader.ReadUInt64();
+            UInt64 time_ms = reader.ReadUInt64();
             // The count is added as milliseconds: a reading of 1500 gives Epoch plus 1.5 seconds.
-            return Epoch.AddMilliseconds((double)time_us);
+            return Epoch.AddMilliseconds(time_ms);
         }
 
         public void set_time(SecureTransport channel, DateTime time)
