@@ -1197,11 +1197,11 @@ namespace Selnenia.Device.Connection
         #region handling disconnection
         public void Dispose()
         {
-            bool special;
+            bool was_connected;
             lock (monitor_)
             {
                 disposed_ = true;
-                special = !disconnected_;
+                was_connected = !disconnected_;
                 disconnected_ = true;
             }
 
@@ -1215,7 +1215,7 @@ namespace Selnenia.Device.Connection
 
                 alivecheck_timer_.Dispose();
 
-                if (special)
+                if (was_connected)
                 {
                     DisconnectionHandler dd = disconnected_delegate_;
                     if (dd != null) dd(this);
@@ -1596,7 +1596,7 @@ namespace Selnenia.Device.Connection
                     }
                     else
                     {
-                        bool all_eq = false;
+                        bool matched = false;
                         foreach (string credential in credentials)
                         {
                             MemoryStream ms = new MemoryStream();
@@ -1605,16 +1605,16 @@ namespace Selnenia.Device.Connection
                             writer.Write(Encoding.UTF8.GetBytes(credential));
                             writer.Flush();
                             byte[] computed = sha256.ComputeHash(ms.ToArray());
-                            bool all_eq2 = true;
+                            bool same_tag = true;
                             for (int i = 0; i < computed.Length; i++)
                             {
                                 if (computed[i] != auth_tag[i])
-                                { all_eq2 = false; break; }
+                                { same_tag = false; break; }
                             }
-                            if (all_eq2)
-                            { all_eq = true; break; }
+                            if (same_tag)
+                            { matched = true; break; }
                         }
-                        if (!all_eq)
+                        if (!matched)
                         {
                             auth_succeeded = false;
                         }
