@@ -126,14 +126,14 @@ namespace Selnenia.Device.Port
                     break;
 
                 // 将缓存中内容都输出
-                int _data_len = Math.Min(in_packet_len_ - in_packet_read_pos_, count);
+                int data_len = Math.Min(in_packet_len_ - in_packet_read_pos_, count);
 
                 // Only the payload after the tag is copied, because in_packet_read_pos_ starts at
                 // 4.
-                Array.Copy(in_buf_, in_packet_read_pos_, buffer, recv_len, _data_len);
-                recv_len += _data_len;
-                count -= _data_len;
-                in_packet_read_pos_ += _data_len;
+                Array.Copy(in_buf_, in_packet_read_pos_, buffer, recv_len, data_len);
+                recv_len += data_len;
+                count -= data_len;
+                in_packet_read_pos_ += data_len;
             }
 
             return recv_len - offset;
@@ -156,12 +156,12 @@ namespace Selnenia.Device.Port
                     Flush();
 
                 // Example: 40000 bytes go out as packets of 32768 and 7232 payload bytes.
-                int _data_len = Math.Min(out_buf_.Length - out_packet_len_, count);
-                Array.Copy(buffer, offset, out_buf_, out_packet_len_, _data_len);
+                int data_len = Math.Min(out_buf_.Length - out_packet_len_, count);
+                Array.Copy(buffer, offset, out_buf_, out_packet_len_, data_len);
 
-                offset += _data_len;
-                count -= _data_len;
-                out_packet_len_ += _data_len;
+                offset += data_len;
+                count -= data_len;
+                out_packet_len_ += data_len;
             }
 
             // Any remainder is always sent before returning, so data never waits in out_buf_
@@ -222,7 +222,7 @@ namespace Selnenia.Device.Port
                 throw new IOException();
 
             // 等着查收回音……
-            int tick_count = Environment.TickCount + 10000;
+            int deadline = Environment.TickCount + 10000;
             while (true)
             {
                 // 接收失败（含超时）即视为连接失败
@@ -235,10 +235,10 @@ namespace Selnenia.Device.Port
                     break;
 
                 // 总等待时间超过 10 秒则放弃
-                int elapsed = Environment.TickCount - tick_count;
-                // tick_count holds the deadline, so a positive difference means 10 s have passed;
+                int overdue = Environment.TickCount - deadline;
+                // A positive difference means 10 s have passed;
                 // the subtraction still works when TickCount wraps.
-                if (elapsed > 0)
+                if (overdue > 0)
                     throw new IOException();
             }
 
