@@ -30,8 +30,8 @@ namespace Selnenia.Device
                 bool is64;                
                 // A pointer size of 8 means a 64-bit process, which selects x64.
                 is64 = (IntPtr.Size == 8);
-                string curdir = typeof(DllPath).Assembly.Location;
-                string path = Path.Combine(Path.GetDirectoryName(curdir), (is64 ? "x64" : "x86"));
+                string assembly_path = typeof(DllPath).Assembly.Location;
+                string path = Path.Combine(Path.GetDirectoryName(assembly_path), (is64 ? "x64" : "x86"));
                 string envPath = Environment.GetEnvironmentVariable("PATH") ?? "";
                 // The folder goes last, so directories already on PATH are searched first; an
                 // empty PATH yields a leading separator.

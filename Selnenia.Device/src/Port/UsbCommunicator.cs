@@ -17,7 +17,7 @@ namespace Selnenia.Device.Port
         private static extern void usbcomm_close(IntPtr handle);
 
         [DllImport("Selnenia.Usb.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int usbcomm_transfer(IntPtr drive,
+        private static extern int usbcomm_transfer(IntPtr handle,
             [MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int offset,
             int numBytesToTransfer, bool isRead, int timeout);
 
