@@ -235,7 +235,7 @@ namespace Selnenia.Device.Connection
         }
         #endregion
 
-        byte[] receive_buffer_ = new Byte[256];
+        byte[] receive_buffer_ = new Byte[MaxPacketSize];
         object monitor_ = new object();
         Dictionary<IPAddress, int> found_devices_ = new Dictionary<IPAddress, int>();
 
