@@ -87,7 +87,7 @@ namespace Selnenia.Device.Connection
         DisconnectionHandler disconnected_delegate_;
         #endregion
 
-        #region barrel
+        #region properties
         public int check_alive_interval
         {
             get { return check_alive_interval_; }
