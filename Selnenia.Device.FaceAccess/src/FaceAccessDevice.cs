@@ -1405,7 +1405,7 @@ namespace Selnenia.Device.FaceAccess
 			MessageBuilder mb = new MessageBuilder();
 			mb.type = SetDeviceInfoRequest;
 			mb.writer.Write(DeviceInfo_WatchTamper);
-			mb.writer.Write(value ? (int)1 : (int)0);
+			mb.writer.Write(value ? 1 : 0);
 			
 			util_.communicate(transport_, mb, SetDeviceInfoResponse);
 		}
