@@ -17,10 +17,7 @@ using Selnenia.Device.Util;
 
 namespace Selnenia.Device.FaceAccess
 {
-	using RoomId = String;
-	using Time32 = DateTime;
 	using TransactionType = UInt32;
-	using UserId = Int64;
 	using Version = Int64;
 
 	#region Enum
