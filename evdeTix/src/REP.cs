@@ -46,7 +46,7 @@ namespace evdeTix
     public class TemplateResult : StatusResult
     {
         [DataMember(Name = "quality")]
-        public int Qualidate;
+        public int Qualidade;
         [DataMember(Name = "template")]
         public string Template;
     }
@@ -140,7 +140,7 @@ namespace evdeTix
                     return null;
                 }
                 TemplateResult temp = RestJSON.Send<TemplateResult>(URL + "template_extract.fcgi?session=" + this.Session + "&width=" + digital.Width + "&height=" + digital.Height, RestJSON.GetBytes(digital));
-                quality = temp.Qualidate;
+                quality = temp.Qualidade;
                 return temp.Template;
             }
             catch (Exception E)
