@@ -160,7 +160,7 @@ namespace alvoFen
                             if (bloqueio.IdModelo.Equals(Bloq.MODELO_CIDREP))
                             {
                                 PollingControlID polControlID = new PollingControlID();
-                                polControlID.Status = 1;
+                                polControlID.Status = Polling.STATUS_ATIVANDO;
                                 polControlID.MyBloq = bloqueio;
                                 polControlID.MyLog = new Log(bloqueio.IdBloq);
                                 polControlID.MyAFD = new AFD(bloqueio.IdBloq, Bloq.MODELO_CIDREP, bloqueio.IdEmpresa, bloqueio.EmpCNPJ, bloqueio.RepSerie);
@@ -171,7 +171,7 @@ namespace alvoFen
                             else if (Array.IndexOf(new int[] { Bloq.MODELO_MDREP, Bloq.MODELO_MD0705, Bloq.MODELO_MDEVO, Bloq.MODELO_MDECO, Bloq.MODELO_MD0706 }, bloqueio.IdModelo) >= 0)
                             {
                                 Controller.PollingMADIS polMADIS = new Controller.PollingMADIS();
-                                polMADIS.Status = 1;
+                                polMADIS.Status = Polling.STATUS_ATIVANDO;
                                 polMADIS.MyBloq = bloqueio;
                                 polMADIS.MyLog = new Log(bloqueio.IdBloq);
                                 polMADIS.MyAFD = new AFD(bloqueio.IdBloq, bloqueio.IdModelo, bloqueio.IdEmpresa, bloqueio.EmpCNPJ, bloqueio.RepSerie);
@@ -228,7 +228,7 @@ namespace alvoFen
                         emUso = false;
                         foreach (Polling polling in pollings)
                         {
-                            if (!polling.Status.Equals(0))
+                            if (!polling.Status.Equals(Polling.STATUS_DESATIVADO))
                             {
                                 emUso = true;
                                 break;
@@ -275,15 +275,15 @@ namespace alvoFen
                     bloq.EnviarEmailQueda = polling.AlertarQuedaComunicacao();
 
                     String b = "_";
-                    if (polling.Status == 3)
+                    if (polling.Status == Polling.STATUS_REATIVAR)
                     {
                         b = "E";
                     }
-                    else if (polling.Status == 9)
+                    else if (polling.Status == Polling.STATUS_DESATIVANDO)
                     {
                         b = "D";
                     }
-                    else if(polling.Status == 2)
+                    else if(polling.Status == Polling.STATUS_ATIVADO)
                     {
                         b = (polling.Ping ? "1" : "0");
                     }
@@ -305,7 +305,7 @@ namespace alvoFen
                     bloq.UltErro = "";
                     if (polling.UltTickErro > 0)
                     {
-                        if(Polling.DifMinutos(polling.UltTickErro) < 5 || polling.Status != 2)
+                        if(Polling.DifMinutos(polling.UltTickErro) < 5 || polling.Status != Polling.STATUS_ATIVADO)
                         {
                             bloq.UltErro = polling.UltErro;
                         }

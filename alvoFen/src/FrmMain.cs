@@ -219,12 +219,12 @@ namespace alvoFen
 						
 						grdDet.Rows.Clear();
 						string s = "Desativada"; 
-						if(bloq.Status == 1) s = "Ativando..."; 
-						else if(bloq.Status == 2) s = "Ativa"; 
-						else if(bloq.Status == 3) s = "Sem comunicação...";
-						else if(bloq.Status == 5) s = "Dados inválidos!";
-						else if(bloq.Status == 4) s = "Sem empregador!";
-						else if(bloq.Status == 9) s = "Desativando...";
+						if(bloq.Status == Polling.STATUS_ATIVANDO) s = "Ativando..."; 
+						else if(bloq.Status == Polling.STATUS_ATIVADO) s = "Ativa"; 
+						else if(bloq.Status == Polling.STATUS_REATIVAR) s = "Sem comunicação...";
+						else if(bloq.Status == Polling.STATUS_DADOSINVALIDOS) s = "Dados inválidos!";
+						else if(bloq.Status == Polling.STATUS_SEMEMPREGADOR) s = "Sem empregador!";
+						else if(bloq.Status == Polling.STATUS_DESATIVANDO) s = "Desativando...";
                         grdDet.Rows.Add(new object[] { "Comunicação", s });
 						ipBloqDet = bloq.Ip;
 						grdDet.Rows.Add(new object[] { "IP", ipBloqDet });
@@ -326,7 +326,7 @@ namespace alvoFen
 					ping += b.Ping;
 					// Status 1 or 3 marks a terminal still (re)connecting and turns the status bar
 					// to the info colour.
-					if((b.Status == 1)||(b.Status == 3)) temReativar = true;
+					if((b.Status == Polling.STATUS_ATIVANDO)||(b.Status == Polling.STATUS_REATIVAR)) temReativar = true;
 				}
 				
 				stripStatusCom.Text = ping;
@@ -395,11 +395,11 @@ namespace alvoFen
 
 		int ImgBloqStatus(BloqStatus bloq)
 		{	int img = bloq.TipoEquip * 4;
-			if(bloq.Status == 2) 
+			if(bloq.Status == Polling.STATUS_ATIVADO) 
 			{	img += 2;
 				if(bloq.RecenteRX) img++;
 			}
-			else if(bloq.Status != 1) img++;
+			else if(bloq.Status != Polling.STATUS_ATIVANDO) img++;
 			return img;
 		}
 		

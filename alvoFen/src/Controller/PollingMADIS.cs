@@ -79,7 +79,7 @@ namespace alvoFen.Controller
         {
             // The loop keeps running only while the shared communication status is 1 or 2; any
             // other value ends RunAsync and sends the clock offline.
-            return await Task.FromResult(Comunicacao.Status.Equals(2) || Comunicacao.Status.Equals(1));
+            return await Task.FromResult(Comunicacao.Status.Equals(Comunicacao.CONECTADO_OK) || Comunicacao.Status.Equals(Comunicacao.CONECTANDO));
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace alvoFen.Controller
             String passo;
             Int32 i;
             //====================================
-            status = 1;    //Inicializando         
+            status = st_Ativacao;    //Inicializando         
 
             // Defaults used when the model id is unknown or cannot be read: the clock is treated
             // as EVO and as an Inmetro device, so it needs the RSA key file.
@@ -208,7 +208,7 @@ namespace alvoFen.Controller
                     mdEsperaMin = System.Environment.TickCount;
                     try
                     {
-                        if (status.Equals(1) || status.Equals(3))
+                        if (status.Equals(st_Ativacao) || status.Equals(st_Derrubado))
                         {
                             passo = "Ativação";
                             // AguardarParaAtivar(5) holds back reactivation. Activation is
@@ -232,15 +232,15 @@ namespace alvoFen.Controller
                                     mdUltCapDigi = 0;
                                     mdPassoLista = 0;
                                 }
-                                else if (!status.Equals(5))
+                                else if (!status.Equals(st_DadosInvalido))
                                 {
                                     // Falls back to status 3, which routes the next pass back into
                                     // activation; status 5 (no RSA key) stays, so the clock stops.
-                                    status = 3; //Aguardando comunicação...
+                                    status = st_Derrubado; //Aguardando comunicação...
                                 }
                             }
                         }
-                        else if (!status.Equals(5))     //5=Verifique configuração
+                        else if (!status.Equals(st_DadosInvalido))     //5=Verifique configuração
                         {
                             passo = "Comandos";
                             switch (mdAcaoAtual)
@@ -307,7 +307,7 @@ namespace alvoFen.Controller
                 {
                     // Status 9 is written before leaving the loop so the final status write
                     // records that the worker is shutting down.
-                    status = 9; //Finalizando
+                    status = st_Desativando; //Finalizando
                 }
             }
             // The OFF message, Desativou and the final status write run in this order after the
@@ -435,7 +435,7 @@ namespace alvoFen.Controller
                             if (mdChavePublicaRSA == null || mdChavePublicaRSA.Equals("") || mdExponenteRSA == null || mdExponenteRSA.Equals(""))
                             {
                                 await ErroAsync("Chave RSA não encontrada!");
-                                status = 5; //Verifique configuração
+                                status = st_DadosInvalido; //Verifique configuração
                             }
                             else
                             {
@@ -594,7 +594,7 @@ namespace alvoFen.Controller
                 // trigger this.
                 if (UltTickRX > 0 && Polling.DifMinutos(UltTickRX) > 30)
                 {
-                    status = 3; //Aguardando comunicação...
+                    status = st_Derrubado; //Aguardando comunicação...
                 }
                 // The status record is written on every 5-minute pass, even when the clock could
                 // not be reached.
@@ -892,21 +892,21 @@ namespace alvoFen.Controller
 
                 if (!mdTemEmpregador)
                 {
-                    status = 4; //Sem empregador
+                    status = st_SemEmpregador; //Sem empregador
                 }
                 else if (!myBloq.EmpCNPJ.Equals(mdCNPJ))
                 {
                     await myLog.LogErroAsync("CNPJ " + mdCNPJ + " diferente de " + myBloq.EmpCNPJ);
-                    status = 5; //Verifique configuração
+                    status = st_DadosInvalido; //Verifique configuração
                 }
                 else if (!myBloq.RepSerie.Equals(mdNumeroREP))
                 {
                     await myLog.LogErroAsync("Série " + mdNumeroREP + " diferente de " + myBloq.RepSerie);
-                    status = 5; //Verifique configuração
+                    status = st_DadosInvalido; //Verifique configuração
                 }
-                else if (status.Equals(4) || status.Equals(3))
+                else if (status.Equals(st_SemEmpregador) || status.Equals(st_Derrubado))
                 {
-                    status = 2; //Comunicando
+                    status = st_Ativado; //Comunicando
                 }
             }
             return await Task.FromResult(rst);
@@ -966,7 +966,7 @@ namespace alvoFen.Controller
                 mdAcaoAtual = ACAO_INICIO;
                 mdUltPediuStatus = 0;
             }
-            else if (status.Equals(4))
+            else if (status.Equals(st_SemEmpregador))
             {
                 mdAcaoAtual = ACAO_VERCMD;
             }
@@ -993,11 +993,11 @@ namespace alvoFen.Controller
                     await myLog.LogInfoAsync("Comando: Status");
                     // Command 1 does not contact the clock. It reports the current worker status
                     // as the command result.
-                    if (status.Equals(5))
+                    if (status.Equals(st_DadosInvalido))
                     {
                         mdAuxErro = "Dados inválidos!";
                     }
-                    else if (status.Equals(3))
+                    else if (status.Equals(st_Derrubado))
                     {
                         mdAuxErro = "Sem comunicação...";
                     }
