@@ -243,9 +243,9 @@ namespace alvoFen
 						// Bobina values other than 1 to 3 add no row.
 						if(bloq.Bobina > 0)
 						{	switch(bloq.Bobina)
-							{	case 1: grdDet.Rows.Add(new object[] { "Bobina", "Ok" }); break;
-								case 2: grdDet.Rows.Add(new object[] { "Bobina", "Pouco papel" }); break;
-								case 3: grdDet.Rows.Add(new object[] { "Bobina", "Sem papel" }); break;
+							{	case Bloq.BOBINA_OK: grdDet.Rows.Add(new object[] { "Bobina", "Ok" }); break;
+								case Bloq.BOBINA_POUCOPAPEL: grdDet.Rows.Add(new object[] { "Bobina", "Pouco papel" }); break;
+								case Bloq.BOBINA_SEMPAPEL: grdDet.Rows.Add(new object[] { "Bobina", "Sem papel" }); break;
 							}
 						}
 						if((bloq.AcaoAtual != null)&&(bloq.AcaoAtual.Length > 0)) 

@@ -383,12 +383,12 @@ namespace alvoFen{
             // A low or empty paper roll overrides valor with 7 or 8 regardless of the connection
             // status. Paper Ok is kept for 480 minutes.
             if (this.myBloq.Bobina > 0) {
-                if (this.myBloq.Bobina == 1) {
+                if (this.myBloq.Bobina == Bloq.BOBINA_OK) {
                     await AtuInfoBloqAsync("Bobina", 3, 3, "Bobina Ok!", false, 1, 480);
-                } else if (this.myBloq.Bobina == 2) {
+                } else if (this.myBloq.Bobina == Bloq.BOBINA_POUCOPAPEL) {
                     await AtuInfoBloqAsync("Bobina", 2, 2, "Pouco papel!", false, 1, 0);
                     valor = 7; //ativo - com alerta
-                } else if (this.myBloq.Bobina == 3) {
+                } else if (this.myBloq.Bobina == Bloq.BOBINA_SEMPAPEL) {
                     await AtuInfoBloqAsync("Bobina", 1, 1, "Sem papel!", false, 1, 0);
                     valor = 8; //ativo - com alerta
                 }

@@ -563,16 +563,16 @@ namespace alvoFen.Controller
                                 {
                                     case BobbinStateType.INSTALLED:
                                     case BobbinStateType.INSTALLED_WITH_COUNTER:
-                                        mdBobina = 1;
+                                        mdBobina = Bloq.BOBINA_OK;
                                         break;
                                     case BobbinStateType.NOT_INSTALLED:
-                                        mdBobina = 3;
+                                        mdBobina = Bloq.BOBINA_SEMPAPEL;
                                         break;
                                     case BobbinStateType.FEW:
-                                        mdBobina = 2;
+                                        mdBobina = Bloq.BOBINA_POUCOPAPEL;
                                         break;
                                     default:
-                                        mdBobina = 0;
+                                        mdBobina = Bloq.BOBINA_SEMINFO;
                                         break;
                                 }
 
@@ -820,16 +820,16 @@ namespace alvoFen.Controller
                                 {
                                     case BobbinStateType.INSTALLED:
                                     case BobbinStateType.INSTALLED_WITH_COUNTER:
-                                        mdBobina = 1;
+                                        mdBobina = Bloq.BOBINA_OK;
                                         break;
                                     case BobbinStateType.NOT_INSTALLED:
-                                        mdBobina = 3;
+                                        mdBobina = Bloq.BOBINA_SEMPAPEL;
                                         break;
                                     case BobbinStateType.FEW:
-                                        mdBobina = 2;
+                                        mdBobina = Bloq.BOBINA_POUCOPAPEL;
                                         break;
                                     default:
-                                        mdBobina = 0;
+                                        mdBobina = Bloq.BOBINA_SEMINFO;
                                         break;
                                 }
                                 await RxCMDAsync();
