@@ -822,7 +822,7 @@ namespace alvoFen
                                 {
                                     Pessoa pessoa = new Pessoa();
                                     pessoa.IdPass = idPass;
-                                    pessoa.AcaoLista = 0;
+                                    pessoa.AcaoLista = Pessoa.SEM_ACAO;
                                     pessoa.Pis = pis;
                                     pessoa.Nome = nome;
                                     pessoa.Cracha = cracha;
@@ -1456,7 +1456,7 @@ namespace alvoFen
                                         pessoa.DelCrachaOk = true;
                                         pessoa.Barras = "";
                                         pessoa.Rfid = 0;
-                                        pessoa.AcaoLista = 0;
+                                        pessoa.AcaoLista = Pessoa.SEM_ACAO;
                                     }
                                 }
                             }
@@ -1806,7 +1806,7 @@ namespace alvoFen
             {
                 pessoa = new Pessoa();
                 pessoa.IdPass = idPass;
-                pessoa.AcaoLista = 0;
+                pessoa.AcaoLista = Pessoa.SEM_ACAO;
                 pessoa.Pis = Util.FmtZeros(tb.GetStr("doc_pis").ToString(), 12);
                 pessoa.Nome = tb.GetStr("nome");
                 pessoa.Cracha = tb.GetLong("cracha");
@@ -1876,7 +1876,7 @@ namespace alvoFen
                                 }
                                 else
                                 {
-                                    pessoa.AcaoLista = 0;
+                                    pessoa.AcaoLista = Pessoa.SEM_ACAO;
                                     await this.RxCMDAsync();
                                 }
                             }
@@ -1983,7 +1983,7 @@ namespace alvoFen
                 {
                     Pessoa pessoa = new Pessoa();
                     pessoa.IdPass = tb.Get64Int("id_pass"); 
-                    pessoa.AcaoLista = 1;
+                    pessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                     pessoa.Pis = Util.FmtZeros(tb.GetStr("doc_pis").ToString(), 12);
                     pessoa.Nome = tb.GetStr("nome");
                     pessoa.Cracha = tb.GetLong("cracha");
@@ -2053,7 +2053,7 @@ namespace alvoFen
                                 }
                                 if (this.DeveAlterarDadosPessoa(pessoa, rPessoa))
                                 {
-                                    rPessoa.AcaoLista = 1;
+                                    rPessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                                     if (pessoa.Cracha > 0)
                                     {
                                         rPessoa.Cracha = pessoa.Cracha;
@@ -2109,7 +2109,7 @@ namespace alvoFen
                                 {
                                     break;
                                 }
-                                if (pessoa.AcaoLista == 1)
+                                if (pessoa.AcaoLista == Pessoa.ACAO_ENVIAR)
                                 {
                                     if(await this.RepCID_EnviarPISAsync(cidRep,
                                         pessoa.IdPass,
@@ -2124,7 +2124,7 @@ namespace alvoFen
                                         false,
                                         conn))
                                     {
-                                        pessoa.AcaoLista = 0;
+                                        pessoa.AcaoLista = Pessoa.SEM_ACAO;
                                     }
                                 }
                                 txPassoAtu++;
@@ -2551,9 +2551,9 @@ namespace alvoFen
                     // AcaoLista states used by the list cycle. 0 means not yet compared. 3 means
                     // compared and equal. 1 means to be written to the device. 2 means to be
                     // removed from the device.
-                    if (pessoa.AcaoLista == 0)
+                    if (pessoa.AcaoLista == Pessoa.SEM_ACAO)
                     {
-                        pessoa.AcaoLista = 3;
+                        pessoa.AcaoLista = Pessoa.VERIFICADO;
                         try
                         {
                             String sql = await this.SelectFuncionarioHabilitadoAsync(conn, pessoa.IdPass, pessoa.Pis);
@@ -2572,7 +2572,7 @@ namespace alvoFen
                             {
                                 // A device user who is not enabled in the database is marked for
                                 // removal.
-                                pessoa.AcaoLista = 2;
+                                pessoa.AcaoLista = Pessoa.ACAO_EXCLUIR;
                             }
                             else
                             {
@@ -2600,7 +2600,7 @@ namespace alvoFen
                                 }
                                 if (this.DeveAlterarDadosPessoa(bcoPessoa, pessoa))
                                 {
-                                    pessoa.AcaoLista = 1;
+                                    pessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                                     pessoa.Barras = bcoPessoa.Barras;
                                     pessoa.Rfid = bcoPessoa.Rfid;
                                     pessoa.Templates.Clear();
@@ -2677,14 +2677,14 @@ namespace alvoFen
                             }
                             if (repPessoa == null)
                             {
-                                bcoPessoa.AcaoLista = 1;
+                                bcoPessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                                 this.cidPessoas.Add(bcoPessoa);
                             }
                             else
                             {
                                 // People already marked for sending are left alone; their data was
                                 // just taken from the database.
-                                if (repPessoa.AcaoLista != 1)
+                                if (repPessoa.AcaoLista != Pessoa.ACAO_ENVIAR)
                                 {
                                     if (Banco.IniManterBioREP)
                                     {
@@ -2702,7 +2702,7 @@ namespace alvoFen
                                     }
                                     if (this.DeveAlterarDadosPessoa(bcoPessoa, repPessoa))
                                     {
-                                        repPessoa.AcaoLista = 1;
+                                        repPessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                                         repPessoa.Barras = bcoPessoa.Barras;
                                         repPessoa.Rfid = bcoPessoa.Rfid;
                                         repPessoa.Templates.Clear();
@@ -2773,7 +2773,7 @@ namespace alvoFen
                                     if ((pis != null) && (pis.Length >= 10))
                                     {
                                         Pessoa pessoa = new Pessoa();
-                                        pessoa.AcaoLista = 2;
+                                        pessoa.AcaoLista = Pessoa.ACAO_EXCLUIR;
                                         pessoa.IdPass = idPass;
                                         pessoa.Pis = pis;
                                         pessoa.Nome = nome;
@@ -2783,7 +2783,7 @@ namespace alvoFen
                                 }
                                 else
                                 {
-                                    repPessoa.AcaoLista = 2;
+                                    repPessoa.AcaoLista = Pessoa.ACAO_EXCLUIR;
                                 }
                                 repPessoa = null;
                             }
@@ -2896,7 +2896,7 @@ namespace alvoFen
                     {
                         break;
                     }
-                    if ((pessoa.AcaoLista == 1)||(pessoa.AcaoLista == 2))
+                    if ((pessoa.AcaoLista == Pessoa.ACAO_ENVIAR)||(pessoa.AcaoLista == Pessoa.ACAO_EXCLUIR))
                     {
                         temPendente = true;
                         break;
@@ -2930,8 +2930,8 @@ namespace alvoFen
                                 // The action is cleared before sending. A failed send is not
                                 // retried until the person is compared again in a later cycle.
                                 int acaoLSTA = pessoa.AcaoLista;
-                                pessoa.AcaoLista = 0;
-                                if (acaoLSTA == 1)
+                                pessoa.AcaoLista = Pessoa.SEM_ACAO;
+                                if (acaoLSTA == Pessoa.ACAO_ENVIAR)
                                 {
                                     
                                     await this.RepCID_EnviarPISAsync(cidRep,
@@ -2948,7 +2948,7 @@ namespace alvoFen
                                         conn);
                                     contaTotal++;
                                 }
-                                else if (acaoLSTA == 2)
+                                else if (acaoLSTA == Pessoa.ACAO_EXCLUIR)
                                 {
                                     await RepCID_DelPISAsync(cidRep, pessoa.Pis, pessoa.IdPass, conn);
                                     contaTotal++;

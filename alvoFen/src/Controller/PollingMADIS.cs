@@ -1340,7 +1340,7 @@ namespace alvoFen.Controller
 
                                     Pessoa pessoa = new Pessoa();
                                     pessoa.IdPass = 0;
-                                    pessoa.AcaoLista = 0;
+                                    pessoa.AcaoLista = Pessoa.SEM_ACAO;
                                     pessoa.Pis = Util.FmtZeros(pis, 12);
                                     pessoa.Nome = nome;
                                     pessoa.Cracha = crac;
@@ -1492,7 +1492,7 @@ namespace alvoFen.Controller
             {
                 ret = new Pessoa();
                 ret.IdPass = idPass;
-                ret.AcaoLista = 0;                
+                ret.AcaoLista = Pessoa.SEM_ACAO;                
                 ret.Pis = Util.FmtZeros(tb.GetStr("doc_pis").ToString(), 12);                
                 ret.Nome = tb.GetStr("nome");
                 ret.Cracha = tb.GetLong("cracha");
@@ -1712,7 +1712,7 @@ namespace alvoFen.Controller
                             }
                             else
                             {
-                                pessoa.AcaoLista = 0;
+                                pessoa.AcaoLista = Pessoa.SEM_ACAO;
                                 await RxCMDAsync();
                             }
                         }
@@ -1758,7 +1758,7 @@ namespace alvoFen.Controller
                 {
                     Pessoa pessoa = new Pessoa();
                     pessoa.IdPass = tb.Get64Int("id_pass");
-                    pessoa.AcaoLista = 1;                    
+                    pessoa.AcaoLista = Pessoa.ACAO_ENVIAR;                    
                     pessoa.Pis = Util.FmtZeros(tb.GetStr("doc_pis").ToString(), 12);                                        
                     pessoa.Nome = tb.GetStr("nome");
                     pessoa.Cracha = tb.GetLong("cracha");
@@ -1814,7 +1814,7 @@ namespace alvoFen.Controller
                             }
                             else
                             {
-                                repPessoa.AcaoLista = 1;
+                                repPessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                                 if (pessoa.Cracha > 0)
                                 {
                                     repPessoa.Cracha = pessoa.Cracha;
@@ -1868,11 +1868,11 @@ namespace alvoFen.Controller
                                 {
                                     break;
                                 }
-                                if (p.AcaoLista == 1)
+                                if (p.AcaoLista == Pessoa.ACAO_ENVIAR)
                                 {
                                     if (!await RepMD_EnviarPISAsync(mdRep, p.IdPass, p.Pis, p.Nome, p.Cracha, p.Senha.ToString(), p.Privilegios, p.Templates, conn))
                                     {
-                                        p.AcaoLista = 0;
+                                        p.AcaoLista = Pessoa.SEM_ACAO;
                                     }
                                 }
                                 txPassoAtu++;
@@ -2215,7 +2215,7 @@ namespace alvoFen.Controller
 
                                     Pessoa pessoa = new Pessoa();
                                     pessoa.IdPass = 0;
-                                    pessoa.AcaoLista = 0;
+                                    pessoa.AcaoLista = Pessoa.SEM_ACAO;
                                     pessoa.Pis = pis;
                                     pessoa.Nome = nome;
                                     pessoa.Cracha = crac;
@@ -2771,12 +2771,12 @@ namespace alvoFen.Controller
                             }
                             if (repPessoa == null)
                             {
-                                bcoPessoa.AcaoLista = 1;
+                                bcoPessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                                 mdPessoas.Add(bcoPessoa);
                             }
-                            else if (repPessoa.AcaoLista != 1)
+                            else if (repPessoa.AcaoLista != Pessoa.ACAO_ENVIAR)
                             {
-                                repPessoa.AcaoLista = 1;
+                                repPessoa.AcaoLista = Pessoa.ACAO_ENVIAR;
                                 repPessoa.Nome = bcoPessoa.Nome;
                                 repPessoa.Cracha = bcoPessoa.Cracha;
                                 repPessoa.Senha = bcoPessoa.Senha;
@@ -2856,7 +2856,7 @@ namespace alvoFen.Controller
                                     if ((pis != null) && pis.Length >= 10)
                                     {
                                         Pessoa pessoa = new Pessoa();
-                                        pessoa.AcaoLista = 2;
+                                        pessoa.AcaoLista = Pessoa.ACAO_EXCLUIR;
                                         pessoa.IdPass = idPass;
                                         pessoa.Pis = pis;
                                         pessoa.Nome = nome;
@@ -2866,7 +2866,7 @@ namespace alvoFen.Controller
                                 }
                                 else
                                 {
-                                    repPessoa.AcaoLista = 2;
+                                    repPessoa.AcaoLista = Pessoa.ACAO_EXCLUIR;
                                 }
                             }
                             conta++;
@@ -2983,7 +2983,7 @@ namespace alvoFen.Controller
                     {
                         break;
                     }
-                    if (pessoa.AcaoLista == 1 || pessoa.AcaoLista == 2)
+                    if (pessoa.AcaoLista == Pessoa.ACAO_ENVIAR || pessoa.AcaoLista == Pessoa.ACAO_EXCLUIR)
                     {
                         temPendente = true;
                         break;
@@ -3022,13 +3022,13 @@ namespace alvoFen.Controller
                                 // Cleared before sending, so a failed send or delete is not
                                 // retried from this list. It comes back only through the tbIncDigi
                                 // and tbEnvDigi checks.
-                                pessoa.AcaoLista = 0;
-                                if (acaoLSTA == 1) //Inclui/Atualiza
+                                pessoa.AcaoLista = Pessoa.SEM_ACAO;
+                                if (acaoLSTA == Pessoa.ACAO_ENVIAR) //Inclui/Atualiza
                                 {
                                     await RepMD_EnviarPISAsync(mdRep, pessoa.IdPass, pessoa.Pis, pessoa.Nome, pessoa.Cracha, pessoa.Senha.ToString(), pessoa.Privilegios, pessoa.Templates, conn);
                                     contaTotal++;
                                 }
-                                else if (acaoLSTA == 2) //Deleta
+                                else if (acaoLSTA == Pessoa.ACAO_EXCLUIR) //Deleta
                                 {
                                     await RepMD_DelPISAsync(mdRep, pessoa.Pis, pessoa.IdPass, conn);
                                     contaTotal++;
