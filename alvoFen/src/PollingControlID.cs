@@ -2929,9 +2929,9 @@ namespace alvoFen
                                 }
                                 // The action is cleared before sending. A failed send is not
                                 // retried until the person is compared again in a later cycle.
-                                int acaoLSTA = pessoa.AcaoLista;
+                                int acaoLista = pessoa.AcaoLista;
                                 pessoa.AcaoLista = Pessoa.SEM_ACAO;
-                                if (acaoLSTA == Pessoa.ACAO_ENVIAR)
+                                if (acaoLista == Pessoa.ACAO_ENVIAR)
                                 {
                                     
                                     await this.RepCID_EnviarPISAsync(cidRep,
@@ -2948,7 +2948,7 @@ namespace alvoFen
                                         conn);
                                     contaTotal++;
                                 }
-                                else if (acaoLSTA == Pessoa.ACAO_EXCLUIR)
+                                else if (acaoLista == Pessoa.ACAO_EXCLUIR)
                                 {
                                     await RepCID_DelPISAsync(cidRep, pessoa.Pis, pessoa.IdPass, conn);
                                     contaTotal++;

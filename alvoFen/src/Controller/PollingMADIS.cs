@@ -3018,17 +3018,17 @@ namespace alvoFen.Controller
                                     break;
                                 }
 
-                                Int32 acaoLSTA = pessoa.AcaoLista;
+                                Int32 acaoLista = pessoa.AcaoLista;
                                 // Cleared before sending, so a failed send or delete is not
                                 // retried from this list. It comes back only through the tbIncDigi
                                 // and tbEnvDigi checks.
                                 pessoa.AcaoLista = Pessoa.SEM_ACAO;
-                                if (acaoLSTA == Pessoa.ACAO_ENVIAR) //Inclui/Atualiza
+                                if (acaoLista == Pessoa.ACAO_ENVIAR) //Inclui/Atualiza
                                 {
                                     await RepMD_EnviarPISAsync(mdRep, pessoa.IdPass, pessoa.Pis, pessoa.Nome, pessoa.Cracha, pessoa.Senha.ToString(), pessoa.Privilegios, pessoa.Templates, conn);
                                     contaTotal++;
                                 }
-                                else if (acaoLSTA == Pessoa.ACAO_EXCLUIR) //Deleta
+                                else if (acaoLista == Pessoa.ACAO_EXCLUIR) //Deleta
                                 {
                                     await RepMD_DelPISAsync(mdRep, pessoa.Pis, pessoa.IdPass, conn);
                                     contaTotal++;
