@@ -116,11 +116,11 @@ namespace alvoFen {
         public async Task<Boolean> ReposicionarPonteiroAsync(String strData) {
             try {
                 //Pegar NSR
-                String dt = await Banco.SQLGetStrAsync("SELECT max(r301) as NSR FROM tbAFDR3 WHERE rep ='" + this.repSerie + "' AND marc < '" + Util.ToDateTime(strData, "dd/MM/yyyy").ToString("yyyy-MM-dd") + "'");
-                if (dt == null || dt.Length == 0) {
-                    dt = "000000000";
+                String nsr = await Banco.SQLGetStrAsync("SELECT max(r301) as NSR FROM tbAFDR3 WHERE rep ='" + this.repSerie + "' AND marc < '" + Util.ToDateTime(strData, "dd/MM/yyyy").ToString("yyyy-MM-dd") + "'");
+                if (nsr == null || nsr.Length == 0) {
+                    nsr = "000000000";
                 }
-                this.RepBcoNsr = dt;
+                this.RepBcoNsr = nsr;
 
                 //Atualizar NSR
                 await Banco.SQLExecuteAsync("UPDATE tbBloq SET ult_nsr='" + RepBcoNsr.ToString().Replace("'", "''") + "' WHERE id_bloq = " + this.repIdBloq);
@@ -352,10 +352,10 @@ namespace alvoFen {
             // sum appends bucket 0 through 15 left to right, and an even sum prepends them, which
             // reverses the order.
             peso = soma[0] + soma[1] + soma[2] + soma[3] + soma[4] + soma[5] + soma[6] + soma[7] + soma[8] + soma[9];
-            bool oPar = (peso % 2 != 0);
+            bool impar = (peso % 2 != 0);
             texto = "";
             for (int i = 0; i < 16; i++) {
-                if (oPar) {
+                if (impar) {
                     texto = texto + soma[i].ToString().Trim();
                 } else {
                     texto = soma[i].ToString().Trim() + texto;
@@ -391,9 +391,9 @@ namespace alvoFen {
                 this.contaMCAFD++;
                 passo = 2;
                 r301 = Util.FmtZeros(NSR, 9);
-                string x = "3";
-                string y = dtMarc.ToString("ddMMyyyy");
-                string c = dtMarc.ToString("HHmm");
+                string r302 = AFD_R3;
+                string r303 = dtMarc.ToString("ddMMyyyy");
+                string r304 = dtMarc.ToString("HHmm");
                 string r305 = Util.FmtZeros(PIS, 12);
                 passo = 3;
                 string cksum;
@@ -411,11 +411,11 @@ namespace alvoFen {
                 cksum = cksum + dtMarc.ToString("yyyyMMddHHmmss");
                 nValue = long.Parse(r301);
                 cksum = cksum + nValue.ToString().Trim();
-                nValue = long.Parse(x);
+                nValue = long.Parse(r302);
                 cksum = cksum + nValue.ToString().Trim();
-                nValue = long.Parse(y);
+                nValue = long.Parse(r303);
                 cksum = cksum + nValue.ToString().Trim();
-                nValue = long.Parse(c);
+                nValue = long.Parse(r304);
                 cksum = cksum + nValue.ToString().Trim();
                 nValue = long.Parse(r305);
                 cksum = cksum + nValue.ToString().Trim();
@@ -446,8 +446,8 @@ namespace alvoFen {
                 sql = sql + ", " + this.idAFD;
                 // Model 24 is sent to INSERE_MOVPTO as model 7. Every other model id is passed
                 // through unchanged.
-                if (this.repIdModelo.Equals(24)) {
-                    sql = sql + ", 7";
+                if (this.repIdModelo.Equals(Bloq.MODELO_MD0705)) {
+                    sql = sql + ", " + Bloq.MODELO_MDREP;
                 } else {
                     sql = sql + ", " + this.repIdModelo;
                 }
@@ -457,9 +457,9 @@ namespace alvoFen {
                 sql = sql + ", '" + dtMarc.ToString("MM/dd/yyyy HH:mm:ss") + "'";
                 sql = sql + ", '" + dtData.ToString("MM/dd/yyyy HH:mm:ss") + "'";
                 sql = sql + ", '" + r301 + "'";
-                sql = sql + ", '" + x + "'";
-                sql = sql + ", '" + y + "'";
-                sql = sql + ", '" + c + "'";
+                sql = sql + ", '" + r302 + "'";
+                sql = sql + ", '" + r303 + "'";
+                sql = sql + ", '" + r304 + "'";
                 sql = sql + ", '" + r305 + "'";
                 sql = sql + ", '" + cksum + "'";
                 // A failed call is retried once after 3 seconds. If the retry also fails, the
@@ -554,8 +554,8 @@ namespace alvoFen {
                 // without marking this punch as failed.
                 await SetUltNSRAsync(conn, r301);
             }
-            catch (Exception afd) {
-                er = afd;
+            catch (Exception ex) {
+                er = ex;
             }
             if (er != null) {
                 result = false;
