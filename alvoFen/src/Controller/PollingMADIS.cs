@@ -252,11 +252,9 @@ namespace alvoFen.Controller
                                     await ComandoPendenteAsync();
                                     break;
                                 case ACAO_CAPMARCACAO:
-                                    // Punch capture runs at most once every 30 minutes. The limit
-                                    // comes from MODELO_ECO, whose value is 30, not from a
-                                    // separate interval constant. A command 80 can still force a
-                                    // capture at any time.
-                                    if (mdUltCapMc == 0 || Polling.DifMinutos(mdUltCapMc) > PollingMADIS.MODELO_ECO)
+                                    // Punch capture runs at most once every 30 minutes. A command
+                                    // 80 can still force a capture at any time.
+                                    if (mdUltCapMc == 0 || Polling.DifMinutos(mdUltCapMc) > 30)
                                     {
                                         await RepMD_CapturarMarcacoesAsync();
                                     }
