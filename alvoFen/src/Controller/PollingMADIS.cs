@@ -2689,15 +2689,15 @@ namespace alvoFen.Controller
                             }
                             // Two times per punch: the day at midnight and the full date with
                             // time.
-                            DateTime dtMarcac = AFD.AfdDataHora(s_Dia, "0000");
-                            DateTime dtTraslad = AFD.AfdDataHora(s_Dia, s_Hora);
+                            DateTime dtData = AFD.AfdDataHora(s_Dia, "0000");
+                            DateTime dtMarc = AFD.AfdDataHora(s_Dia, s_Hora);
 
-                            if (tpReg.Equals("3"))      //BIOmétrica
+                            if (tpReg.Equals(AFD.AFD_R3))      //BIOmétrica
                             {
                                 // PIS starts at 22, after the 9+1+12 header, and is 12 characters
                                 // long.
                                 String s_Pis = reg.Substring(22, 12);
-                                if (!await myAFD.SetAFDR3Async(conn, myLog, dtMarcac, dtTraslad, s_NSR, s_Pis))
+                                if (!await myAFD.SetAFDR3Async(conn, myLog, dtData, dtMarc, s_NSR, s_Pis))
                                 {
                                     mdAuxErro = "Falha ao capturar!";
                                     rst = false;
