@@ -2611,18 +2611,16 @@ namespace alvoFen.Controller
                                         {
                                             MRPRecord_RegistrationMarkingPoint mrp = (MRPRecord_RegistrationMarkingPoint)mrpRec;
                                             String NSR = mrp.NSR;
-                                            DateTime dtStr = mrp.DateTimeMarkingPoint;
+                                            DateTime dtMarc = mrp.DateTimeMarkingPoint;
                                             String Pis = mrp.Pis;
-                                            String bkDtSaida = dtStr.ToString("ddMMyyyyHHmm");
-                                            codMc = "3";
+                                            String s_Dia = dtMarc.ToString("ddMMyyyyHHmm");
+                                            codMc = AFD.AFD_R3;
                                             String s_NSR = Util.FmtZeros(NSR, 9);
-                                            String s_Dia = bkDtSaida;
-                                            String s_Pis = Pis;
 
                                             // Line layout: NSR in 9 characters, type 1, date and
                                             // time ddMMyyyyHHmm in 12, then the PIS. For example
                                             // "000000124" + "3" + "150320240815" + PIS.
-                                            mdAFD.Add(s_NSR + codMc + s_Dia + s_Pis);
+                                            mdAFD.Add(s_NSR + codMc + s_Dia + Pis);
                                         }
                                     }
                                 }
