@@ -614,7 +614,7 @@ namespace alvoFen.Controller
                 if (ex.GetType().Equals(typeof(InvalidMessageException)))
                 {
                     InvalidMessageException imex = (InvalidMessageException)ex;
-                    errTit = RepMD_ConverteEnumErroPrintPoint((ex as InvalidMessageException).InvalidMessageType);
+                    errTit = RepMD_ConverteEnumErroPrintPoint(imex.InvalidMessageType);
                     // Field and parameter are added only when the device reported one of them, so
                     // plain errors stay short.
                     if (imex.FieldNumber > 0 || imex.ParameterNumber > 0)
