@@ -39,8 +39,7 @@ namespace alvoFen
             BloqCMD retorno = null;
             // Age is judged with GETDATE on the server, so the two-minute cutoff does not depend
             // on this machine's clock.
-            MyDataTable tbRet = await Banco.SQLSelectAsync("SELECT id_bloq, comando, data, status, param1, param2, codret, msgret, (CASE WHEN data < DATEADD(S, -120, GETDATE()) THEN 1 ELSE 0 END) AS vencido FROM tbCMDBloq WHERE id_bloq=" + idBloq, false);
-            using (MyDataTable tbCmdBloq = tbRet)
+            using (MyDataTable tbCmdBloq = await Banco.SQLSelectAsync("SELECT id_bloq, comando, data, status, param1, param2, codret, msgret, (CASE WHEN data < DATEADD(S, -120, GETDATE()) THEN 1 ELSE 0 END) AS vencido FROM tbCMDBloq WHERE id_bloq=" + idBloq, false))
             {
                 if (tbCmdBloq != null)
                 {

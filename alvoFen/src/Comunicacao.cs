@@ -71,8 +71,7 @@ namespace alvoFen
                             " FROM tbBloq r INNER JOIN tbEmpresas e ON r.id_empresa=e.id_empresa WHERE r.id_bloq IN (" + bloqueios + ") AND isnull(r.st_bloq,0)<>1 AND r.id_modelo IN (" + Bloq.MODELO_MDREP + "," + Bloq.MODELO_CIDREP + "," + Bloq.MODELO_MD0705 + "," + Bloq.MODELO_MDEVO + "," + Bloq.MODELO_MDECO + "," + Bloq.MODELO_MD0706 + ") ORDER BY id_bloq";
                     }
 
-                    MyDataTable tbBloqs = await Banco.SQLSelectAsync(cmd);
-                    using (MyDataTable tb = tbBloqs)
+                    using (MyDataTable tb = await Banco.SQLSelectAsync(cmd))
                     {
                         while (tb.Read())
                         {

@@ -453,8 +453,7 @@ namespace alvoFen
 				try
 				{	mnuAtivar.Enabled = false;
 					mnuDesativar.Enabled = true;
-					bool b = await Comunicacao.AtivarComunicacaoAsync();
-					if(b)
+					if(await Comunicacao.AtivarComunicacaoAsync())
 					{	InfoStatusBar("Comunicação ativada", 1);
 						await myLog.LogInfoAsync("Comunicação ativada");
 						mnuAtivar.Enabled = false;

@@ -2506,8 +2506,7 @@ namespace alvoFen
                 case CMD_REPOSICIONARAFD:
                     {
                         await myLog.LogInfoAsync("Comando: Reposicionar ponteiro desde: " + bloqCMD.Param2);
-                        bool b = await myAFD.ReposicionarPonteiroAsync(bloqCMD.Param2);
-                        if (!b)
+                        if (!await myAFD.ReposicionarPonteiroAsync(bloqCMD.Param2))
                         {
                             this.cidAuxErro = "Falha ao reposicionar ponteiro";
                         }

@@ -64,10 +64,9 @@ namespace alvoFen
                     string lin = dt.ToString("HH:mm:ss.fff") + "; " + msg;
                     try
                     {
-                        string linha = lin;
                         using (StreamWriter sw = File.AppendText(this.caminhoLog + "log" + sData + "_" + this.sIdBloq + ".log"))
                         {
-                            sw.WriteLine(linha);
+                            sw.WriteLine(lin);
                         }
                     }
                     catch (Exception ex)
@@ -95,9 +94,8 @@ namespace alvoFen
                 string sData = DateTime.Now.ToString("yyyyMMdd");
                 try
                 {
-                    string linha = afd;
                     using (StreamWriter sw = File.AppendText(this.caminhoMovim + "movim" + sData + "_" + this.sIdBloq + ".txt")) {
-                        sw.WriteLine(linha);
+                        sw.WriteLine(afd);
                     }
                 }
                 catch (Exception ex)

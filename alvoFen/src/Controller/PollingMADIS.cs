@@ -1071,8 +1071,7 @@ namespace alvoFen.Controller
                     await myLog.LogInfoAsync("Comando: Reposicionar ponteiro desde: " + bloqCMD.Param2);
                     // Command 89 moves the stored NSR pointer back so that the next capture reads
                     // punches again from Param2.
-                    Boolean rstRP = await myAFD.ReposicionarPonteiroAsync(bloqCMD.Param2);
-                    if (!rstRP)
+                    if (!await myAFD.ReposicionarPonteiroAsync(bloqCMD.Param2))
                     {
                         mdAuxErro = "Falha ao reposicionar ponteiro";
                     }
