@@ -110,7 +110,7 @@ namespace alvoFen
                     // Any numeric Program other than 2 selects the iDX model. A missing or
                     // non-numeric value keeps iDAccess.
                     int program = int.Parse(myBloq.Program);
-                    if (!(program == 2))
+                    if (program != MODELO_IDACCESS)
                         this.modeloFabrica = MODELO_IDX;
                 }
             }
@@ -136,7 +136,7 @@ namespace alvoFen
                 int porta = myBloq.Porta;
                 // iDAccess addresses carry the port only when it differs from 1818. For example,
                 // port 2000 gives "host:2000".
-                if (!(porta == 1818))
+                if (porta != 1818)
                     this.ipTratado = (this.ipTratado + ":" + myBloq.Porta).Trim();
             }
 
@@ -1348,7 +1348,7 @@ namespace alvoFen
                 if (templates != null)
                 {
                     Boolean bDelTemplatesOk;
-                    if (!(this.modeloFabrica == MODELO_IDACCESS))
+                    if (this.modeloFabrica != MODELO_IDACCESS)
                     {
                         // On the non-iDAccess model, templates are written separately. Old ones
                         // are erased first, and nothing is written if the erase fails.
