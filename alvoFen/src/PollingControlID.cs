@@ -3219,11 +3219,11 @@ namespace alvoFen
                                 // Type-3 records carry a 12-character field at offset 22. A
                                 // shorter record throws here, and the outer catch ends the whole
                                 // capture with a failure message.
-                                String texto = dados.Substring(22, 12);
+                                String pis = dados.Substring(22, 12);
 
                                 // The first record the database refuses stops the loop. Records
                                 // after it are left for a later capture.
-                                if (!await myAFD.SetAFDR3Async(conn, myLog, dtData, dtMarc, NSR, texto))
+                                if (!await myAFD.SetAFDR3Async(conn, myLog, dtData, dtMarc, NSR, pis))
                                 {
                                     this.cidAuxErro = "Falha ao capturar!";
                                     rst = false;
