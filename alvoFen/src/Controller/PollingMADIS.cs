@@ -1419,8 +1419,8 @@ namespace alvoFen.Controller
             MyDataTable tbDigitais = await myConn.SQLSelectAsync(sqlDig);
             if (tbDigitais != null)
             {
-                String b0 = "";
-                String b1 = "";
+                String templ0 = "";
+                String templ1 = "";
                 while (tbDigitais.Read())
                 {
                     String dig = tbDigitais.GetStr("digital");
@@ -1448,27 +1448,27 @@ namespace alvoFen.Controller
                         {
                             ordem = 9;
                         }
-                        // The first matching row goes to b0 and every later row overwrites b1.
-                        // With more than two rows, the last one wins the second slot.
-                        if (b0.Length == 0)
+                        // The first matching row goes to templ0 and every later row overwrites
+                        // templ1. With more than two rows, the last one wins the second slot.
+                        if (templ0.Length == 0)
                         {
-                            b0 = ordem.ToString().Trim();
-                            b0 += dig.Substring(7);
+                            templ0 = ordem.ToString().Trim();
+                            templ0 += dig.Substring(7);
                         }
                         else
                         {
-                            b1 = ordem.ToString().Trim();
-                            b1 += dig.Substring(7);
+                            templ1 = ordem.ToString().Trim();
+                            templ1 += dig.Substring(7);
                         }
                     }
                 }
-                if (b0.Length > 0)
+                if (templ0.Length > 0)
                 {
-                    pessoa.Templates.Add(b0);
+                    pessoa.Templates.Add(templ0);
                 }
-                if (b1.Length > 0)
+                if (templ1.Length > 0)
                 {
-                    pessoa.Templates.Add(b1);
+                    pessoa.Templates.Add(templ1);
                 }
             }
             pessoa.NumDigitais = pessoa.Templates.Count;
