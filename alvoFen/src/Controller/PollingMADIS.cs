@@ -2228,7 +2228,7 @@ namespace alvoFen.Controller
 
                                     Int32 digT0 = (Int16)fingerPrint.FingerprintTypeOne;
                                     Int32 digT1 = (Int16)fingerPrint.FingerprintTypeTwo;
-                                    String dt = fingerPrint.FingerPrint;
+                                    String dados = fingerPrint.FingerPrint;
 
                                     String templ0 = "";
                                     String templ1 = "";
@@ -2245,7 +2245,7 @@ namespace alvoFen.Controller
                                         digT1 = 9;
                                     }
 
-                                    if (dt.Length > 10)
+                                    if (dados.Length > 10)
                                     {
                                         if (myBloq.IdModbio == 12)
                                         {
@@ -2254,19 +2254,19 @@ namespace alvoFen.Controller
                                             // count. It is doubled to get hex characters. For
                                             // example "0110" gives 256 + 16 = 272 bytes, so 544
                                             // characters.
-                                            tam0 = ((dt[0] - 48) * 512) + ((dt[1] - 48) * 256);
-                                            tam0 = tam0 + ((dt[2] - 48) * 16) + (dt[3] - 48);
+                                            tam0 = ((dados[0] - 48) * 512) + ((dados[1] - 48) * 256);
+                                            tam0 = tam0 + ((dados[2] - 48) * 16) + (dados[3] - 48);
                                             tam0 = tam0 * 2;
                                             if (tam0 > 0)
                                             {
-                                                templ0 = digT0 + dt.Substring(4, tam0).Trim();
-                                                dt = dt.Substring(4 + tam0);
-                                                tam1 = ((dt[0] - 48) * 512) + ((dt[1] - 48) * 256);
-                                                tam1 = tam1 + ((dt[2] - 48) * 16) + (dt[3] - 48);
+                                                templ0 = digT0 + dados.Substring(4, tam0).Trim();
+                                                dados = dados.Substring(4 + tam0);
+                                                tam1 = ((dados[0] - 48) * 512) + ((dados[1] - 48) * 256);
+                                                tam1 = tam1 + ((dados[2] - 48) * 16) + (dados[3] - 48);
                                                 tam1 = tam1 * 2;
                                                 if (tam1 > 0)
                                                 {
-                                                    templ1 = digT1 + dt.Substring(4, tam1).Trim();
+                                                    templ1 = digT1 + dados.Substring(4, tam1).Trim();
                                                 }
                                             }
                                         }
@@ -2276,17 +2276,17 @@ namespace alvoFen.Controller
                                             // doubled for hex. For example "<8" gives 12·16 + 8 =
                                             // 200 bytes, so 400 characters. It is the reverse of
                                             // the encoding in RepMD_EnviarPISAsync.
-                                            tam0 = ((dt[0] - 48) * 16) + (dt[1] - 48);
+                                            tam0 = ((dados[0] - 48) * 16) + (dados[1] - 48);
                                             tam0 = tam0 * 2;
                                             if (tam0 > 0)
                                             {
-                                                templ0 = digT0 + dt.Substring(2, tam0).Trim();
-                                                dt = dt.Substring(2 + tam0);
-                                                tam1 = ((dt[0] - 48) * 16) + (dt[1] - 48);
+                                                templ0 = digT0 + dados.Substring(2, tam0).Trim();
+                                                dados = dados.Substring(2 + tam0);
+                                                tam1 = ((dados[0] - 48) * 16) + (dados[1] - 48);
                                                 tam1 = tam1 * 2;
                                                 if (tam1 > 0)
                                                 {
-                                                    templ1 = digT1 + dt.Substring(2, tam1).Trim();
+                                                    templ1 = digT1 + dados.Substring(2, tam1).Trim();
                                                 }
                                             }
                                         }
