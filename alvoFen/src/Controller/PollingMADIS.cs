@@ -1913,13 +1913,13 @@ namespace alvoFen.Controller
         private async Task<Boolean> RepMD_DelPISAsync(WatchComm mdRep, String pis, Int64 idPass, MyConnection conn)
         {
             Boolean rst = false;
-            Int64 li = 0;
+            Int64 lPis = 0;
             try
             {
-                li = Int64.Parse(pis);
+                lPis = Int64.Parse(pis);
             }
             catch { }
-            if (li > 0)
+            if (lPis > 0)
             {
                 try
                 {
@@ -1977,15 +1977,15 @@ namespace alvoFen.Controller
                             {
                                 Int64 idPass = 0;
                                 String pis = "";
-                                Int64 li = 0;
+                                Int64 lPis = 0;
                                 try
                                 {
                                     idPass = tb.Get64Int("id_pass");
                                     pis = tb.GetStr("pis");
-                                    li = Int64.Parse(pis);
+                                    lPis = Int64.Parse(pis);
                                 }
                                 catch { }
-                                if (li > 0)
+                                if (lPis > 0)
                                 {
                                     if (await RepMD_DelPISAsync(mdRep, pis, idPass, conn))
                                     {
