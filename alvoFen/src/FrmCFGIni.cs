@@ -101,7 +101,7 @@ namespace alvoFen
             string b = txtBanco.Text;
             string usr = txtUsuario.Text;
             string pswd = txtSenha.Text;
-            bool flag = false;
+            bool conectou = false;
             string retorno = "";
             string str;
             // The builder quotes the values, so a password containing ';' or '=' cannot break the
@@ -123,7 +123,7 @@ namespace alvoFen
             {
                 sqlConnection.Open();
                 // Success means only that Open left the connection in the Open state.
-                flag = sqlConnection.State == ConnectionState.Open;
+                conectou = sqlConnection.State == ConnectionState.Open;
             }
             catch (Exception ex)
             {
@@ -132,7 +132,7 @@ namespace alvoFen
                 retorno = ex.Message;
             }
 
-            if (!flag)
+            if (!conectou)
             {
                 // The retry adds the default SQL Server port to the server text. For example "Data
                 // Source=srv" becomes "Data Source=srv,1433"; the other values stay as typed.
@@ -143,7 +143,7 @@ namespace alvoFen
                 try
                 {
                     sqlConnection.Open();
-                    flag = sqlConnection.State == ConnectionState.Open;
+                    conectou = sqlConnection.State == ConnectionState.Open;
                 }
                 catch
                 {
@@ -157,7 +157,7 @@ namespace alvoFen
             catch
             {
             }
-            if (!flag)
+            if (!conectou)
             {
                 MessageBox.Show("Falha ao conectar " + retorno, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
