@@ -132,14 +132,14 @@ namespace alvoFen
                             if (bloqueio.EmpEndereco != null && bloqueio.EmpEndereco.Length > 0)
                             {
                                 bloqueio.EmpEndereco = bloqueio.EmpEndereco.Trim().ToUpper();
-                                string dt = tb.GetStr("cidade");
-                                if (dt != null && dt.Length > 0)
+                                string complemento = tb.GetStr("cidade");
+                                if (complemento != null && complemento.Length > 0)
                                 {
-                                    bloqueio.EmpEndereco += " - " + dt.ToUpper();
-                                    dt = tb.GetStr("uf");
-                                    if (dt != null && dt.Length > 0)
+                                    bloqueio.EmpEndereco += " - " + complemento.ToUpper();
+                                    complemento = tb.GetStr("uf");
+                                    if (complemento != null && complemento.Length > 0)
                                     {
-                                        bloqueio.EmpEndereco += " - " + dt.ToUpper();
+                                        bloqueio.EmpEndereco += " - " + complemento.ToUpper();
                                     }
                                 }
                             }
