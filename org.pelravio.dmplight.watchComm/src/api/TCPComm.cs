@@ -52,7 +52,7 @@ namespace org.pelravio.dmplight.watchComm.api
         //zkemkeeperbz900 facial object
         private zkemkeeperbz900.CBZ900Class _zkemkeeperbz900Object = null;
         //The pointer points managed objects
-        private nint _inBioPtrObject = IntPtr.Zero;
+        private IntPtr _inBioPtrObject = IntPtr.Zero;
 
         private string _encryptionKeyComm = null;
         //The SDK provides API and static library for reading and writing biometrics with
@@ -162,7 +162,7 @@ namespace org.pelravio.dmplight.watchComm.api
             double number;
             // Only strings that are numeric once the dots are removed are rewritten; a host name
             // is returned unchanged.
-            if (Double.TryParse(ip.Replace(".", "").ToString(), out number))
+            if (Double.TryParse(ip.Replace(".", ""), out number))
             {
                 int posIP1 = ip.IndexOf(".", 0);
                 int posIP2 = ip.IndexOf(".", posIP1 + 1);
@@ -654,7 +654,7 @@ namespace org.pelravio.dmplight.watchComm.api
             set { _zd2911DeviceConnectionObject = value; }
         }
 
-        public nint InBioPtrObject
+        public IntPtr InBioPtrObject
         {
             get { return _inBioPtrObject; }
             set { _inBioPtrObject = value; }
