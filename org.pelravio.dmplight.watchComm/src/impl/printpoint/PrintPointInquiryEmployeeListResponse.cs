@@ -30,7 +30,7 @@ namespace org.pelravio.dmplight.watchComm.impl.printpoint
             
             // Byte 0 is skipped; byte 1 holds the BCD employee count. Each record is 61 bytes: 6
             // bytes BCD PIS, 52 bytes name, and 3 bytes BCD password.
-            qty = Int32.Parse(Util.BCDtoInt32(new Byte[] { data[index++] }).ToString());
+            qty = Util.BCDtoInt32(new Byte[] { data[index++] });
 
             for (forIndex = 0; forIndex < qty; forIndex++)
             {
