@@ -679,7 +679,7 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
         public override void ClearData() {
             bool result= false;
 
-            result = result = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).ClearGLog(watchAddress);
+            result = ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).ClearGLog(watchAddress);
             VerifyError();
 
             if (!result) {
@@ -845,10 +845,10 @@ namespace  org.pelravio.dmplight.watchComm.impl.biopoint {
         /// generic exception. Call it after each SDK call whose failure should stop the operation.
         /// </summary>
         private void VerifyError() {
-            int temp = 0;
-            ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).GetLastError(ref temp);
+            int errorCode = 0;
+            ((zkemkeeper.IZKEM)comm.ZkemkeeperObject).GetLastError(ref errorCode);
             
-            switch (temp) {
+            switch (errorCode) {
                 case CONNECTION_ERROR:
                     throw new DeviceConnectionException("Connection Error.");
                 case 0:
