@@ -81,12 +81,11 @@ namespace org.pelravio.dmplight.watchComm.impl.printpoint
             byte[] data = new byte[GetSize()];
 
             byte[] contentAux;
-            string contentAux1 = "99";
-            contentAux = new byte[3];
+            string prefix = "99";
 
             // Prefixes "99" and zero-pads the size to six digits, for example size 1234 becomes
             // 99001234, before BCD conversion.
-            contentAux = Util.Int64ToBCD(Int64.Parse(contentAux1 + this._sizeList.ToString().PadLeft(6, char.Parse("0"))));
+            contentAux = Util.Int64ToBCD(Int64.Parse(prefix + this._sizeList.ToString().PadLeft(6, char.Parse("0"))));
 
             // Bytes are copied in reverse order from the BCD array; the three-byte form takes
             // indices 2 to 0, the two-byte form only 1 to 0.
