@@ -8,7 +8,8 @@ using Xunit;
 
 namespace Selnenia.Tests
 {
-    // One test per job of issue 10, through 002/003 as a caller uses them, against stubs/facedevice.
+    // The secure session and the face device, through Selnenia.Device and Selnenia.Device.FaceAccess as a caller
+    // uses them, against stubs/facedevice.
     public class FaceDeviceJobTests
     {
         [Fact]

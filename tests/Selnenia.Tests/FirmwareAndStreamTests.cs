@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Selnenia.Tests
 {
-    // Issue 11: firmware upgrade, data erase and stream encryption through 001/002, against stubs/facedevice.
+    // Firmware upgrade, data erase and stream encryption through Selnenia.Crypto and Selnenia.Device, against stubs/facedevice.
     public class FirmwareAndStreamTests
     {
         static Firmware image(uint version, int payload)

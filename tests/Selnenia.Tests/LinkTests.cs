@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Selnenia.Tests
 {
-    // Issue 11: sessions over the serial and USB links, and discovery inside network namespaces made for the run.
+    // Sessions over the serial and USB links, and discovery inside network namespaces made for the run.
     public class LinkTests
     {
         static string Run(string file, string args)
