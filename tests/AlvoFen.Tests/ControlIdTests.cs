@@ -8,7 +8,7 @@ using Xunit;
 
 namespace alvoFen
 {
-    // Job A4: a Control iD clock (model 22) through Comunicacao and PollingControlID against the RepCid stand-in,
+    // A Control iD clock (model 22) through Comunicacao and PollingControlID against the RepCid stand-in,
     // then the rules it rests on. PollingControlID's steps are taken in the order its loop takes them.
     [Collection("alvoFen")]
     public class ControlIdTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace alvoFen
 {
-    // Job A5: MADIS / PrintPoint clocks through Comunicacao, PollingMADIS and WatchComm against the PrintPoint
+    // MADIS / PrintPoint clocks through Comunicacao, PollingMADIS and WatchComm against the PrintPoint
     // stand-in, then the rules it rests on. PollingMADIS's steps are taken in the order its loop takes them.
     [Collection("alvoFen")]
     public class MadisTests : IDisposable

@@ -67,7 +67,7 @@ namespace alvoFen
         }
     }
 
-    // Jobs A8 (e-mail alert), the setup dialog's test mail, and A9 (Ping), through the forms' own handlers.
+    // The e-mail alert, the setup dialog's test mail and Ping, through the forms' own handlers.
     [Collection("alvoFen")]
     public class MailAlertTests : IClassFixture<SmtpStandIn>
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace alvoFen
 {
-    // Job A2 (start) and the setup it rests on (A1's ini), through Banco and the forms' logic.
+    // The start and the setup it rests on (the ini), through Banco and the forms' logic.
     [Collection("alvoFen")]
     public class StartTests
     {
