@@ -1173,8 +1173,6 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
         public override void HandlesCardList(EmployeeListActionType employeeListActionType, Queue<PrintPointLiEmployee> cardQueue)
         {
             int transmitedNumber = 0;
-            // The reconnection count starts again for each employee of the queue.
-            Int16 reconnections = 0;
             int errorCode = 0;
             // A non-connection error or a third reconnect makes VerifyError throw, which ends the
             // whole batch. Employees after that point are not sent and no progress event is raised
@@ -1182,7 +1180,8 @@ namespace org.pelravio.dmplight.watchComm.impl.printpointli
             foreach (PrintPointLiEmployee employee in cardQueue)
             {
                 bool success = false;
-                reconnections = 0;
+                // The reconnection count starts again for each employee of the queue.
+                Int16 reconnections = 0;
                 // The count goes up before the attempt, so the progress event reports this
                 // employee as handled whether or not the write succeeded.
                 transmitedNumber++;
