@@ -168,7 +168,7 @@ namespace Selnenia.Device.Port
             // across calls.
             Flush();
 
-            // offset has been advanced past the written data, so this is count.
+            // offset has been advanced past the written data, so offset - start is the count written.
             return offset - start;
         }
 
