@@ -54,7 +54,7 @@ namespace Selnenia.Tests
                 var d = new MessageDispatcher();
                 d.register(0x100, (t, tr, m) => { throw new DeviceException(DeviceException.BadFlash); });
                 d.register(0x101, (t, tr, m) => { throw new InvalidOperationException(); });
-                d.register(0x103, (t, tr, m) => server.Dispose()); // the device goes away while the caller waits
+                d.register(0x103, (t, tr, m) => { System.Threading.Thread.Sleep(500); server.Dispose(); }); // the device goes away while the caller waits, once its send is done
                 d.start(server);
                 server.start();
                 caller.start();
