@@ -155,8 +155,9 @@ namespace alvoFen
                 csb.Password = IniSenhaSQL;
             }
             string str = csb.ConnectionString;
+            csb.DataSource = IniServidor + ",1433";
             string erro = "";
-            foreach (string s in new[] { str, str.Replace(IniServidor, IniServidor + ",1433") })
+            foreach (string s in new[] { str, csb.ConnectionString })
             {
                 try
                 {
