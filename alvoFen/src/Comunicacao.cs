@@ -289,7 +289,7 @@ namespace alvoFen
                     bloq.Ping = b;
 
                     bloq.RecenteRX = false;
-                    if (polling.UltTickRX > 0)
+                    if (polling.UltTickRX != 0)
                     {
                         bloq.RecenteRX = Polling.DifSegundos(polling.UltTickRX) < 5;
                     }
@@ -302,7 +302,7 @@ namespace alvoFen
                     bloq.EmpCNPJ = polling.MyBloq.EmpCNPJ;
                     bloq.RepSerie = polling.MyBloq.RepSerie;
                     bloq.UltErro = "";
-                    if (polling.UltTickErro > 0)
+                    if (polling.UltTickErro != 0)
                     {
                         if(Polling.DifMinutos(polling.UltTickErro) < 5 || polling.Status != Polling.STATUS_ATIVADO)
                         {

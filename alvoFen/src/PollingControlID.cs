@@ -354,7 +354,7 @@ namespace alvoFen
             Boolean rst = false;
             // The full status is read at most every 5 minutes. An early call returns false, so the
             // action stays at ACAO_INICIO until then.
-            if (this.cidUltPediuStatus > 0 && DifMinutos(this.cidUltPediuStatus) < 5)
+            if (this.cidUltPediuStatus != 0 && DifMinutos(this.cidUltPediuStatus) < 5)
             {
                 return false;
             }
@@ -3029,7 +3029,7 @@ namespace alvoFen
                 catch { }
                 // With no reply for more than 30 minutes the link is marked down, which sends
                 // RunAsync back to activation.
-                if ((UltTickRX > 0) &&
+                if ((UltTickRX != 0) &&
                     (Polling.DifMinutos(UltTickRX) > 30))
                 {
                     status = Polling.st_Derrubado;

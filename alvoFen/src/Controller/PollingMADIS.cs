@@ -590,7 +590,7 @@ namespace alvoFen.Controller
                 // More than 30 minutes since the last reply from the clock sends the worker back
                 // to activation. UltTickRX at 0 means no reply has been seen yet, and does not
                 // trigger this.
-                if (UltTickRX > 0 && Polling.DifMinutos(UltTickRX) > 30)
+                if (UltTickRX != 0 && Polling.DifMinutos(UltTickRX) > 30)
                 {
                     status = st_Derrubado; //Aguardando comunicação...
                 }
@@ -772,7 +772,7 @@ namespace alvoFen.Controller
             Boolean rst = false;
             // mdUltPediuStatus at 0 forces a request. It is reset after activation and after
             // sending an employer.
-            if (mdUltPediuStatus > 0 && Polling.DifMinutos(mdUltPediuStatus) < 5)
+            if (mdUltPediuStatus != 0 && Polling.DifMinutos(mdUltPediuStatus) < 5)
             {
                 return false;
             }
