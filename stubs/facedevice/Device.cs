@@ -98,7 +98,7 @@ namespace FaceDevice
             on(d, Command.SetTime, Command.SetTimeResp, (r, w) => { clock_offset_ = Epoch.AddMilliseconds(r.ReadUInt64()) - DateTime.Now; slog(22, 0); });
             on(d, Command.QueryJobs, Command.QueryJobsResp, (r, w) =>
             {
-                var running = jobs_.Where(j => { tick(j.Value); return !j.Value.done; }).ToList();
+                var running = jobs_.Where(j => !j.Value.done).ToList(); // a job ends when its status is asked (tick)
                 w.Write(running.Count);
                 foreach (var j in running) { w.Write(j.Key); w.sm_write_utf8(j.Value.name); }
             });
@@ -356,7 +356,7 @@ namespace FaceDevice
             return id;
         }
 
-        /// <summary>Moves a started job on with the time; at its end the job does its work once.</summary>
+        /// <summary>Moves a started job on with the time; at its end, seen by a status query, the job does its work once.</summary>
         int tick(Job j)
         {
             if (j.started == null) return 0;
